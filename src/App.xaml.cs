@@ -1,0 +1,25 @@
+/*
+ * Shows the splash window, waits two seconds, then opens the main window and closes the splash.
+ */
+using System.Windows;
+
+namespace MiniVectorDraw
+{
+    public partial class App : Application
+    {
+        private async void Application_Startup(object sender, StartupEventArgs e)
+        {
+            var splash = new SplashWindow();
+            splash.Show();
+
+            // Effet visuel 2 secondes pour fade in/out "fond de page"
+            await System.Threading.Tasks.Task.Delay(2000);
+
+            var mainWin = new MainWindow();
+            mainWin.Show();
+
+            splash.Close();
+        }
+    }
+
+}

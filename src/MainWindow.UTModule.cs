@@ -1,0 +1,6 @@
+namespace MiniVectorDraw
+{
+    public partial class UTModule
+    {
+    }
+}
