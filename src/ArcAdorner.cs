@@ -89,7 +89,7 @@ namespace MiniVectorDraw
                 _p3,
                 isLargeArc,
                 sweepDirection,
-                strokeThickness: _adornedPath.StrokeThickness);
+                thickness: _adornedPath.StrokeThickness);
 
             _adornedPath.Data = arcGeo;
             _ghostPath.Data = arcGeo.Clone();

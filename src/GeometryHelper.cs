@@ -197,8 +197,8 @@ namespace MiniVectorDraw
             // When the raw bounds come back with MinX above MaxX, the result is Rect.Empty rather
             // than a rectangle with negative width.
             var raw = Maths.GetRawBounds(points.Select(p => (p.X, p.Y)));
-            if (raw.MinX > raw.MaxX) return Rect.Empty;
-            return new Rect(raw.MinX, raw.MinY, raw.MaxX - raw.MinX, raw.MaxY - raw.MinY);
+            if (raw.minX > raw.maxX) return Rect.Empty;
+            return new Rect(raw.minX, raw.minY, raw.maxX - raw.minX, raw.maxY - raw.minY);
         }
 
         /// <summary>

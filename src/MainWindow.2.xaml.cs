@@ -10,8 +10,6 @@
  * beside measurement lines and build faded file previews.
  */
 using AutoUpdaterDotNET;
-using MiniVectorDraw.Dialogs;
-using MiniVectorDraw.Helpers;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -28,7 +26,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Markup;
 using System.Xml.Linq;
-using MiniVectorDraw.Services;
 
 namespace MiniVectorDraw
 {

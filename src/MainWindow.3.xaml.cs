@@ -9,9 +9,6 @@
  * change with SaveConfig.
  */
 using Microsoft.Win32;
-using MiniVectorDraw.Helpers;
-using MiniVectorDraw.Services;
-using MiniVectorDraw.UI;
 using System;
 using System.Collections.Generic;
 using System.IO;

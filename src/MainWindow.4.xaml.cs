@@ -22,7 +22,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using MiniVectorDraw.Services;
 
 namespace MiniVectorDraw;
 

@@ -9,8 +9,6 @@
  * highlighting and saves the configuration.
  */
 using Microsoft.Win32;
-using MiniVectorDraw.Base;
-using MiniVectorDraw.Serialization;
 using System;
 using System.Globalization;
 using System.IO;
@@ -56,7 +54,7 @@ namespace MiniVectorDraw
         /// Horizontal and vertical alignment defaults taken from the picker after confirmation; the
         /// picker itself is seeded with Left and Top when no text is selected.
         /// </summary>
-        private TextAlignment _currentTextAlignment;
+        private TextAlignment _currentTextAlignment = TextAlignment.Left;
         private VerticalAlignment _currentVerticalAlignment;
         #endregion
 

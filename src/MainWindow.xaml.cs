@@ -98,7 +98,6 @@ namespace MiniVectorDraw
         /// </summary>
         private FrameworkElement _currentDrawingElement = null;
 
-        private FrameworkElement _selectedElement = null;
         private FrameworkElement _clipboardElement = null;
 
         // --- MODE PANORAMIQUE (PAN) ---
@@ -119,7 +118,6 @@ namespace MiniVectorDraw
         private Polyline _activePolyline = null;
 
         // --- ÉDITEUR DE TEXTE FLOTTANT ---
-        private TextBox _activeFloatingTextBox = null;
 
         // --- ÉTAT GLOBAL DES OUTILS ---
         private InspectorWindow _inspectorWindow = null;
@@ -145,9 +143,6 @@ namespace MiniVectorDraw
 
         // Styles de trait et de texte courants
         private DoubleCollection _currentDashArray = null;
-        private TextDecorationCollection _currentTextDecorations = null;
-        private TextAlignment _currentTextAlignment = TextAlignment.Left;
-        private VerticalAlignment _currentVerticalAlignment;
 
         // ===============================================================
         // APERCU DE GLISSER-DEPOSER

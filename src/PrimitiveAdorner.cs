@@ -54,7 +54,7 @@ public class PrimitiveAdorner : BaseAdorner
         var geom = new PathGeometry { Figures = { new PathFigure { IsClosed = true } } };
         _borderPath = new Path
         {
-            Stroke = new SolidColorBrush(BaseAdorner.ColorHandle),
+            Stroke = new SolidColorBrush(ColorHandle),
             StrokeThickness = 1,
             StrokeDashArray = new DoubleCollection { 4, 4 },
             Data = geom
@@ -72,15 +72,15 @@ public class PrimitiveAdorner : BaseAdorner
         };
         _visualChildren.Add(_rotateConnector);
 
-        _topLeft = CreateThumb(Cursors.SizeNWSE, BaseAdorner.ColorHandle);
-        _top = CreateThumb(Cursors.SizeNS, BaseAdorner.ColorHandle);
-        _topRight = CreateThumb(Cursors.SizeNESW, BaseAdorner.ColorHandle);
-        _left = CreateThumb(Cursors.SizeWE, BaseAdorner.ColorHandle);
-        _right = CreateThumb(Cursors.SizeWE, BaseAdorner.ColorHandle);
-        _bottomLeft = CreateThumb(Cursors.SizeNESW, BaseAdorner.ColorHandle);
-        _bottom = CreateThumb(Cursors.SizeNS, BaseAdorner.ColorHandle);
-        _bottomRight = CreateThumb(Cursors.SizeNWSE, BaseAdorner.ColorHandle);
-        _rotateHandle = CreateThumb(Cursors.Hand, BaseAdorner.ColorRotate);
+        _topLeft = CreateThumb(Cursors.SizeNWSE, ColorHandle);
+        _top = CreateThumb(Cursors.SizeNS, ColorHandle);
+        _topRight = CreateThumb(Cursors.SizeNESW, ColorHandle);
+        _left = CreateThumb(Cursors.SizeWE, ColorHandle);
+        _right = CreateThumb(Cursors.SizeWE, ColorHandle);
+        _bottomLeft = CreateThumb(Cursors.SizeNESW, ColorHandle);
+        _bottom = CreateThumb(Cursors.SizeNS, ColorHandle);
+        _bottomRight = CreateThumb(Cursors.SizeNWSE, ColorHandle);
+        _rotateHandle = CreateThumb(Cursors.Hand, ColorRotate);
 
         // The two numbers say which edges a handle moves: -1 is the left or top edge, 1 the right
         // or bottom, and 0 leaves that axis alone.

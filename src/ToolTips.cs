@@ -394,5 +394,17 @@ namespace MiniVectorDraw
 
             return sb.ToString();
         }
+
+        // Premier élément de type T en partant de la source elle-même, puis en remontant l'arbre visuel
+        // (arbre logique pour une source non visuelle, comme un Run) ; null si aucun.
+        private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+        {
+            while (child != null)
+            {
+                if (child is T found) return found;
+                child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+            }
+            return null;
+        }
     }
 }
