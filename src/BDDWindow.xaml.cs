@@ -2,8 +2,9 @@
  * A dialog that uploads a drawing to a web API. On creation it posts the API key to the
  * suggestions endpoint. If the JSON reply parses with Success true, its lists fill the editable
  * combo boxes, which still accept typed values. On send it requires a site, posts a multipart form
- * (key, combo-box texts, keywords, user and assembly name, and an SVG file), and shows the raw
- * reply. One static HttpClient serves both requests for every instance of the window.
+ * (key, combo-box texts, keywords, user and assembly name, and the owner's drawing as an SVG file
+ * named after its current file), and shows the raw reply. MINIVECTORDRAW_BDD_URL, when set,
+ * replaces the base address. One static HttpClient serves both requests for every instance of the window.
  */
 using System;
 using System.Net.Http;
@@ -19,7 +20,7 @@ namespace MiniVectorDraw
     {
         private static readonly HttpClient client = new HttpClient();
 
-        private const string BASE_URL = "https://uploads.example/";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("MINIVECTORDRAW_BDD_URL") ?? "https://uploads.example/";
         // La clé API validée sur ton serveur
         private const string API_KEY = "YOUR_API_KEY";
 
@@ -30,9 +31,15 @@ namespace MiniVectorDraw
         /// </summary>
         private string ApiSuggestionsUrl => BASE_URL + "api_suggestions.php";
 
-        public BDDWindow()
+        // Read at send time, so the drawing and file name are those of that moment.
+        private readonly Func<string?> _getSvg;
+        private readonly Func<string> _getFileName;
+
+        public BDDWindow(Func<string?> getSvg, Func<string> getFileName)
         {
             InitializeComponent();
+            _getSvg = getSvg;
+            _getFileName = getFileName;
             // LoadSuggestions is not awaited, so the constructor returns while the request runs.
             // Its continuations resume on the UI thread, where the combo boxes can be set.
             LoadSuggestions();
@@ -107,6 +114,9 @@ namespace MiniVectorDraw
         {
             // Only the site is required; every other field is sent even when empty.
             if (string.IsNullOrWhiteSpace(CbSite.Text)) { MessageBox.Show("Choisis un site !"); return; }
+            // Same content as Save as SVG; nothing exportable means nothing to send.
+            string? svg = _getSvg();
+            if (svg == null) { MessageBox.Show("Rien à exporter (Canvas vide ou éléments filtrés)."); return; }
 
             try
             {
@@ -116,9 +126,8 @@ namespace MiniVectorDraw
                 BtnEnvoyer.IsEnabled = false;
 
                 // --- PRÉPARATION DU FICHIER SVG ---
-                string dummySvg = @"<svg xmlns=""http://www.w3.org/2000/svg"" width=""100"" height=""100""><circle cx=""50"" cy=""50"" r=""40"" fill=""red"" /></svg>";
-                // The SVG literal is sent as its UTF-8 bytes.
-                byte[] fileBytes = System.Text.Encoding.UTF8.GetBytes(dummySvg);
+                // The SVG text is sent as its UTF-8 bytes.
+                byte[] fileBytes = System.Text.Encoding.UTF8.GetBytes(svg);
 
                 // Disposing the multipart content also disposes every part added to it.
                 using (var content = new MultipartFormDataContent())
@@ -137,8 +146,8 @@ namespace MiniVectorDraw
 
                     // 3. Champs spécifiques au Suggester
                     content.Add(new StringContent(TbMotsCles.Text), "mots_cles");
-                    // The file name field is always this fixed text.
-                    content.Add(new StringContent("Rond_Rouge_Test"), "nom_fichier");
+                    // The file name field is the current file's name without extension.
+                    content.Add(new StringContent(_getFileName()), "nom_fichier");
 
                     // 4. Traçabilité
                     content.Add(new StringContent(Environment.UserName), "user_name");

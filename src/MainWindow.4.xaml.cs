@@ -774,7 +774,7 @@ public partial class MainWindow : Window
     {
         if (BDDWindowInstance == null || !BDDWindowInstance.IsVisible)
         {
-            BDDWindowInstance = new BDDWindow();
+            BDDWindowInstance = new BDDWindow(() => SvgService.GetSvgString(DrawingCanvas), () => System.IO.Path.GetFileNameWithoutExtension(_currentFileName));
             BDDWindowInstance.Owner = this;
             BDDWindowInstance.Closed += (s, args) => BDDWindowInstance = null;
             BDDWindowInstance.Show();

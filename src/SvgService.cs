@@ -1,7 +1,7 @@
 /*
  * Converts the shapes on a WPF Canvas to SVG text and rebuilds WPF elements from SVG, and also
  * offers a separate text pass that moves raw SVG coordinates toward the origin. Export runs
- * SaveToSvg, then CalculateBoundsInternal, then GenerateSvgString, then ProcessElement.
+ * SaveToSvg, then GetSvgString, CalculateBoundsInternal, GenerateSvgString, then ProcessElement.
  * ProcessElement hands each element to an AppendSvgFor writer; all writers append to one shared
  * StringBuilder and carry an offset that moves the content's bounding box to a 10-unit margin.
  * Import runs LoadFromSvg and then LoadElements, which walks the XML recursively, turns each g
@@ -46,6 +46,32 @@ namespace MiniVectorDraw
         /// </summary>
         public static void SaveToSvg(Canvas canvas, string filePath)
         {
+            string? svgContent = GetSvgString(canvas);
+            // Nothing exportable: a message, and no file is created.
+            if (svgContent == null)
+            {
+                MessageBox.Show("Rien à exporter (Canvas vide ou éléments filtrés).");
+                return;
+            }
+
+            // Encoding.UTF8 writes a byte-order mark before the XML, and any IO failure such as a
+            // locked file or a missing folder only shows the exception message.
+            try
+            {
+                File.WriteAllText(filePath, svgContent, Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Erreur lors de l'enregistrement SVG : {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// SVG text of the canvas as SaveToSvg writes it (also sent by BDDWindow), or null when
+        /// nothing is exportable.
+        /// </summary>
+        public static string? GetSvgString(Canvas canvas)
+        {
             // 1. On filtre les éléments valides
             var children = canvas.Children.OfType<FrameworkElement>().ToList();
             // Only direct children of the canvas are collected here; children of nested groups are
@@ -68,29 +94,14 @@ namespace MiniVectorDraw
             }
 
             // An empty list would make the bounds fall back to a 100 by 100 box, so it is rejected
-            // here with a message and the method returns without creating a file.
-            if (exportableElements.Count == 0)
-            {
-                MessageBox.Show("Rien à exporter (Canvas vide ou éléments filtrés).");
-                return;
-            }
+            // here and the caller gets null.
+            if (exportableElements.Count == 0) return null;
 
             // 2. On calcule les bornes
             Rect bounds = CalculateBoundsInternal(exportableElements);
 
             // 3. On génère le XML
-            string svgContent = GenerateSvgString(exportableElements, bounds);
-
-            // Encoding.UTF8 writes a byte-order mark before the XML, and any IO failure such as a
-            // locked file or a missing folder only shows the exception message.
-            try
-            {
-                File.WriteAllText(filePath, svgContent, Encoding.UTF8);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show($"Erreur lors de l'enregistrement SVG : {ex.Message}");
-            }
+            return GenerateSvgString(exportableElements, bounds);
         }
 
         #endregion
