@@ -62,10 +62,10 @@ namespace MiniVectorDraw
 
                 foreach (var pt in sorted)
                 {
-                    // The horizontal position scales the point's sound path by the probe's full
-                    // range PS: with PS 150 and screenW 300, a point at 50 sits at x = 100. A zero
-                    // PS gives an infinite or NaN x, which the range test below drops.
-                    double x = (pt.PS / trad.PS) * screenW;
+                    // The sound path is mapped into the trace's zoom window (ZoomStart, ZoomWidth or
+                    // else the range PS): unzoomed, PS 150 and screenW 300 put a point at 50 at x =
+                    // 100. A zero span gives an infinite or NaN x, which the range test below drops.
+                    double x = (pt.PS - trad.ZoomStart) / (trad.ZoomWidth > 0 ? trad.ZoomWidth : trad.PS) * screenW;
                     double amp = pt.Amplitude;
 
                     // Halving the amplitude is about -6 dB and quartering it about -12 dB, since

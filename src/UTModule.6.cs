@@ -133,8 +133,8 @@ namespace MiniVectorDraw
             // 4. Lecture des axes de soudure depuis le fichier
             var surfaceHandles = handleDefinitions.ToList();
             // Loops over a copy, because the helpers called inside receive handleDefinitions
-            // itself. Only surface entries with source data are inspected. The rotation is applied
-            // after AjouterAxeSoudure, which is what sets h.WeldLine.
+            // itself. Only surface entries with source data are inspected. AjouterAxeSoudure sets
+            // h.WeldAxisLine with its ends already turned by the tag's angle about the point.
             foreach (var h in surfaceHandles)
             {
                 if (h.IsTop && h.SourceData != null)
@@ -144,10 +144,8 @@ namespace MiniVectorDraw
                     // AXE
                     if (!string.IsNullOrEmpty(md.PointOrigine) && md.PointOrigine.Contains("AXE"))
                     {
-                        AjouterAxeSoudure(h, handleDefinitions);
+                        AjouterAxeSoudure(h, handleDefinitions, ExtraireAngle(md.PointOrigine, "AXE"));
                         h.IsWeldAxis = true;
-                        double angleAxe = ExtraireAngle(md.PointOrigine, "AXE");
-                        if (angleAxe != 0) AppliquerRotation(h.WeldLine, angleAxe);
                     }
                 }
             }
@@ -627,7 +625,9 @@ namespace MiniVectorDraw
                     // ExtraireAngle parses. A comma produced by the F1 format is turned back into
                     // a dot when the tags are read.
                     if (hSurf.V_VisualElement != null) attributes.Add($"V@{GetAngle(hSurf.V_VisualElement):F1}");
-                    if (hSurf.IsWeldAxis) attributes.Add($"AXE@{GetAngle(hSurf.WeldLine):F1}");
+                    // The axis angle is read from its end points, which the pivot drag moves:
+                    // the clockwise tilt from vertical of the bottom-to-top direction.
+                    if (hSurf.IsWeldAxis && hSurf.WeldAxisLine is Line ax) attributes.Add($"AXE@{Math.Atan2(ax.X1 - ax.X2, ax.Y2 - ax.Y1) * (180.0 / Math.PI):F1}");
                     if (hSurf.IsWeldEdge) attributes.Add("BORD");
 
                     // Epaisseur and EpCorrigee both get the same measured value, rounded to two

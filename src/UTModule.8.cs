@@ -555,24 +555,26 @@ namespace MiniVectorDraw
         }
 
         /// <summary>
-        /// Draws a vertical dash-dot axis through the parent handle's point, a renamable label at
-        /// its top, and a green pivot handle at its bottom that rotates the axis around that point.
+        /// Draws a dash-dot axis through the parent handle's point, vertical or tilted clockwise by
+        /// angleDeg (the "AXE@n" tag of the advanced profile), a renamable label at its top, and a
+        /// green pivot handle at its bottom that rotates the axis around that point.
         /// </summary>
-        private void AjouterAxeSoudure(HandleDef parentDef, List<HandleDef> allHandles)
+        private void AjouterAxeSoudure(HandleDef parentDef, List<HandleDef> allHandles, double angleDeg = 0)
         {
             var pPivot = parentDef.ContextPoints[parentDef.Index];
             // The axis extends 150 px above and 230 px below the pivot point; the upper length is
             // reused as the fixed radius when the axis rotates.
             double extensionHaut = 150.0;
             double extensionBas = 230.0;
+            double sinA = Math.Sin(angleDeg * Math.PI / 180.0), cosA = Math.Cos(angleDeg * Math.PI / 180.0);
 
             // ================= 1. L'AXE =================
             var axe = new Line
             {
-                X1 = pPivot.X,
-                Y1 = pPivot.Y - extensionHaut,
-                X2 = pPivot.X,
-                Y2 = pPivot.Y + extensionBas,
+                X1 = pPivot.X + sinA * extensionHaut,
+                Y1 = pPivot.Y - cosA * extensionHaut,
+                X2 = pPivot.X - sinA * extensionBas,
+                Y2 = pPivot.Y + cosA * extensionBas,
                 Stroke = Brushes.Black,
                 StrokeThickness = 1.2,
                 StrokeDashArray = new DoubleCollection { 10, 2, 2, 2 }, // Trait mixte

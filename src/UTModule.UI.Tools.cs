@@ -371,13 +371,13 @@ namespace MiniVectorDraw
         private void HandleZoomClick(TraducteurInfo trad)
         {
             InputBoxWindow dlgStart = new InputBoxWindow("Départ du Zoom (mm) :", "Zoom - Début", trad.ZoomStart.ToString());
-            // Dots are turned into commas before parsing with the current culture.
-            if (dlgStart.ShowDialog() == true && double.TryParse(dlgStart.ResponseText.Replace(".", ","), out double newStart))
+            // Commas are turned into dots before parsing with the invariant culture.
+            if (dlgStart.ShowDialog() == true && double.TryParse(dlgStart.ResponseText.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double newStart))
             {
                 // The default end keeps the current zoom width, or 50 mm when not zoomed.
                 double defaultEnd = (trad.ZoomWidth > 0 ? newStart + trad.ZoomWidth : newStart + 50);
                 InputBoxWindow dlgEnd = new InputBoxWindow($"Fin du Zoom (mm) (Doit être > {newStart}) :", "Zoom - Fin", defaultEnd.ToString());
-                if (dlgEnd.ShowDialog() == true && double.TryParse(dlgEnd.ResponseText.Replace(".", ","), out double newEnd))
+                if (dlgEnd.ShowDialog() == true && double.TryParse(dlgEnd.ResponseText.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double newEnd))
                 {
                     // An end at or before the start resets ZoomStart and ZoomWidth to 0, which the
                     // gate drag treats as unzoomed and which makes it use the full range PS.

@@ -476,6 +476,7 @@ namespace MiniVectorDraw
             cb.Items.Add(new ComboBoxItem { Content = "Acier Moulé (A216gr. WCC)", Tag = 0.035 });
             cb.Items.Add(new ComboBoxItem { Content = "Fonte", Tag = 0.060 });
             cb.Items.Add(new ComboBoxItem { Content = "Plexiglass", Tag = 0.150 });
+            trad.AttenuationMatiere = 0.020; // Acier Forgé, sélectionné avant l'abonnement ci-dessous
 
             cb.SelectionChanged += (s, e) =>
             {

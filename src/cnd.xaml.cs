@@ -230,14 +230,14 @@ namespace MiniVectorDraw
             }
 
             // 3. CONVERSION DES VALEURS (Maintenant qu'on sait qu'elles existent)
-            if (!double.TryParse(TxtCentreX.Text, out double cx)) return;
-            if (!double.TryParse(TxtCentreY.Text, out double cy)) return;
-            // Values are parsed with the current culture, the same way VerifierChamps tested them.
+            if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cx)) return;
+            if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cy)) return;
+            // Values are parsed the same way VerifierChamps tested them, a comma read as a dot.
             // The diameter is halved into a radius in the call below, so a diameter of 200 gives a
             // radius of 100.
-            if (!double.TryParse(TxtDiametre.Text, out double diam)) return;
-            if (!double.TryParse(TxtCirconference.Text, out double circonf)) return;
-            if (!double.TryParse(TxtProfil.Text, out double profilPres)) return;
+            if (!double.TryParse(TxtDiametre.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double diam)) return;
+            if (!double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double circonf)) return;
+            if (!double.TryParse(TxtProfil.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double profilPres)) return;
 
             // Appel Module Traceur
             _utModule.DrawCIrcAnalysis(
@@ -294,10 +294,10 @@ namespace MiniVectorDraw
             var indications = DataGridIndicationsDessus.ItemsSource as IEnumerable<IndicationData>;
             if (indications == null) return;
 
-            // Unlike the circular view, these values are parsed with the invariant culture, so
-            // only a dot marks decimals. A failed parse leaves 0.
-            double.TryParse(TxtCentreX.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cx);
-            double.TryParse(TxtCentreY.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cy);
+            // As in every box, a comma is read as a dot before the invariant parse. A failed
+            // parse leaves 0.
+            double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cx);
+            double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cy);
 
             // --- CALCUL DE LA LONGUEUR COMPENSÉE ---
             double maxLineEnd = 0;    // Pour la longueur totale du trait (X de départ + Longueur)
@@ -375,8 +375,8 @@ namespace MiniVectorDraw
 
             // The profile is positioned from the centre boxes, read with the invariant culture. A
             // bad value stops silently, without the warning that VerifierChamps would give.
-            if (!double.TryParse(TxtCentreX.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cx)) return;
-            if (!double.TryParse(TxtCentreY.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cy)) return;
+            if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cx)) return;
+            if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cy)) return;
 
             // 3. PARAMÈTRES DE CONFIGURATION POUR LES POINTS
             // On ouvre la fenêtre de configuration
@@ -466,8 +466,8 @@ namespace MiniVectorDraw
             }
 
             // 3. Paramètres de Position (Centrés sur l'objet)
-            if (!double.TryParse(TxtCentreX.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cx)) return;
-            if (!double.TryParse(TxtCentreY.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cy)) return;
+            if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cx)) return;
+            if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cy)) return;
 
             // Calcul de l'origine pour centrer le bloc (permet d'avoir 0 en Amont/Aval facilement)
             double minX = ListeMesuresProfilUT.Min(m => m.PositionX);
@@ -523,8 +523,8 @@ namespace MiniVectorDraw
                     }
 
                     // On récupère les coordonnées du centrage
-                    if (!double.TryParse(TxtCentreX.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cxAdv)) return;
-                    if (!double.TryParse(TxtCentreY.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cyAdv)) return;
+                    if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cxAdv)) return;
+                    if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double cyAdv)) return;
 
             // Calcul de l'origine du profil
             double originXAdv = cxAdv;
@@ -562,12 +562,12 @@ namespace MiniVectorDraw
             if (!VerifierChamps(champsAVerifier)) return;
 
             // On les lit directement une fois vérifiés
-            if (!double.TryParse(TxtCentreX.Text, out double ftuCenterX)) return;
-            if (!double.TryParse(TxtCentreY.Text, out double ftuCenterY)) return;
-            if (!double.TryParse(TxtDiametre.Text, out double ftuDiam)) return;
+            if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double ftuCenterX)) return;
+            if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double ftuCenterY)) return;
+            if (!double.TryParse(TxtDiametre.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double ftuDiam)) return;
 
             // An unreadable scale falls back to 1 instead of stopping the drawing.
-            if (!double.TryParse(TxtFtuEchelle.Text, out double ftuScale)) ftuScale = 1.0;
+            if (!double.TryParse(TxtFtuEchelle.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double ftuScale)) ftuScale = 1.0;
 
             
             // The drawing call below takes its rotation from the FTU slider but its flip from the
@@ -579,10 +579,10 @@ namespace MiniVectorDraw
             }
 
             // Conversion des paramètres du profil (Epaisseur, Seuil) via Invariant Culture
-            double.TryParse(TxtFtuEpNominale.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double epNom);
+            double.TryParse(TxtFtuEpNominale.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double epNom);
             // Nominal and threshold thicknesses are optional. They are parsed with the invariant
             // culture, and an empty or invalid box gives 0.
-            double.TryParse(TxtFtuEpSeuil.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double epSeuilActual);
+            double.TryParse(TxtFtuEpSeuil.Text.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double epSeuilActual);
 
             // --- CALCUL DU GLISSEMENT ---
             double offset = 0;
@@ -806,8 +806,8 @@ namespace MiniVectorDraw
 
             // Recalcul
             RecalculerTableau(isProfil: false);
-            // tbRef is written with one decimal in the current culture, the same culture
-            // RecalculerTableau parses it with. Both tables are recomputed because they share this
+            // tbRef is written with one decimal in the current culture, and RecalculerTableau
+            // reads either decimal mark. Both tables are recomputed because they share this
             // reference.
             RecalculerTableau(isProfil: true);
         }
@@ -821,8 +821,8 @@ namespace MiniVectorDraw
                 return;
             }
 
-            if (!double.TryParse(TxtCentreX.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cx)) return;
-            if (!double.TryParse(TxtCentreY.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double cy)) return;
+            if (!double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cx)) return;
+            if (!double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double cy)) return;
 
             // Centres the FTU profile horizontally on Centre X over the FTU profile positions, the
             // same way as the UT profile.
@@ -1065,9 +1065,9 @@ namespace MiniVectorDraw
             // before the combo or the readings exist.
             if (CbProfilPoint1 == null || TxtCoteX == null || TxtCirconference == null) return;
             if (CbProfilPoint1.SelectedItem == null || ListeMesuresFTU == null || ListeMesuresFTU.Count == 0) return;
-            // Circumference is parsed with the current culture. Until it is a number, the X and
+            // Circumference accepts either decimal mark. Until it is a number, the X and
             // step boxes keep their last text.
-            if (!double.TryParse(TxtCirconference.Text, out double circonf)) return;
+            if (!double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double circonf)) return;
 
             // 1. CALCUL DU PAS GLOBAL (pour affichage)
             double pasGlobal = circonf / ListeMesuresFTU.Count;
@@ -1107,11 +1107,11 @@ namespace MiniVectorDraw
         // 4. LOGIQUE DE VALIDATION (Appelée lors du changement de point ou validation)
         private void ValiderSaisieCoteX()
         {
-            // Called on Enter from the X box. It needs readings, a first point and a numeric
-            // circumference.
+            // Called on Enter from the X box and by "Valider la sélection". It needs readings, a
+            // first point and a numeric circumference.
             if (ListeMesuresFTU == null || ListeMesuresFTU.Count == 0) return;
             if (CbProfilPoint1.SelectedItem == null) return;
-            if (!double.TryParse(TxtCirconference.Text, out double circonf)) return;
+            if (!double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double circonf)) return;
 
             double pas = circonf / ListeMesuresFTU.Count;
 
@@ -1157,8 +1157,8 @@ namespace MiniVectorDraw
             // An arc longer than half the circumference is taken to cross position 0. For example,
             // with a circumference of 100 and 8 readings, neighbours at 0 and 87.5 are 87.5 apart,
             // which is more than 50, so the accepted values are 87.5 and above or 0 and below.
-            // Dots become commas before the current-culture parse.
-            if (double.TryParse(TxtCoteX.Text.Replace(".", ","), out double val))
+            // Commas become dots before the invariant parse.
+            if (double.TryParse(TxtCoteX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
             {
                 bool valide = false;
 
@@ -1192,6 +1192,7 @@ namespace MiniVectorDraw
                 TxtCoteX.Text = pos1.ToString("F1");
             }
         }
+        private void BtnValiderProfilSelection_Click(object sender, RoutedEventArgs e) { ValiderSaisieCoteX(); }
         // Gestion de la touche ENTRÉE sur la zone de saisie
         private void TxtCoteX_KeyDown(object sender, KeyEventArgs e)
         {
@@ -1216,7 +1217,7 @@ namespace MiniVectorDraw
             // chosen. It uses unrounded positions and, when the value is valid, leaves the typed
             // text unformatted.
             if (CbProfilPoint1.SelectedItem == null || CbProfilPoint2.SelectedItem == null) return;
-            if (!double.TryParse(TxtCirconference.Text, out double circonf)) return;
+            if (!double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double circonf)) return;
 
             int id1 = (int)CbProfilPoint1.SelectedItem;
             int id2 = (int)CbProfilPoint2.SelectedItem;
@@ -1234,7 +1235,7 @@ namespace MiniVectorDraw
             double max = Math.Max(pos1, pos2);
             bool isWrapping = Math.Abs(max - min) > (circonf / 2.0);
 
-            if (double.TryParse(TxtCoteX.Text.Replace(".", ","), out double val))
+            if (double.TryParse(TxtCoteX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
             {
                 bool valide = false;
                 if (isWrapping) { if (val >= max || val <= min) valide = true; }
@@ -1297,11 +1298,11 @@ namespace MiniVectorDraw
 
             // Lecture de la référence (tbRef commun aux deux vues)
             double xRef = 0;
-            // The reference is a dB level parsed with the current culture. Empty or unreadable
+            // The reference is a dB level read with either decimal mark. Empty or unreadable
             // text gives 0, so every reading above 10 dB then takes the fixed uncertainty.
             if (tbRef != null && !string.IsNullOrEmpty(tbRef.Text))
             {
-                double.TryParse(tbRef.Text, out xRef);
+                double.TryParse(tbRef.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out xRef);
             }
 
             if (isProfil)
@@ -1850,7 +1851,7 @@ namespace MiniVectorDraw
                 {
                     object dataToSave;
 
-                    // Each format stores the four common boxes, parsed with the current culture
+                    // Each format stores the four common boxes, read with either decimal mark
                     // and saved as 0 when unreadable, plus only its own tables.
                     if (isFTURelevant)
                     {
@@ -1860,16 +1861,16 @@ namespace MiniVectorDraw
                         // --- Métadonnées FTU ---
 
                         // 1. Circonférence
-                        saveData.Circonference = double.TryParse(TxtCirconference.Text, out var vCirc) ? vCirc : 0;
+                        saveData.Circonference = double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCirc) ? vCirc : 0;
 
                         // 2. Centre X
-                        saveData.CentreX = double.TryParse(TxtCentreX.Text, out var vCx) ? vCx : 0;
+                        saveData.CentreX = double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCx) ? vCx : 0;
 
                         // 3. Centre Y
-                        saveData.CentreY = double.TryParse(TxtCentreY.Text, out var vCy) ? vCy : 0;
+                        saveData.CentreY = double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCy) ? vCy : 0;
 
                         // 4. Diamètre
-                        saveData.Diametre = double.TryParse(TxtDiametre.Text, out var vDiam) ? vDiam : 0;
+                        saveData.Diametre = double.TryParse(TxtDiametre.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vDiam) ? vDiam : 0;
 
                         // --- Données Tabulaires FTU ---
                         saveData.MesuresFTU = new List<MesureFTU>(ListeMesuresFTU);
@@ -1887,16 +1888,16 @@ namespace MiniVectorDraw
                         // --- Métadonnées UT ---
 
                         // 1. Circonférence
-                        saveData.Circonference = double.TryParse(TxtCirconference.Text, out var vCirc) ? vCirc : 0;
+                        saveData.Circonference = double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCirc) ? vCirc : 0;
 
                         // 2. Centre X
-                        saveData.CentreX = double.TryParse(TxtCentreX.Text, out var vCx) ? vCx : 0;
+                        saveData.CentreX = double.TryParse(TxtCentreX.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCx) ? vCx : 0;
 
                         // 3. Centre Y
-                        saveData.CentreY = double.TryParse(TxtCentreY.Text, out var vCy) ? vCy : 0;
+                        saveData.CentreY = double.TryParse(TxtCentreY.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vCy) ? vCy : 0;
 
                         // 4. Diamètre
-                        saveData.Diametre = double.TryParse(TxtDiametre.Text, out var vDiam) ? vDiam : 0;
+                        saveData.Diametre = double.TryParse(TxtDiametre.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var vDiam) ? vDiam : 0;
 
                         // --- Données Tabulaires UT ---
                         saveData.Indications = new List<IndicationData>(ListeIndicationsCircUT);
@@ -1979,8 +1980,8 @@ namespace MiniVectorDraw
                     if (isFTURelevant)
                     {
                         var data = JsonSerializer.Deserialize<FTUSaveData>(json, options);
-                        // Metadata is written back with the current culture's ToString, the same
-                        // culture used to parse it on save, so values round-trip on one machine.
+                        // Metadata is written back with the current culture's ToString, which
+                        // the boxes read back whatever the decimal mark.
                         if (data != null)
                         {
                             // 1. Métadonnées FTU
@@ -1997,13 +1998,11 @@ namespace MiniVectorDraw
                             data.MesuresFTU?.ForEach(x => ListeMesuresFTU.Add(x));
 
                             ListeMesuresProfilFTU.Clear();
-                            // Only the circular FTU table is recomputed after load. The profile
-                            // rows keep their stored Incertitude and EpCorrigee until the next
-                            // profile recompute.
                             data.MesuresProfilFTU?.ForEach(x => ListeMesuresProfilFTU.Add(x));
 
                             // 3. Mise à jour visuelle (Incertitudes et Profil)
                             RecalculerTableau(isProfil: false);
+                            RecalculerTableau(isProfil: true);
                             RafraichirCombosProfil(); // Indispensable pour les menus déroulants du profil
                         }
                     }
@@ -2028,11 +2027,7 @@ namespace MiniVectorDraw
                             data.MesuresProfilUT?.ForEach(x => ListeMesuresProfilUT.Add(x));
 
                             ListeMesuresProfilUTAvance.Clear();
-                            // The recompute that follows acts on the FTU profile list, not on the
-                            // UT lists just loaded.
                             data.MesuresProfilUTAvance?.ForEach(x => ListeMesuresProfilUTAvance.Add(x));
-                            // 3. Mise à jour visuelle (Incertitudes et Profil)
-                            RecalculerTableau(isProfil: true);
                         }
                     }
 
@@ -2043,7 +2038,7 @@ namespace MiniVectorDraw
         }
         /// <summary>
         /// Called on load with the main window's settings. The last column of each indication grid,
-        /// Longueur, is set visible in every mode.
+        /// Indication (NomIndic), is set visible in every mode.
         /// </summary>
         public void UpdatePedagogicalMode(bool isPedagogical, bool isExam)
         {
@@ -2087,15 +2082,15 @@ namespace MiniVectorDraw
 
         private bool VerifierChamps(params (TextBox tb, string nom)[] champs)
         {
-            // Dots become commas before the current-culture parse, so under a comma-decimal
-            // culture "12.5" and "12,5" both pass. Empty or whitespace text fails.
+            // Commas become dots before the invariant parse, the way the draw buttons read the
+            // boxes, so "12.5" and "12,5" both pass. Empty or whitespace text fails.
             foreach (var (tb, nom) in champs)
             {
                 // On nettoie le texte pour gérer le point/virgule
-                string text = tb.Text.Replace(".", ",");
+                string text = tb.Text.Replace(",", ".");
 
                 // TryParse renvoie 'false' si c'est vide ou si c'est du texte
-                if (string.IsNullOrWhiteSpace(text) || !double.TryParse(text, out _))
+                if (string.IsNullOrWhiteSpace(text) || !double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out _))
                 {
                     MessageBox.Show($"Le champ '{nom}' est invalide (vide ou mal écrit).\nVeuillez entrer un nombre valide.",
                                     "Erreur de Saisie",
