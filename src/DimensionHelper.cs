@@ -293,10 +293,10 @@ namespace MiniVectorDraw
             arrowE.RenderTransform = transGroupE;
 
             // Texte
-            if (Constants.CalculAngulaire == "Mm")
+            if (Constants.CalculAngulaire != "No")
             {
                 // Pixels are turned into millimetres and then scaled; for example, 100 px at scale
-                // 1 gives 26.5 mm.
+                // 1 gives 26.5 mm. "Dg" only changes angular labels, so lengths stay in mm.
                 double realDist = distPx / MmToPixels * currentscaleFactor;
                 txt.Text = $"{realDist:F1} mm";
             }
@@ -306,8 +306,7 @@ namespace MiniVectorDraw
                 txt.Text = "Saisie";
             }
 
-            // A non-blank override always replaces the computed text; when the mode is neither
-            // "Mm" nor "No", the label keeps its previous text unless it is overridden.
+            // A non-blank override always replaces the computed text.
             if (!string.IsNullOrWhiteSpace(overrideText)) txt.Text = overrideText;
 
             // The transform is cleared before measuring so that DesiredSize is the plain text size

@@ -1,10 +1,12 @@
 /*
- * Keeps grid display state and snaps pointer positions to the shown grid. At most one grid is on
- * at a time, and switching both off also switches the magnet off. SnapToGrid moves points only
- * while the magnet flag is set.
+ * Keeps grid display state, paints the shown grid as the canvas background and snaps pointer
+ * positions to it. At most one grid is on at a time, and switching both off also switches the
+ * magnet off. SnapToGrid moves points only while the magnet flag is set.
  */
 using System;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace MiniVectorDraw
 {
@@ -75,6 +77,60 @@ namespace MiniVectorDraw
             {
                 _isMagnetActive = false;
             }
+        }
+
+        /// <summary>
+        /// Paints the shown grid as the canvas Background, as a tile anchored at the canvas origin
+        /// so the lines pass through the points SnapToGrid snaps to: lines every GRID_SIZE for the
+        /// square grid; for the isometric one, vertical lines every GRID_SIZE and ±30° lines
+        /// through the same lattice (tile 2·GRID_SIZE by 2·GRID_SIZE·tan 30°). With no grid the
+        /// background stays a plain brush, never null, so empty areas still take clicks and drops.
+        /// </summary>
+        public void UpdateCanvasBackground(Canvas canvas)
+        {
+            if (canvas == null) return;
+            if (!IsVisible)
+            {
+                canvas.Background = Constants.CouleurFond;
+                return;
+            }
+
+            double w = GRID_SIZE;
+            double h = GRID_SIZE;
+            var lines = new GeometryGroup();
+            if (_showIsoGrid)
+            {
+                // Even columns (x = 0, 2·GRID_SIZE) hold points at v/2, odd ones at 0 and v.
+                double v = 2.0 * GRID_SIZE * Math.Tan(30 * Math.PI / 180);
+                w = 2 * GRID_SIZE;
+                h = v;
+                lines.Children.Add(new LineGeometry(new Point(0, 0), new Point(0, h)));
+                lines.Children.Add(new LineGeometry(new Point(GRID_SIZE, 0), new Point(GRID_SIZE, h)));
+                lines.Children.Add(new LineGeometry(new Point(w, 0), new Point(w, h)));
+                lines.Children.Add(new LineGeometry(new Point(0, v / 2), new Point(GRID_SIZE, 0)));
+                lines.Children.Add(new LineGeometry(new Point(0, v / 2), new Point(GRID_SIZE, v)));
+                lines.Children.Add(new LineGeometry(new Point(GRID_SIZE, 0), new Point(w, v / 2)));
+                lines.Children.Add(new LineGeometry(new Point(GRID_SIZE, v), new Point(w, v / 2)));
+            }
+            else
+            {
+                // Lines on all four edges: each tile draws half of the shared edge lines.
+                lines.Children.Add(new RectangleGeometry(new Rect(0, 0, w, h)));
+            }
+
+            var drawing = new DrawingGroup();
+            drawing.Children.Add(new GeometryDrawing(Constants.CouleurFond, null, new RectangleGeometry(new Rect(0, 0, w, h))));
+            drawing.Children.Add(new GeometryDrawing(null, new Pen(new SolidColorBrush(Color.FromRgb(210, 210, 210)), 1), lines));
+
+            // Absolute viewport and viewbox of one tile: drawing units are canvas units.
+            canvas.Background = new DrawingBrush(drawing)
+            {
+                TileMode = TileMode.Tile,
+                Viewport = new Rect(0, 0, w, h),
+                ViewportUnits = BrushMappingMode.Absolute,
+                Viewbox = new Rect(0, 0, w, h),
+                ViewboxUnits = BrushMappingMode.Absolute
+            };
         }
 
         public Point SnapToGrid(Point currentPoint)

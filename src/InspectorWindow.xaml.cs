@@ -271,9 +271,22 @@ namespace MiniVectorDraw
         }
 
 
+        /// <summary>
+        /// The SVG of the inspected elements, framed on the union of their bounds.
+        /// </summary>
         private string GenerateSvgCode(List<FrameworkElement> elements)
         {
-            return "\n";
+            try
+            {
+                Rect bounds = Rect.Empty;
+                foreach (var el in elements) bounds.Union(ElementHelper.GetElementBounds(el));
+                if (bounds.IsEmpty) bounds = new Rect(0, 0, 0, 0);
+                return SvgService.GenerateSvgString(elements, bounds);
+            }
+            catch (Exception ex)
+            {
+                return "Erreur SVG : " + ex.Message;
+            }
         }
 
         /// <summary>

@@ -392,10 +392,10 @@ namespace MiniVectorDraw
                 _isPedagogicalMode = win.IsPedagogicalMode;
                 _isExamMode = win.IsExamMode;
 
-                // The tooltip flag is pushed to ToolTips first. Then the configuration is saved
-                // before the trees are rebuilt, so the new values are persisted even if a refresh
-                // throws afterwards.
-                ToolTips.IsDebugModeEnabled = _isTooltipVisible;
+                // The tooltip flag is pushed to the action hints first. Then the configuration is
+                // saved before the trees are rebuilt, so the new values are persisted even if a
+                // refresh throws afterwards.
+                ToolTips.IsInfoModeEnabled = _isTooltipVisible;
                 SaveConfig();
 
                 // Rebuilding both trees picks up any change to the model and image folders.
@@ -445,6 +445,22 @@ namespace MiniVectorDraw
                 RefreshModelExplorer();
             }
             catch (Exception ex) { MessageBox.Show("Erreur : " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Asks for one line of text through InputBoxWindow; returns the answer on OK and null on
+        /// cancel.
+        /// </summary>
+        public static class SimpleInputDialog
+        {
+            public static string? ShowDialog(string prompt, string title)
+            {
+                var dlg = new InputBoxWindow(prompt, title)
+                {
+                    Owner = Application.Current?.Windows.OfType<MainWindow>().FirstOrDefault()
+                };
+                return dlg.ShowDialog() == true ? dlg.ResponseText : null;
+            }
         }
 
         private void BtnDeleteFile_Click(object sender, RoutedEventArgs e)

@@ -674,6 +674,31 @@ namespace MiniVectorDraw
 
         // --- SELECTION STATUS BAR ---
 
+        /// <summary>
+        /// A dimension group carries a DimensionTag, or a string Tag starting with "Cotation"
+        /// ("Cotation", "Cotation|…", "CotationLinéaire"…).
+        /// </summary>
+        private static bool IsDimension(object? tag)
+        {
+            return tag is DimensionTag || (tag as string)?.StartsWith("Cotation") == true;
+        }
+
+        /// <summary>
+        /// The rendered bounds of the element and its children in DrawingCanvas coordinates,
+        /// parents' offsets and transforms included; Rect.Empty when they are unknown (nothing
+        /// rendered yet, or the element is not inside DrawingCanvas).
+        /// </summary>
+        private Rect GetRealBounds(FrameworkElement element)
+        {
+            try
+            {
+                Rect local = VisualTreeHelper.GetDescendantBounds(element);
+                if (local.IsEmpty) return Rect.Empty;
+                return element.TransformToAncestor(DrawingCanvas).TransformBounds(local);
+            }
+            catch { return Rect.Empty; }
+        }
+
         private void UpdateSelectionInfo()
         {
 

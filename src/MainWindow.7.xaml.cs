@@ -544,6 +544,12 @@ public partial class MainWindow : Window
     /// </summary>
     public AppSettings CurrentSettings { get; set; } = new AppSettings();
     /// <summary>
+    /// Per-user folder of the settings file (%APPDATA%\MiniVectorDraw), created by SaveConfig
+    /// before it writes; CONFIG_FILE_NAME is the full path of the JSON file inside it.
+    /// </summary>
+    private static readonly string ConfigDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MiniVectorDraw");
+    private static readonly string CONFIG_FILE_NAME = System.IO.Path.Combine(ConfigDirectory, "MiniVectorDraw.json");
+    /// <summary>
     /// Shown in the title until UpdateWindowTitle receives a file name.
     /// </summary>
     string _currentFileName = "Nouveau fichier";

@@ -84,20 +84,20 @@ try
 {
 _suppressGridToggleEvents = true;
 
-// An indeterminate (null) state counts as checked, and the grid is then told to use its default
-// properties.
+// An indeterminate (null) state counts as checked, with the magnet on (see
+// UpdateCanvasBackground, which shows the magnet as null).
 bool isChecked = btn.IsChecked ?? true;
 bool useDefault = !btn.IsChecked.HasValue;
 
 if (btn == BtnGridSquare)
 {
-// Applique uniquement au GridManager (argument 2 = useDefaultProps)
-_gridManager.SetSquareGrid(isChecked, useDefaultProps: useDefault);
+// Applique uniquement au GridManager (argument 2 = magnet)
+_gridManager.SetSquareGrid(isChecked, magnet: useDefault);
 if (isChecked) BtnGridIso.IsChecked = false;
 }
 else if (btn == BtnGridIso)
 {
-_gridManager.SetIsoGrid(isChecked, useDefaultProps: useDefault);
+_gridManager.SetIsoGrid(isChecked, magnet: useDefault);
 if (isChecked) BtnGridSquare.IsChecked = false;
 }
 
@@ -678,7 +678,7 @@ adornerLayer.Add(new DimensionAdorner(c, _gridManager.SnapToGrid));
 return;
 // Courbe lissée (Path taggé SmoothPathTag)
 case Path p2 when p2.Tag is Tags tag && tag.Kind == "SmoothPath":
-adornerLayer.Add(new SmoothPathAdorner(p2, _gridManager.SnapToGrid));
+adornerLayer.Add(new SmoothPathAdorner(p2, _gridManager.SnapToGrid) { IsTooltipVisible = _isTooltipVisible });
 return;
 case Path pBezier2 when pBezier2.Tag is Tags bt && (bt.Kind == "BezierQuad" || bt.Kind == "BezierCubic"):
 adornerLayer.Add(new BezierAdorner(pBezier2, _gridManager.SnapToGrid));

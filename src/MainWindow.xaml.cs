@@ -99,6 +99,10 @@ namespace MiniVectorDraw
         private FrameworkElement _currentDrawingElement = null;
 
         private FrameworkElement _clipboardElement = null;
+        /// <summary>
+        /// Clones copied by Ctrl+C, pasted by PasteElement.
+        /// </summary>
+        private List<FrameworkElement> _internalClipboardList = new List<FrameworkElement>();
 
         // --- MODE PANORAMIQUE (PAN) ---
         private bool _isPanningMode = false;

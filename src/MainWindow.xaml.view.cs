@@ -47,8 +47,8 @@ namespace MiniVectorDraw
             _isTooltipVisible = settings.IsToolTipVisible;
             _isPedagogicalMode = settings.IsPedagogicalMode;
             _isExamMode = settings.IsExamMode;
-            // The tooltip debug flag follows the tooltip setting on every load.
-            ToolTips.IsDebugModeEnabled = _isTooltipVisible;
+            // The action hints follow the tooltip setting on every load.
+            ToolTips.IsInfoModeEnabled = _isTooltipVisible;
             // A missing list in the JSON becomes an empty list, so later code can enumerate it
             // without null checks.
             _treeExpandedPaths = settings.TreeExpandedPaths ?? new List<string>();
@@ -172,6 +172,7 @@ namespace MiniVectorDraw
 
             // The multiplier is clamped to at least 1.0. Example: a stored 0.5 becomes 1.0.
             _dimensionStrokeMultiplier = Math.Max(1.0, settings.DimensionStrokeMultiplier);
+            _dimensionScaleText = settings.DimensionScaleText;
 
             // Restore subtool preferences
             if (!string.IsNullOrEmpty(settings.LastRectangleSubTool))
@@ -209,8 +210,9 @@ namespace MiniVectorDraw
                 {
                     string existingJson = File.ReadAllText(CONFIG_FILE_NAME, new System.Text.UTF8Encoding(false));
                     // A JSON literal null deserialises to null, and the ?? replaces it with
-                    // defaults.
-                    settings = JsonSerializer.Deserialize<AppSettings>(existingJson) ?? new AppSettings();
+                    // defaults. Named literals ("NaN") are accepted, as written below.
+                    var readOptions = new JsonSerializerOptions { NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
+                    settings = JsonSerializer.Deserialize<AppSettings>(existingJson, readOptions) ?? new AppSettings();
                 }
                 else
                 {
@@ -241,6 +243,7 @@ namespace MiniVectorDraw
             settings.AngularUnit = Constants.CalculAngulaire;
             settings.ExplorerZoomLevel = _explorerZoomLevel;
             settings.DimensionStrokeMultiplier = _dimensionStrokeMultiplier;
+            settings.DimensionScaleText = _dimensionScaleText;
             // Sauvegarde Expansion Arbre
             if (TreeviewHaut != null)
             {
