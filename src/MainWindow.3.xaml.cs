@@ -395,7 +395,7 @@ namespace MiniVectorDraw
                 // The tooltip flag is pushed to the action hints first. Then the configuration is
                 // saved before the trees are rebuilt, so the new values are persisted even if a
                 // refresh throws afterwards.
-                ToolTips.IsInfoModeEnabled = _isTooltipVisible;
+                ToolTips.IsDebugModeEnabled = ToolTips.IsInfoModeEnabled = _isTooltipVisible;
                 SaveConfig();
 
                 // Rebuilding both trees picks up any change to the model and image folders.

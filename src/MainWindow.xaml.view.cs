@@ -47,8 +47,8 @@ namespace MiniVectorDraw
             _isTooltipVisible = settings.IsToolTipVisible;
             _isPedagogicalMode = settings.IsPedagogicalMode;
             _isExamMode = settings.IsExamMode;
-            // The action hints follow the tooltip setting on every load.
-            ToolTips.IsInfoModeEnabled = _isTooltipVisible;
+            // The action hints and the debug panel follow the tooltip setting on every load.
+            ToolTips.IsDebugModeEnabled = ToolTips.IsInfoModeEnabled = _isTooltipVisible;
             // A missing list in the JSON becomes an empty list, so later code can enumerate it
             // without null checks.
             _treeExpandedPaths = settings.TreeExpandedPaths ?? new List<string>();
