@@ -71,7 +71,7 @@ namespace MiniVectorDraw
         /// Holds what StripComplexData took off one element. The brush fields stay null unless the
         /// element had an ImageBrush there, so null means there is nothing to put back.
         /// </summary>
-        private struct ObjectData
+        internal struct ObjectData
         {
             public object? Tag;
             public ImageSource? ImageSource;
@@ -83,7 +83,7 @@ namespace MiniVectorDraw
         /// Pre-order walk that visits only Panel children and ContentControl content. Elements
         /// reached any other way are not stripped and go through serialization as they are.
         /// </summary>
-        private static void StripComplexData(FrameworkElement element, Dictionary<FrameworkElement, ObjectData> map)
+        internal static void StripComplexData(FrameworkElement element, Dictionary<FrameworkElement, ObjectData> map)
         {
             var data = new ObjectData
             {
@@ -156,7 +156,7 @@ namespace MiniVectorDraw
         /// Walks the tree in the same order as StripComplexData. An element with no map entry is
         /// left unchanged, but its children are still visited.
         /// </summary>
-        private static void RestoreComplexData(FrameworkElement element, Dictionary<FrameworkElement, ObjectData> map)
+        internal static void RestoreComplexData(FrameworkElement element, Dictionary<FrameworkElement, ObjectData> map)
         {
             if (map.TryGetValue(element, out var data))
             {
