@@ -438,13 +438,9 @@ public partial class MainWindow : Window
             }
             if (bitmap.CanFreeze) bitmap.Freeze();
 
-            // The Contains check covers the case where the element is already off the canvas, for
-            // example after ClearCanvas emptied the children while the field still refers to the
-            // old image.
-            if (_backgroundImageElement != null && DrawingCanvas.Children.Contains(_backgroundImageElement))
-            {
-                DrawingCanvas.Children.Remove(_backgroundImageElement);
-            }
+            // An empty path stores opacity and lock as a chosen image does, removes the old image
+            // and its handlers, and marks the image as embedded (no file to rebuild it from).
+            SetCanvasBackgroundImage("", opacity, isLocked);
 
             _backgroundImageElement = new Image
             {
@@ -465,6 +461,11 @@ public partial class MainWindow : Window
             // The lowest Z-index together with insertion at index 0 keeps the background under
             // every shape.
             DrawingCanvas.Children.Insert(0, _backgroundImageElement);
+            // Same drag handlers as SetCanvasBackgroundImage, so an unlocked image can be moved.
+            _backgroundImageElement.MouseLeftButtonDown += BackgroundImage_MouseLeftButtonDown;
+            _backgroundImageElement.MouseMove += BackgroundImage_MouseMove;
+            _backgroundImageElement.MouseLeftButtonUp += BackgroundImage_MouseLeftButtonUp;
+            _backgroundImageElement.MouseRightButtonDown += BackgroundImage_MouseRightButtonDown;
             UpdateBackgroundCursor();
         }
         catch (Exception ex)

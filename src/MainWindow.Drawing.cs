@@ -296,14 +296,17 @@ namespace MiniVectorDraw
                 // as content and keeps the current print area, zoom and grid.
                 if (loadedModel != null && !dropPosition.HasValue)
                 {
-                    // The print area rectangle may be absent. When it exists, its size and Canvas
-                    // position are taken from the model.
-                    if (_printAreaRect != null)
+                    // A file saved with a print area shows it, creating the frame when none exists
+                    // yet, at the saved size and Canvas position. A file saved without one (0x0)
+                    // leaves the current frame as it is.
+                    if (loadedModel.PrintAreaWidth > 0 && loadedModel.PrintAreaHeight > 0)
                     {
-                        _printAreaRect.Width = loadedModel.PrintAreaWidth;
-                        _printAreaRect.Height = loadedModel.PrintAreaHeight;
-                        Canvas.SetLeft(_printAreaRect, loadedModel.PrintAreaLeft);
-                        Canvas.SetTop(_printAreaRect, loadedModel.PrintAreaTop);
+                        ShowOrUpdatePrintArea(loadedModel.PrintAreaWidth, loadedModel.PrintAreaHeight);
+                        if (_printAreaRect != null)
+                        {
+                            Canvas.SetLeft(_printAreaRect, loadedModel.PrintAreaLeft);
+                            Canvas.SetTop(_printAreaRect, loadedModel.PrintAreaTop);
+                        }
                     }
                     // A non-positive ZoomLevel keeps the current zoom. Example: 1.5 sets both
                     // scales to 1.5 and shows 150%. A value of 0.125 shows 12%, because Math.Round

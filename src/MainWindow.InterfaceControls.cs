@@ -406,8 +406,9 @@ namespace MiniVectorDraw
 
             DrawingCanvas.Children.Clear();
 
-            // This condition depends only on the stored path, so undo or redo never removes or
-            // swaps the background image.
+            // A chosen image is rebuilt from the stored path and an embedded one (opened from an
+            // .mvdx, no path) is put back as it is, so undo or redo never removes or swaps the
+            // background image.
             if (!string.IsNullOrEmpty(_backgroundImagePath))
             {
                 SetCanvasBackgroundImage(_backgroundImagePath, _backgroundImageOpacity, _isBackgroundLocked);
@@ -425,6 +426,10 @@ namespace MiniVectorDraw
                     Canvas.SetLeft(_backgroundImageElement, double.IsNaN(savedBgL) ? 0 : savedBgL);
                     Canvas.SetTop(_backgroundImageElement, double.IsNaN(savedBgT) ? 0 : savedBgT);
                 }
+            }
+            else if (_backgroundImageElement != null)
+            {
+                DrawingCanvas.Children.Insert(0, _backgroundImageElement);
             }
 
             // Reattach print-area rect so it survives undo/redo
