@@ -281,7 +281,8 @@ namespace MiniVectorDraw
                     Kind = t.Kind,
                     Smoothing = t.Smoothing,
                     Points = t.Points != null ? new PointCollection(t.Points) : null,
-                    ExtraPoints = t.ExtraPoints != null ? (Point[])t.ExtraPoints.Clone() : null
+                    ExtraPoints = t.ExtraPoints != null ? (Point[])t.ExtraPoints.Clone() : null,
+                    OriginalUserTag = CloneTag(t.OriginalUserTag)
                 };
             }
 
@@ -293,7 +294,13 @@ namespace MiniVectorDraw
                     Point1 = dt.Point1,
                     Point2 = dt.Point2,
                     OffsetPoint = dt.OffsetPoint,
-                    IsProjected = dt.IsProjected
+                    IsProjected = dt.IsProjected,
+                    CustomText = dt.CustomText,
+                    FixedText = dt.FixedText,
+                    ShowStartLine = dt.ShowStartLine,
+                    ShowEndLine = dt.ShowEndLine,
+                    ShowStartArrow = dt.ShowStartArrow,
+                    ShowEndArrow = dt.ShowEndArrow
                 };
             }
 
@@ -316,6 +323,8 @@ namespace MiniVectorDraw
                 return arr.Clone();
             }
 
+            if (originalTag is PointCollection pc) return new PointCollection(pc);
+
             if (IsPrimitive(originalTag)) return originalTag;
 
             return null; // Safe fallback for unknown class
@@ -324,7 +333,7 @@ namespace MiniVectorDraw
         /// <summary>
         /// Returns the element's box in canvas coordinates: Canvas.Left and Canvas.Top (0 when
         /// unset) plus the extent of its content, with measured sides clamped to at least 1 and the
-        /// RenderTransform applied last. A Polyline or Polygon with no points returns Rect.Empty.
+        /// RenderTransform applied in the element's own frame. A Polyline or Polygon with no points returns Rect.Empty.
         /// </summary>
         public static Rect GetElementBounds(FrameworkElement element)
         {
@@ -463,8 +472,11 @@ namespace MiniVectorDraw
             if (element.RenderTransform != null && element.RenderTransform != Transform.Identity && !bounds.IsEmpty)
             {
                 // TransformBounds returns the axis-aligned box around the transformed rectangle,
-                // so a rotated element reports a larger box than its unrotated size.
+                // so a rotated element reports a larger box than its unrotated size. The transform
+                // works in the element's own frame, so the Canvas offset is taken out first.
+                bounds.Offset(-left, -top);
                 bounds = element.RenderTransform.TransformBounds(bounds);
+                bounds.Offset(left, top);
             }
 
             return bounds;
