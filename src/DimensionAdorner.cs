@@ -53,10 +53,12 @@ public class DimensionAdorner : BaseAdorner
     /// again.
     /// </summary>
     private Size _cachedToolbarSize;
+    private readonly Func<double>? _scaleProvider;
 
-    public DimensionAdorner(Canvas adornedCanvas, Func<Point, Point>? snapProc = null) : base(adornedCanvas, snapProc)
+    public DimensionAdorner(Canvas adornedCanvas, Func<Point, Point>? snapProc = null, Func<double>? scaleProvider = null) : base(adornedCanvas, snapProc)
     {
         _dimCanvas = adornedCanvas;
+        _scaleProvider = scaleProvider;
 
         // Récupérer les données de cotation depuis le Tag du canvas
         if (_dimCanvas.Tag is DimensionTag t)
@@ -342,12 +344,12 @@ public class DimensionAdorner : BaseAdorner
         if (_tag!.Type == "Linear")
         {
             DimensionHelper.UpdateLinear(_dimCanvas, _tag.Point1, _tag.Point2, _tag.OffsetPoint,
-                _tag.IsProjected, 1.0, "", true);
+                _tag.IsProjected, _scaleProvider?.Invoke() ?? 1.0, _tag.CustomText, true);
         }
         else if (_tag.Type == "Angular")
         {
             DimensionHelper.UpdateAngular(_dimCanvas, _tag.Point1, _tag.Point2, _tag.OffsetPoint,
-                1.0, "", "Dg", false);
+                _scaleProvider?.Invoke() ?? 1.0, _tag.CustomText, "Dg", false);
         }
         // Re-arranging moves the thumbs and the toolbar to the updated tag points.
         InvalidateArrange();
@@ -391,6 +393,7 @@ public class DimensionAdorner : BaseAdorner
 
     protected override void UpdateThumbsVisibility()
     {
+        if (_tag == null) return; // Pas de poignées : le canvas n'est pas une DimensionTag
         // Locking hides all three edit thumbs, so a locked dimension shows only its toolbar.
         var vis = GetIsLocked(_dimCanvas) ? Visibility.Collapsed : Visibility.Visible;
         _startThumb.Visibility = vis;

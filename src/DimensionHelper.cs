@@ -187,7 +187,7 @@ namespace MiniVectorDraw
                     drawP1 = new Point(mousePos.X, p1.Y);
                     drawP2 = new Point(mousePos.X, p2.Y);
                     distPx = Math.Abs(p1.Y - p2.Y);
-                    rotationAngle = 90;
+                    rotationAngle = p2.Y >= p1.Y ? 90 : -90;
                     // The sign picks which side the extension lines are offset towards; a cursor
                     // exactly at p1.X counts as the positive side.
                     double sign = Math.Sign(mousePos.X - p1.X);
@@ -201,7 +201,7 @@ namespace MiniVectorDraw
                     drawP1 = new Point(p1.X, mousePos.Y);
                     drawP2 = new Point(p2.X, mousePos.Y);
                     distPx = Math.Abs(p1.X - p2.X);
-                    rotationAngle = 0;
+                    rotationAngle = p2.X >= p1.X ? 0 : 180;
                     // Same side rule as above, taken on Y.
                     double sign = Math.Sign(mousePos.Y - p1.Y);
                     if (sign == 0) sign = 1;

@@ -95,13 +95,13 @@ namespace MiniVectorDraw
             }
             ChkUnderline.IsChecked = hasUnderline;
             ChkStrike.IsChecked = hasStrike;
+            ChkWrap.IsChecked = (SelectedTextWrapping == TextWrapping.Wrap);
 
             // Assigning SelectedValue raises SelectionChanged and so runs UpdatePreview, which
             // reads the checkboxes set above; at that moment CboVertical has no value yet, so the
             // type test in UpdatePreview keeps the stored vertical alignment.
             CboHorizontal.SelectedValue = SelectedTextAlignment;
             CboVertical.SelectedValue = SelectedVerticalAlignment;
-            ChkWrap.IsChecked = (SelectedTextWrapping == TextWrapping.Wrap);
         }
 
         private void LoadFonts()

@@ -236,10 +236,20 @@ public class LineAdorner : BaseAdorner
         }
         else if (shape is Path p)
         {
+            // The heads the path already has are kept: each head's tip (brought into the Tag's
+            // frame by the geometry transform) lies on the end it marks.
+            bool hasStart = false, hasEnd = false;
+            if (p.Data is GeometryGroup gg)
+                foreach (var head in gg.Children)
+                {
+                    if (head is not PathGeometry pgHead || pgHead.Figures.Count == 0) continue;
+                    Point tip = gg.Transform.Transform(pgHead.Figures[0].StartPoint);
+                    if ((tip - _p1).Length < (tip - _p2).Length) hasStart = true; else hasEnd = true;
+                }
             p.Tag = new Point[] { localStart, localEnd };
             // The Tag keeps the new local endpoints so ReadPoints can recover them on the next
             // arrange.
-            p.Data = PelleTraProvider.CreateArrowGeometry(localStart, localEnd, p.StrokeThickness, true, true);
+            p.Data = PelleTraProvider.CreateArrowGeometry(localStart, localEnd, p.StrokeThickness, hasStart, hasEnd);
         }
 
         _p1 = localStart;

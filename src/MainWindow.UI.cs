@@ -674,7 +674,7 @@ return;
 case Canvas c when c.Tag is DimensionTag || (c.Tag is string s && s.StartsWith("Cotation")):
 // Forcer l'outil de sélection pour éviter le double drag-selection + dimension bug
 SetActiveTool("Sélectionner");
-adornerLayer.Add(new DimensionAdorner(c, _gridManager.SnapToGrid));
+adornerLayer.Add(new DimensionAdorner(c, _gridManager.SnapToGrid, () => _currentScaleFactor));
 return;
 // Courbe lissée (Path taggé SmoothPathTag)
 case Path p2 when p2.Tag is Tags tag && tag.Kind == "SmoothPath":

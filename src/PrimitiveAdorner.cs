@@ -161,11 +161,11 @@ public class PrimitiveAdorner : BaseAdorner
         fe.Width = newWidth;
         fe.Height = newHeight;
 
-        // Half the size change, signed by the handle direction, is rotated back to screen axes and
-        // added to the Canvas position; e.g. unrotated, with the left handle taking the width from
-        // 50 to 30, deltaW is -20 and Canvas.Left gains +10.
-        double localShiftX = (deltaW / 2.0) * dirX;
-        double localShiftY = (deltaH / 2.0) * dirY;
+        // A left or top handle moves the Canvas position by the whole size change, rotated back to
+        // screen axes, so the opposite edge stays put; e.g. unrotated, with the left handle taking
+        // the width from 50 to 30, deltaW is -20 and Canvas.Left gains +20.
+        double localShiftX = dirX < 0 ? -deltaW : 0;
+        double localShiftY = dirY < 0 ? -deltaH : 0;
 
         double screenShiftX = localShiftX * Math.Cos(angle) - localShiftY * Math.Sin(angle);
         double screenShiftY = localShiftX * Math.Sin(angle) + localShiftY * Math.Cos(angle);
