@@ -98,9 +98,9 @@ namespace MiniVectorDraw
 
             pt.X += e.HorizontalChange;
             pt.Y += e.VerticalChange;
-            // The snapped result replaces the stored point, so the next delta is added to the
-            // snapped position.
-            if (_snapProc != null) pt = _snapProc(pt);
+            // The snapped result (snapped in canvas coordinates, where the grid lies) replaces the
+            // stored point, so the next delta is added to the snapped position.
+            if (_snapProc != null && VisualTreeHelper.GetParent(_adornedPath) is UIElement canvas) pt = canvas.TranslatePoint(_snapProc(_adornedPath.TranslatePoint(pt, canvas)), _adornedPath);
 
             UpdateGeometry();
             InvalidateArrange();

@@ -327,15 +327,13 @@ namespace MiniVectorDraw
                 for (int i = 0; i < tags.Points.Count; i++)
                 {
                     var pt = tags.Points[i];
-                    var targetPt = new Point(pt.X + dx, pt.Y + dy);
-                    if (_gridManager.IsMagnetActive) targetPt = _gridManager.SnapToGrid(targetPt);
-                    tags.Points[i] = targetPt;
+                    tags.Points[i] = new Point(pt.X + dx, pt.Y + dy);
                 }
                 // Frozen geometries cannot be changed, so a clone is taken before the transform is
                 // set.
                 if (p.Data.IsFrozen) p.Data = p.Data.Clone();
-                // The stored points are snapped one by one, but the rendered geometry moves
-                // through a TranslateTransform that adds up the raw deltas.
+                // The stored points and the rendered geometry (through a TranslateTransform) move
+                // by the same deltas, already grid-snapped by the caller.
                 if (!(p.Data.Transform is TranslateTransform translate))
                 {
                     translate = new TranslateTransform(0, 0);
@@ -402,9 +400,7 @@ namespace MiniVectorDraw
                 for (int i = 0; i < poly.Points.Count; i++)
                 {
                     var pt = poly.Points[i];
-                    var targetPt = new Point(pt.X + dx, pt.Y + dy);
-                    if (_gridManager.IsMagnetActive) targetPt = _gridManager.SnapToGrid(targetPt);
-                    poly.Points[i] = targetPt;
+                    poly.Points[i] = new Point(pt.X + dx, pt.Y + dy);
                 }
                 return;
             }

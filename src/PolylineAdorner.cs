@@ -246,9 +246,9 @@ public class PolylineAdorner : BaseAdorner
         try
         {
             var p = InverseTransformPoint(newOverlay);
-            // Snapping is applied to the final local position, so the stored vertex is the snapped
-            // point.
-            if (_snapProc != null) p = _snapProc(p);
+            // The grid is in canvas coordinates, so the final position is snapped there and brought
+            // back to local; the stored vertex is the snapped point.
+            if (_snapProc != null && VisualTreeHelper.GetParent(_selectedShape) is UIElement canvas) p = canvas.TranslatePoint(_snapProc(_selectedShape.TranslatePoint(p, canvas)), _selectedShape);
             
             _points[index] = p;
             UpdateGhostPathGeometry();
@@ -333,7 +333,7 @@ public class PolylineAdorner : BaseAdorner
             if (segmentIndex != -1)
             {
                 var localPoint = InverseTransformPoint(localPos);
-                if (_snapProc != null) localPoint = _snapProc(localPoint);
+                if (_snapProc != null && VisualTreeHelper.GetParent(_selectedShape) is UIElement canvas) localPoint = canvas.TranslatePoint(_snapProc(_selectedShape.TranslatePoint(localPoint, canvas)), _selectedShape);
                 
                 // Inserting after the segment's start puts the point between its two ends; for a
                 // polygon's closing segment i = n - 1 this appends at index n, between the last

@@ -212,10 +212,10 @@ namespace MiniVectorDraw
             // 4. PosRect : On convertit la position absolue en coordonnées locales du chemin
             Point newLocalPos = InverseTransformPoint(targetAbsPos);
 
-            // 5. Snap : On applique le magnétisme du calque (SnapPoint d'UltimateInput)
-            if (_snapProc != null)
+            // 5. Snap : On applique le magnétisme du calque (SnapPoint d'UltimateInput), en coordonnées du canvas
+            if (_snapProc != null && VisualTreeHelper.GetParent(_selectedPath) is UIElement canvas)
             {
-                newLocalPos = _snapProc(newLocalPos);
+                newLocalPos = canvas.TranslatePoint(_snapProc(_selectedPath.TranslatePoint(newLocalPos, canvas)), _selectedPath);
             }
 
             // 6. On met à jour le PointCollection
