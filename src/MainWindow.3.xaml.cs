@@ -517,14 +517,14 @@ namespace MiniVectorDraw
                     Rect bounds;
 
                     // Chargement selon le type de fichier
-                    if (path.EndsWith(".mvdx"))
+                    if (path.EndsWith(".mvdx", StringComparison.OrdinalIgnoreCase))
                     {
-                        // These extension tests compare case-sensitively. A path matching neither
+                        // These extension tests ignore case, as the tree does. A path matching neither
                         // keeps the empty list and returns at the count check below. The loader's
                         // out value is discarded.
                         elements = MvdxService.Load(path, out _);
                     }
-                    else if (path.EndsWith(".svg"))
+                    else if (path.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                     {
                         elements = SvgService.LoadFromSvg(path);
                     }
@@ -660,10 +660,13 @@ namespace MiniVectorDraw
 
         private void TreeviewHaut_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // A double-click opens only existing files. Folders just expand or collapse as usual.
-            if (TreeviewHaut.SelectedItem is TreeViewItem selectedItem && selectedItem.Tag is string path && File.Exists(path))
+            // A double-click opens only existing files, replacing the drawing as Open does. Folders
+            // just expand or collapse as usual.
+            if (TreeviewHaut.SelectedItem is TreeViewItem selectedItem && selectedItem.Tag is string path && File.Exists(path) && CheckForUnsavedChanges())
             {
+                ClearCanvas();
                 LoadFileDispatcher(path);
+                UpdateWindowTitle(Path.GetFileName(path));
             }
         }
 

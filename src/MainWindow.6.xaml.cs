@@ -483,6 +483,10 @@ namespace MiniVectorDraw
                         {
                             tag = _lastPolySubTool;
                         }
+                        else if (btn == BtnToolBezier && !string.IsNullOrEmpty(_LastBezierSubTool))
+                        {
+                            tag = _LastBezierSubTool;
+                        }
                     }
                 }
 

@@ -175,12 +175,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// An arc takes three clicks: the first point, the second point, then a third click that fixes
-    /// the curve. History is saved only once the arc is complete.
+    /// the curve. History is saved at the first click, before the preview is added, so one undo
+    /// removes the finished arc.
     /// </summary>
     private void HandleArcMouseDown(Point clickedPoint)
     {
         if (_arcStep == 0)
         {
+            SaveState();
             _arcP1 = clickedPoint;
             _arcStep = 1;
             Path arcPath = CreateBaseShape<Path>("Arc", false);
@@ -207,12 +209,10 @@ public partial class MainWindow : Window
                 // (0,1).
                 arcPath.Tag = new[] { _arcP1, _arcP2, clickedPoint, new Point(hasStartArrow ? 1 : 0, hasEndArrow ? 1 : 0) };
 
-                // The shape is normalized before events are attached, selected and saved, so
-                // history records the final form.
+                // The shape is normalized before events are attached and it is selected.
                 NormalizeShape(_currentDrawingElement as Shape);
                 AttachEventsToElement(arcPath);
                 SelectElement(arcPath);
-                SaveState();
             }
             // Resetting happens even when no Path is pending, so the next click always starts a
             // new arc.
@@ -283,6 +283,8 @@ public partial class MainWindow : Window
             StrokeDashArray = _currentDashArray,
             Name = GenerateName("ConcentricArc")
         };
+        // History is saved before the arc is added, so one undo removes it.
+        SaveState();
         _currentDrawingElement = arcPath;
         DrawingCanvas.Children.Add(arcPath);
         // Capturing the mouse keeps move and up events reaching the canvas while the pointer

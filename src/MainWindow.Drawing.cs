@@ -542,8 +542,8 @@ namespace MiniVectorDraw
             if (CheckForUnsavedChanges())
             {
                 ClearCanvas();
+                UpdateWindowTitle("Nouveau fichier");
             }
-            UpdateWindowTitle("Nouveau fichier");
         }
 
         /// <summary>
@@ -593,8 +593,9 @@ namespace MiniVectorDraw
 
         /// <summary>
         /// Rebuilds the models tree from disk: a root folder node, then its subfolders and
-        /// .svg/.mvdx files. The saved expanded paths are copied into a normalized set before the
-        /// tree is cleared and reapplied after the rebuild, so a refresh keeps open folders open. A
+        /// .svg/.mvdx files. The open folders of the current tree (the saved paths before the first
+        /// build) are copied into a normalized set before the tree is cleared and reapplied after
+        /// the rebuild, so a refresh keeps open folders open. A
         /// missing models folder leaves the tree empty.
         /// </summary>
         private void RefreshModelExplorer()
@@ -603,6 +604,7 @@ namespace MiniVectorDraw
 
             // OrdinalIgnoreCase makes paths that differ only in letter case match.
             HashSet<string> expandedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (TreeviewHaut.Items.Count > 0) { var live = new HashSet<string>(); SaveExpansionState(TreeviewHaut.Items, live); _treeExpandedPaths = live.ToList(); }
             if (_treeExpandedPaths != null)
             {
                 foreach (var path in _treeExpandedPaths)
@@ -638,6 +640,7 @@ namespace MiniVectorDraw
             if (TreeviewBas == null) return;
 
             HashSet<string> expandedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (TreeviewBas.Items.Count > 0) { var live = new HashSet<string>(); SaveExpansionState(TreeviewBas.Items, live); _treeImagesExpandedPaths = live.ToList(); }
             if (_treeImagesExpandedPaths != null)
             {
                 foreach (var path in _treeImagesExpandedPaths)

@@ -550,7 +550,7 @@ namespace MiniVectorDraw
                     UpdatePropertiesFromSelection(true);
                 }
                 // Refreshes the line-style button preview so it shows the new stroke colour.
-                UpdateLineStyleButton(_currentThickness, null, _currentStartCapTag, _currentEndCapTag);
+                UpdateLineStyleButton(_currentThickness, _currentDashArray, _currentStartCapTag, _currentEndCapTag);
             }
             SaveConfig();
         }

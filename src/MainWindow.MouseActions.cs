@@ -193,8 +193,6 @@ namespace MiniVectorDraw
                 NormalizeShape(cap);
                 AttachEventsToElement(cap);
                 SelectElement(cap);
-                // This is the only branch of FinalizeDrawing that calls SaveState itself.
-                SaveState();
             }
             else if ((_activeToolName == "BezierQuad" || _activeToolName == "BezierCubic") && _currentDrawingElement is Path bezierPath) {
                 // Normalize and attach events
@@ -432,7 +430,8 @@ namespace MiniVectorDraw
                 }
             } 
             else if (path.Tag is Point[] parr) {
-                for (int i = 0; i < parr.Length; i++) {
+                // Only the first three entries are points: an arc's fourth holds its arrow flags.
+                for (int i = 0; i < Math.Min(parr.Length, 3); i++) {
                     parr[i] = new Point(parr[i].X - minX, parr[i].Y - minY);
                 }
             } 
@@ -669,7 +668,8 @@ namespace MiniVectorDraw
                 }
             } 
             else if (path.Tag is Point[] parr) {
-                for (int i = 0; i < parr.Length; i++) {
+                // Only the first three entries are points: an arc's fourth holds its arrow flags.
+                for (int i = 0; i < Math.Min(parr.Length, 3); i++) {
                     parr[i] = new Point(parr[i].X - offsetX, parr[i].Y - offsetY);
                 }
             } 

@@ -257,7 +257,7 @@ namespace MiniVectorDraw
                 StrokeThickness = 1 * _dimensionStrokeMultiplier
             };
 
-            arrowEnd.Name = "CotationAngCoteArrowStart" + ExtractGuidPart(_tempDimGroup.Name);
+            arrowEnd.Name = "CotationAngCoteArrowEnd" + ExtractGuidPart(_tempDimGroup.Name);
 
             TextBlock textLabel = new TextBlock
             {
