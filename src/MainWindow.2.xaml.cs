@@ -378,8 +378,9 @@ namespace MiniVectorDraw
                 var deltaDx = tentativeFirstPt.X - originalFirstPt.X;
                 var deltaDy = tentativeFirstPt.Y - originalFirstPt.Y;
 
-                // Update the stored original points to maintain the full offset
-                for (int i = 0; i < pathPoints.Length; i++)
+                // Update the stored original points to maintain the full offset (an arc's fourth
+                // entry holds its arrow flags, not a point)
+                for (int i = 0; i < Math.Min(pathPoints.Length, 3); i++)
                 {
                     pathPoints[i] = new Point(pathPoints[i].X + deltaDx, pathPoints[i].Y + deltaDy);
                 }
