@@ -3,7 +3,7 @@
  * that vertex, and Ctrl+click on a handle deletes it. Ctrl+click near an edge inserts a vertex
  * there, and dragging the outline moves every vertex at once. Every edit writes straight into the
  * shape's own PointCollection, after pointer positions are converted from adorner space to the
- * shape's local space and passed through the optional snap function. Any change to the number of
+ * shape's local space and passed through the optional snap function (in canvas space). Any change to the number of
  * points rebuilds all vertex handles, because each handle finds its vertex by the int index in its
  * Tag; moves only redraw the outline and re-arrange.
  */

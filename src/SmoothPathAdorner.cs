@@ -187,8 +187,8 @@ namespace MiniVectorDraw
 
         /// <summary>
         /// The point is moved from path space to adorner space, offset by the drag, then mapped
-        /// back, so any transform on the path is respected. Snapping is applied in local
-        /// coordinates.
+        /// back, so any transform on the path is respected. Snapping is applied in canvas
+        /// coordinates, where the grid lies.
         /// </summary>
         private void Thumb_DragDelta(object? sender, DragDeltaEventArgs e)
         {
