@@ -187,8 +187,8 @@ namespace MiniVectorDraw
 
         /// <summary>
         /// The point is moved from path space to adorner space, offset by the drag, then mapped
-        /// back, so any transform on the path is respected. Snapping is applied in local
-        /// coordinates.
+        /// back, so any transform on the path is respected. Snapping is applied in canvas
+        /// coordinates, where the grid lies.
         /// </summary>
         private void Thumb_DragDelta(object? sender, DragDeltaEventArgs e)
         {
@@ -212,10 +212,10 @@ namespace MiniVectorDraw
             // 4. PosRect : On convertit la position absolue en coordonnées locales du chemin
             Point newLocalPos = InverseTransformPoint(targetAbsPos);
 
-            // 5. Snap : On applique le magnétisme du calque (SnapPoint d'UltimateInput)
-            if (_snapProc != null)
+            // 5. Snap : On applique le magnétisme du calque (SnapPoint d'UltimateInput), en coordonnées du canvas
+            if (_snapProc != null && VisualTreeHelper.GetParent(_selectedPath) is UIElement canvas)
             {
-                newLocalPos = _snapProc(newLocalPos);
+                newLocalPos = canvas.TranslatePoint(_snapProc(_selectedPath.TranslatePoint(newLocalPos, canvas)), _selectedPath);
             }
 
             // 6. On met à jour le PointCollection
