@@ -7,7 +7,6 @@
  * _context.CurrentSettings once, when they build the element, so changing the mode later does not
  * alter elements already built.
  */
-using AutoUpdaterDotNET;
 using System;
 using System.Windows;
 using System.Windows.Controls;

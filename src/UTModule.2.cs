@@ -653,7 +653,7 @@ namespace MiniVectorDraw
             {
                 if (echoMax != null && trad.CurrentDacPoints != null && trad.DacVisualCurve != null)
                 {
-                    double dacAmp = GetDacAmplitudeAt(echoMax.Value.pos, trad.CurrentDacPoints);
+                    double dacAmp = GetDacAmplitudeAt(echoMax.Value.distMm, trad.CurrentDacPoints);
                     if (echoMax.Value.amp * 100.0 > dacAmp) alarm = true;
                 }
 

@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Input;
-using AutoUpdaterDotNET;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -83,7 +83,7 @@ namespace MiniVectorDraw
             var ptsA_Pointer = Maths.GetPointOnEllipse(cx, cy, arrowR, arrowR, stA_Pointer);
             var ptsB_Pointer = Maths.GetPointOnEllipse(cx, cy, arrowR, arrowR, enA_Pointer);
 
-            CreateAngularArrow(new Point(cx, cy), new Point(ptsA_Pointer.pX, ptsA_Pointer.pY), new Point(ptsB_Pointer.pX, ptsB_Pointer.pY), "X", isFlippedH, false, false, false, true);
+            CreateAngularArrow(new Point(cx, cy), new Point(ptsA_Pointer.X, ptsA_Pointer.Y), new Point(ptsB_Pointer.X, ptsB_Pointer.Y), "X", isFlippedH, false, false, false, true);
 
             // 🎯 TEXTE "0°" À L'ORIGINE
             CreateSmartText(_context, new Point(cx, cy), r + 135.0, rotationOrigine, "0°", true);
@@ -215,7 +215,7 @@ namespace MiniVectorDraw
                             // When flipped, the end point is passed first. For a positive length
                             // the first point then always lies at the smaller absolute angle,
                             // whichever way the view is mirrored.
-                            CreateDefect(centre, new Point(flipH > 0 ? ptHMI_Start.pX : ptHMI_End.pX, flipH > 0 ? ptHMI_Start.pY : ptHMI_End.pY), new Point(flipH > 0 ? ptHMI_End.pX : ptHMI_Start.pX, flipH > 0 ? ptHMI_End.pY : ptHMI_Start.pY), nameP, 8, brush, true);
+                            CreateDefect(centre, new Point(flipH > 0 ? ptHMI_Start.X : ptHMI_End.X, flipH > 0 ? ptHMI_Start.Y : ptHMI_End.Y), new Point(flipH > 0 ? ptHMI_End.X : ptHMI_Start.X, flipH > 0 ? ptHMI_End.Y : ptHMI_Start.Y), nameP, 8, brush, true);
 
                             // Flèche empilée pour le point (Pct)
                             if (jumpLabelIndications.Contains(m))
@@ -231,7 +231,7 @@ namespace MiniVectorDraw
 
                                 // 1. Le point d'ancrage physique au CENTRE EXACT du défaut
                                 var ptCenter = Maths.GetPointOnEllipse(cx, cy, absoluteEmpiledRadiusPct, absoluteEmpiledRadiusPct, centerAngleAbs);
-                                Point ptStart = new Point(ptCenter.pX, ptCenter.pY);
+                                Point ptStart = new Point(ptCenter.X, ptCenter.Y);
 
                                 // 2. Le point d'ouverture, décalé de 10°
                                 double desiredTrigonExtentDeg = 10.0;
@@ -242,7 +242,7 @@ namespace MiniVectorDraw
                                 double targetBaseAngleAbs = centerAngleAbs - (desiredTrigonExtentDeg * flipSign);
 
                                 var ptTrigonBase = Maths.GetPointOnEllipse(cx, cy, absoluteEmpiledRadiusPct, absoluteEmpiledRadiusPct, targetBaseAngleAbs);
-                                Point ptMousePos = new Point(ptTrigonBase.pX, ptTrigonBase.pY);
+                                Point ptMousePos = new Point(ptTrigonBase.X, ptTrigonBase.Y);
 
                                 // The arrow runs from the offset tail to the head at the middle of
                                 // the 3 mm span, so it lands on the centre of the punctual mark.
@@ -256,10 +256,10 @@ namespace MiniVectorDraw
                         else
                         {
                             // 1. Dessiner le défaut sur le cercle
-                            CreateDefect(centre, new Point(flipH > 0 ? ptHMI_Start.pX : ptHMI_End.pX, flipH > 0 ? ptHMI_Start.pY : ptHMI_End.pY), new Point(flipH > 0 ? ptHMI_End.pX : ptHMI_Start.pX, flipH > 0 ? ptHMI_End.pY : ptHMI_Start.pY), nameX, 8, brush, false);
+                            CreateDefect(centre, new Point(flipH > 0 ? ptHMI_Start.X : ptHMI_End.X, flipH > 0 ? ptHMI_Start.Y : ptHMI_End.Y), new Point(flipH > 0 ? ptHMI_End.X : ptHMI_Start.X, flipH > 0 ? ptHMI_End.Y : ptHMI_Start.Y), nameX, 8, brush, false);
 
                             // 2. Côte de longueur circulaire
-                            CreateAngularDimensionDefect(centre, new Point(flipH > 0 ? ptCote_Start.pX : ptCote_End.pX, flipH > 0 ? ptCote_Start.pY : ptCote_End.pY), new Point(flipH > 0 ? ptCote_End.pX : ptCote_Start.pX, flipH > 0 ? ptCote_End.pY : ptCote_Start.pY), nameX, "Lg:" + lgVal.ToString("F0"));
+                            CreateAngularDimensionDefect(centre, new Point(flipH > 0 ? ptCote_Start.X : ptCote_End.X, flipH > 0 ? ptCote_Start.Y : ptCote_End.Y), new Point(flipH > 0 ? ptCote_End.X : ptCote_Start.X, flipH > 0 ? ptCote_End.Y : ptCote_Start.Y), nameX, "Lg:" + lgVal.ToString("F0"));
 
                             // 3. FLÈCHE AUTONOME A L'EXTÉRIEUR DU TUBE
                             double arrowR_X = r + 30.0 + (lineIdx * offsetRadial);
@@ -271,8 +271,8 @@ namespace MiniVectorDraw
                             double pointOpenAngle = angleAbsStart - (10.0 * flipH);
                             var ptOpenSide = Maths.GetPointOnEllipse(cx, cy, arrowR_X, arrowR_X, pointOpenAngle);
 
-                            Point pArrowHead = new Point(ptHeadSide.pX, ptHeadSide.pY);
-                            Point pArrowOpen = new Point(ptOpenSide.pX, ptOpenSide.pY);
+                            Point pArrowHead = new Point(ptHeadSide.X, ptHeadSide.Y);
+                            Point pArrowOpen = new Point(ptOpenSide.X, ptOpenSide.Y);
 
                             CreateAngularArrow(centre, pArrowOpen, pArrowHead, m.NomIndic + " " + m.Angle + "°\nX:" + m.XRef, isFlippedH, false, false, false, true);
 
@@ -292,13 +292,13 @@ namespace MiniVectorDraw
                                 double xhmAngleAbs = rotationOrigine + xhmAngleStartDeg;
 
                                 var ptXhm = Maths.GetPointOnEllipse(cx, cy, absoluteXhmRadius, absoluteXhmRadius, xhmAngleAbs);
-                                Point pXhmHead = new Point(ptXhm.pX, ptXhm.pY);
+                                Point pXhmHead = new Point(ptXhm.X, ptXhm.Y);
 
                                 double xhmOpenExtentDeg = 10.0;
                                 double xhmOpenAngleAbs = xhmAngleAbs - (xhmOpenExtentDeg * flipH);
 
                                 var ptXhmOpen = Maths.GetPointOnEllipse(cx, cy, absoluteXhmRadius, absoluteXhmRadius, xhmOpenAngleAbs);
-                                Point pXhmOpen = new Point(ptXhmOpen.pX, ptXhmOpen.pY);
+                                Point pXhmOpen = new Point(ptXhmOpen.X, ptXhmOpen.Y);
 
                                 CreateAngularArrow(centre, pXhmOpen, pXhmHead, "Xhm " + m.NomIndic + "\n" + m.Angle + "°", isFlippedH, false, false, true, true);
                             }
@@ -495,14 +495,14 @@ namespace MiniVectorDraw
                 {
                     if (!string.IsNullOrWhiteSpace(m.ATracer) && m.ATracer.ToLower().Contains("x"))
                     {
-                        double startMM = GetSafeDouble(m.Reference, 0.0);
-                        double xRefMM = GetSafeDouble(m.XRef, 0.0);
-                        double lengthMM = GetSafeDouble(m.Longueur, 0.0);
-                        double coteYMM = GetSafeDouble(m.CoteY, 0.0);
+                        double startMM = gs(m.Reference, 0.0);
+                        double xRefMM = gs(m.XRef, 0.0);
+                        double lengthMM = gs(m.Longueur, 0.0);
+                        double coteYMM = gs(m.CoteY, 0.0);
                         // NaN is the default for Xhm, and the later steps draw the Xhm dimension
                         // and legend suffix only when the value is not NaN, so a missing Xhm is
                         // kept apart from zero.
-                        double xhmValue = GetSafeDouble(m.Xhm, double.NaN);
+                        double xhmValue = gs(m.Xhm, double.NaN);
                         double.TryParse(m.Angle?.Replace("°", "").Replace(",", ".").Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double angXVal);
 
                         bool isPunctual = m.Longueur?.Trim().ToLower() == "p";

@@ -316,7 +316,7 @@ namespace MiniVectorDraw
         }
         /// <summary>
         /// Chooses the tooltip from the handle type: measurement data for the blue points, the
-        /// current role for white interpolation points, and a short hint for green break handles.
+        /// current role for yellow interpolation points, and a short hint for green break handles.
         /// </summary>
         private string GenererTooltipTexte(HandleDef def)
         {
@@ -341,9 +341,9 @@ namespace MiniVectorDraw
                        $"Amplitude : {def.SourceData.dB} dB\n" +
                        $"Incertitude : ±{def.SourceData.Incertitude} mm";
             }
-            // The white text lists every role marker that is currently set, so one point can
+            // The text lists every role marker that is currently set, so one point can
             // report several roles at once.
-            if (def.Type == BeamPointType.WhiteStatic)
+            if (def.Type == BeamPointType.YellowFree)
             {
                 string facade = def.IsTop ? "Surface" : "Fond";
                 string infoText = $"⚠\uFE0F Point d'Interpolation ({facade})\n" +

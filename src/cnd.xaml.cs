@@ -440,7 +440,7 @@ namespace MiniVectorDraw
 
             // Uses the indication rows shared with the other two tabs. isUTScan is false here,
             // whereas the calibration block passes true.
-            _utModule.PlacerIndicationDepuisPhysique(ListeIndicationsProfilUT, isUTScan: false);
+            _utModule.PlacerIndicationDepuisPhysique(ListeIndicationsProfilUT, isEtalon: false);
 
             
             this.Owner.Activate();
@@ -488,15 +488,15 @@ namespace MiniVectorDraw
                 originY,
                 3.7795275590551185,
                 3.7795275590551185,
-                isFTU: false,    // Mode UT
+                TraceMini: false,    // Mode UT
                 false,           // Pas de texte d'axe X
                  true,    // Afficher le cartouche 
 
                 config,          // Pas de points pour le bloc étalon
-                asBlocEtalon:true // C'est un bloc étalon
+                IsEtalon:true // C'est un bloc étalon
             );
 
-            _utModule.PlacerIndicationDepuisPhysique(ListeIndicationsProfilUT, isUTScan: true);
+            _utModule.PlacerIndicationDepuisPhysique(ListeIndicationsProfilUT, isEtalon: true);
 
             // 5. Retour au focus
             this.Owner.Activate();
@@ -847,7 +847,7 @@ namespace MiniVectorDraw
                   originY,
                3.7795275590551185,
                3.7795275590551185,
-              isFTU: true,
+              TraceMini: true,
                false,
                false,
               new ProfilPointConfig { Amont = 3, Centre = 1, Aval = 3 },
