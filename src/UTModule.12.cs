@@ -24,6 +24,16 @@ namespace MiniVectorDraw
 
         private sealed partial class ContexteTraducteur
         {
+            // Variables d'AjouterTraducteurLibre partagées par les gestionnaires du palpeur.
+            public UTModule pv;
+            public TraducteurInfo nouveauTrad;
+            public Polyline faisceau;
+            public Ellipse pointDefaut;
+            public double probeVerticalOffset;
+            public bool isDragging;
+            public Point clickStartPos;
+            public Action UpdateTransform;
+
             /// <summary>
             /// Creates a new ContexteSonde each time it is called and attaches its handlers to the
             /// given element. Call it once per element: a second call on the same element adds a
@@ -76,6 +86,7 @@ namespace MiniVectorDraw
                         // replacement lands on the same spot on the surface.
                         double oldLeft = Canvas.GetLeft(nouveauTrad.Visuel);
                         double oldTop = Canvas.GetTop(nouveauTrad.Visuel);
+                        if (nouveauTrad.Visuel.Tag is Canvas oldDiffLayer) pv.Canvas.Children.Remove(oldDiffLayer);
                         pv.Canvas.Children.Remove(nouveauTrad.Visuel);
                         // Straight probes are drawn with DessinerMSWQC5 and angled probes with
                         // DessinerMWB. Both receive the current Frequency.
@@ -97,13 +108,13 @@ namespace MiniVectorDraw
 
             /// <summary>
             /// Cancelling the dialog or entering text that does not parse as a double leaves PS
-            /// unchanged. double.TryParse uses the current culture's decimal separator. PS is read
-            /// as millimetres and converted to pixels later.
+            /// unchanged. A comma becomes a dot before the invariant-culture parse, so "12,5" and
+            /// "12.5" both give 12.5. PS is read as millimetres and converted to pixels later.
             /// </summary>
             internal void ModifierPS_Click(object sP, RoutedEventArgs eP)
             {
                 InputBoxWindow inputBox = new InputBoxWindow("PS :", "UT", nouveauTrad.PS.ToString());
-                if (inputBox.ShowDialog() == true && double.TryParse(inputBox.ResponseText, out double newPS))
+                if (inputBox.ShowDialog() == true && double.TryParse(inputBox.ResponseText.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double newPS))
                 {
                     nouveauTrad.PS = newPS;
                     UpdateTransform();
@@ -125,8 +136,8 @@ namespace MiniVectorDraw
             }
 
             /// <summary>
-            /// Takes off the canvas every element drawn for this probe, including the polyline kept
-            /// in Visuel.Tag. The optional overlays are null-checked because they are created only
+            /// Takes off the canvas every element drawn for this probe, including the diffraction
+            /// layer kept in Visuel.Tag. The optional overlays are null-checked because they are created only
             /// for some probes or some display settings. The probe is also dropped from
             /// _listeTraducteurs.
             /// </summary>
@@ -135,7 +146,7 @@ namespace MiniVectorDraw
                 pv.Canvas.Children.Remove(nouveauTrad.Visuel);
                 pv.Canvas.Children.Remove(nouveauTrad.Faisceau);
                 pv.Canvas.Children.Remove(nouveauTrad.PointDefaut);
-                if (nouveauTrad.Visuel.Tag is Polyline tubeRect) pv.Canvas.Children.Remove(tubeRect);
+                if (nouveauTrad.Visuel.Tag is Canvas diffLayer) pv.Canvas.Children.Remove(diffLayer);
                 if (nouveauTrad.FaisceauConversion != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauConversion);
                 if (nouveauTrad.HHasConversionLabel != null) pv.Canvas.Children.Remove(nouveauTrad.HHasConversionLabel);
                 if (nouveauTrad.InfoLabelContainer != null) pv.Canvas.Children.Remove(nouveauTrad.InfoLabelContainer);
@@ -453,11 +464,11 @@ namespace MiniVectorDraw
                     }
                     else
                     {
-                        // With the transmitted beam hidden, the end marker and the polyline kept
-                        // in Visuel.Tag are hidden as well.
+                        // With the transmitted beam hidden, the end marker and the diffraction
+                        // layer kept in Visuel.Tag are hidden as well.
                         faisceau.Visibility = Visibility.Collapsed;
                         pointDefaut.Visibility = Visibility.Collapsed;
-                        var tubeBox = nouveauTrad.Visuel.Tag as Polyline;
+                        var tubeBox = nouveauTrad.Visuel.Tag as Canvas;
                         if (tubeBox != null) tubeBox.Visibility = Visibility.Collapsed;
                     }
 
@@ -523,6 +534,17 @@ namespace MiniVectorDraw
             /// </summary>
             internal void Sonde_MouseLeftButtonDown(object s, MouseButtonEventArgs e)
             {
+                // Holding the right button while pressing the left one toggles tandem pairing
+                // instead of starting a drag. A paired probe is unlinked and an unpaired one
+                // becomes the pending source. Handled stops the press from going further.
+                if (e.LeftButton == MouseButtonState.Pressed && e.MouseDevice.RightButton == MouseButtonState.Pressed)
+                {
+                    if (contexte.nouveauTrad.PartenaireTandem != null) contexte.pv.RompreLiaisonTandem(contexte.nouveauTrad);
+                    else contexte.pv.DemarrerLiaisonTandem(contexte.nouveauTrad);
+                    e.Handled = true;
+                    return;
+                }
+
                 // GÉRATION LIAISON TANDEM
                 if (contexte.pv._traducteurSourceEnAttente != null)
                 {
@@ -606,6 +628,8 @@ namespace MiniVectorDraw
                         contexte.UpdateTransform();
                     }
                 }
+                // L'infobulle PS, visible pendant le drag, se masque à sa fin.
+                if (contexte.isDragging) contexte.nouveauTrad.PSTooltip.Visibility = Visibility.Collapsed;
                 contexte.isDragging = false;
             }
         }

@@ -24,14 +24,14 @@ namespace MiniVectorDraw;
 
 public partial class UTModule
 {
-    private sealed partial class ca
+    private sealed partial class ContexteSonde
     {
         /// <summary>
         /// Builds the probe menu from scratch on each call, so every header and checkbox shows
         /// current values. The `ProbeMenuContext` gives the click handlers access to the items and
         /// settings they update later.
         /// </summary>
-        internal void qq(object s, MouseButtonEventArgs e)
+        internal void Sonde_MouseRightButtonDown(object s, MouseButtonEventArgs e)
         {
             var R = new ProbeMenuContext();
             R.owner = this;
@@ -41,25 +41,25 @@ public partial class UTModule
 
             var itemAngle = new System.Windows.Controls.MenuItem
             {
-                Header = $"Angle ({qm.nouveauTrad.Angle})"
+                Header = $"Angle ({contexte.nouveauTrad.Angle})"
             };
-            itemAngle.Click += qm.qg;
+            itemAngle.Click += contexte.ModifierAngle_Click;
 
             var menu = new ContextMenu();
             menu.Items.Add(itemAngle);
 
             R.itemFreq = new System.Windows.Controls.MenuItem
             {
-                Header = $"Fréquence ({qm.nouveauTrad.Frequency} MHz)"
+                Header = $"Fréquence ({contexte.nouveauTrad.Frequency} MHz)"
             };
             R.itemFreq.Click += R.OnFrequencyClick;
             menu.Items.Add(R.itemFreq);
 
             var itemPs = new System.Windows.Controls.MenuItem
             {
-                Header = $"PS ({qm.nouveauTrad.PS} mm)"
+                Header = $"PS ({contexte.nouveauTrad.PS} mm)"
             };
-            itemPs.Click += qm.qh;
+            itemPs.Click += contexte.ModifierPS_Click;
             menu.Items.Add(itemPs);
             
             R.itemVisuInfo = new System.Windows.Controls.MenuItem
@@ -69,7 +69,7 @@ public partial class UTModule
             };
             // The checkbox starts from the label's actual visibility, so the first click toggles
             // from the true state.
-            R.itemVisuInfo.IsChecked = qm.nouveauTrad.InfoLabelContainer.Visibility == Visibility.Visible;
+            R.itemVisuInfo.IsChecked = contexte.nouveauTrad.InfoLabelContainer.Visibility == Visibility.Visible;
             R.itemVisuInfo.Click += R.OnInfoVisibilityClick;
             menu.Items.Add(R.itemVisuInfo);
             menu.Items.Add(new Separator());
@@ -95,22 +95,22 @@ public partial class UTModule
             var itemTandem = new System.Windows.Controls.MenuItem { Header = "🔗 Mode Tandem / TOFD" };
             var itemLink = new System.Windows.Controls.MenuItem { Header = "Lier avec un autre palpeur (Rx)...", ToolTip = "Cliquez ici, puis cliquez sur le 2ème palpeur" };
             
-            itemLink.Click += qm.qi;
+            itemLink.Click += contexte.LierTandem_Click;
             
             itemTandem.Items.Add(itemLink);
             
             // The unlink entry and the partner line only appear when a partner exists. The partner
             // line is disabled, so it shows information only.
-            if (qm.nouveauTrad.PartenaireTandem != null)
+            if (contexte.nouveauTrad.PartenaireTandem != null)
             {
                 itemTandem.Items.Add(new Separator());
                 
                 var itemUnlink = new System.Windows.Controls.MenuItem { Header = "❌ Rompre la liaison", FontWeight = FontWeights.Bold, Foreground = Brushes.Red };
-                itemUnlink.Click += qm.qj;
+                itemUnlink.Click += contexte.RompreTandem_Click;
                 itemTandem.Items.Add(itemUnlink);
 
                 var itemPartner = new System.Windows.Controls.MenuItem { 
-                    Header = $"Lié à : {qm.nouveauTrad.PartenaireTandem.Angle} (ID:{qm.nouveauTrad.PartenaireTandem.GetHashCode()})",
+                    Header = $"Lié à : {contexte.nouveauTrad.PartenaireTandem.Angle} (ID:{contexte.nouveauTrad.PartenaireTandem.GetHashCode()})",
                     IsEnabled = false
                 };
                 itemTandem.Items.Add(itemPartner);
@@ -130,7 +130,7 @@ public partial class UTModule
 
             // The checkboxes are set from the settings before any Click handler is attached, so
             // this setup does not trigger a redraw.
-            R.bs = qm.nouveauTrad.BeamVisuSettings;
+            R.bs = contexte.nouveauTrad.BeamVisuSettings;
             R.chkAScan.IsChecked = R.bs.ShowAScan;
             R.chkT.IsChecked = R.bs.ShowTransmitted;
             R.chkC.IsChecked = R.bs.ShowConversion;
@@ -151,7 +151,7 @@ public partial class UTModule
             menu.Items.Add(new Separator());
 
             var itemDelete = new System.Windows.Controls.MenuItem { Header = "Supprimer" };
-            itemDelete.Click += qm.qk;
+            itemDelete.Click += contexte.SupprimerUT_Click;
             menu.Items.Add(itemDelete);
 
             // Attaches the menu to the probe and opens it immediately, instead of waiting for
@@ -177,7 +177,7 @@ public partial class UTModule
         public System.Windows.Controls.MenuItem chkDiffraction;
         public System.Windows.Controls.MenuItem chkFond;
         public System.Windows.Controls.MenuItem chk6dB;
-        public ca owner;
+        public ContexteSonde owner;
 
         /// <summary>
         /// Changes the probe frequency and replaces the probe's drawing. If the dialog is cancelled
@@ -185,24 +185,25 @@ public partial class UTModule
         /// </summary>
         internal void OnFrequencyClick(object sF, RoutedEventArgs eF)
         {
-            var inputW = new InputBoxWindow("Fréquence (MHz) :", "Paramètres UT", owner.qm.nouveauTrad.Frequency.ToString());
+            var inputW = new InputBoxWindow("Fréquence (MHz) :", "Paramètres UT", owner.contexte.nouveauTrad.Frequency.ToString());
             // Commas become dots before the invariant-culture parse, so "2,25" and "2.25" both
             // give 2.25.
             if (inputW.ShowDialog() == true && double.TryParse(inputW.ResponseText.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double newFreq))
             {
-                owner.qm.nouveauTrad.Frequency = newFreq;
-                itemFreq.Header = $"Fréquence ({owner.qm.nouveauTrad.Frequency} MHz)";
+                owner.contexte.nouveauTrad.Frequency = newFreq;
+                itemFreq.Header = $"Fréquence ({owner.contexte.nouveauTrad.Frequency} MHz)";
 
                 // The drawing is rebuilt rather than edited in place. The old element's Left and
                 // Top are saved first so the new one appears at the same spot.
-                double l = Canvas.GetLeft(owner.qm.nouveauTrad.Visuel);
-                double t = Canvas.GetTop(owner.qm.nouveauTrad.Visuel);
+                double l = Canvas.GetLeft(owner.contexte.nouveauTrad.Visuel);
+                double t = Canvas.GetTop(owner.contexte.nouveauTrad.Visuel);
                 
-                owner.qm.pv.Canvas.Children.Remove(owner.qm.nouveauTrad.Visuel);
+                if (owner.contexte.nouveauTrad.Visuel.Tag is Canvas oldDiffLayer) owner.contexte.pv.Canvas.Children.Remove(oldDiffLayer);
+                owner.contexte.pv.Canvas.Children.Remove(owner.contexte.nouveauTrad.Visuel);
                 // An angle of "0°" or "0" selects `DessinerMSWQC5`, which takes the frequency
                 // only. Any other angle uses `DessinerMWB`, which takes both the angle and the
                 // frequency.
-                FrameworkElement n = owner.qm.nouveauTrad.Angle == "0°" || owner.qm.nouveauTrad.Angle == "0" ? owner.qm.pv.DessinerMSWQC5(owner.qm.nouveauTrad.Frequency) : owner.qm.pv.DessinerMWB(owner.qm.nouveauTrad.Angle, owner.qm.nouveauTrad.Frequency);
+                FrameworkElement n = owner.contexte.nouveauTrad.Angle == "0°" || owner.contexte.nouveauTrad.Angle == "0" ? owner.contexte.pv.DessinerMSWQC5(owner.contexte.nouveauTrad.Frequency) : owner.contexte.pv.DessinerMWB(owner.contexte.nouveauTrad.Angle, owner.contexte.nouveauTrad.Frequency);
                 
                 Canvas.SetLeft(n, l);
                 Canvas.SetTop(n, t);
@@ -210,12 +211,12 @@ public partial class UTModule
                 // children.
                 Panel.SetZIndex(n, 100);
 
-                // The probe's `Visuel` is updated and `qf` is called on the new element before it
+                // The probe's `Visuel` is updated and `ConfigurerTraducteurUT` is called on the new element before it
                 // joins the canvas. `UpdateTransform` then runs against the replacement.
-                owner.qm.nouveauTrad.Visuel = n;
-                owner.qm.qf(n);
-                owner.qm.pv.Canvas.Children.Add(n);
-                owner.qm.UpdateTransform();
+                owner.contexte.nouveauTrad.Visuel = n;
+                owner.contexte.ConfigurerTraducteurUT(n);
+                owner.contexte.pv.Canvas.Children.Add(n);
+                owner.contexte.UpdateTransform();
             }
         }
 
@@ -223,7 +224,7 @@ public partial class UTModule
         {
             // Collapsed, rather than Hidden, means the hidden label also gives up its layout
             // space.
-            owner.qm.nouveauTrad.InfoLabelContainer.Visibility = (itemVisuInfo.IsChecked ? Visibility.Visible : Visibility.Collapsed);
+            owner.contexte.nouveauTrad.InfoLabelContainer.Visibility = (itemVisuInfo.IsChecked ? Visibility.Visible : Visibility.Collapsed);
         }
 
         /// <summary>
@@ -233,43 +234,43 @@ public partial class UTModule
         internal void OnAScanClick(object _, RoutedEventArgs __)
         {
             bs.ShowAScan = chkAScan.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnTransmittedClick(object _, RoutedEventArgs __)
         {
             bs.ShowTransmitted = chkT.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnConversionClick(object _, RoutedEventArgs __)
         {
             bs.ShowConversion = chkC.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnSurfaceWaveClick(object _, RoutedEventArgs __)
         {
             bs.ShowSurfaceWave = chkS.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnDiffractionClick(object _, RoutedEventArgs __)
         {
             bs.ShowDiffraction = chkDiffraction.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnBackwallEchoClick(object _, RoutedEventArgs __)
         {
             bs.ShowBackwallEcho = chkFond.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
 
         internal void OnLargeur6dBClick(object _, RoutedEventArgs __)
         {
             bs.ShowLargeur6dB = chk6dB.IsChecked;
-            owner.qm.UpdateTransform();
+            owner.contexte.UpdateTransform();
         }
     }
 

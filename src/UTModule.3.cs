@@ -278,9 +278,16 @@ namespace MiniVectorDraw
             nouveauTrad.PSTooltipText = psText;
             Canvas.Children.Add(psTooltip);
 
-            Action UpdateTransform;
-            Point clickStartPos;
-            bool isDragging = false;
+            // The probe's handlers share its locals through this context: drag, flip, menu and
+            // redraw all go through it.
+            var contexte = new ContexteTraducteur
+            {
+                pv = this,
+                nouveauTrad = nouveauTrad,
+                faisceau = faisceau,
+                pointDefaut = pointDefaut,
+                probeVerticalOffset = probeVerticalOffset
+            };
 
             // --- Interactions PS/GCD/Vitesse par Scroll et Tooltip ---
             faisceau.IsHitTestVisible = true;
@@ -293,7 +300,7 @@ namespace MiniVectorDraw
             faisceau.MouseLeave += (s, e) =>
             {
                 // Masquer seulement si on ne drag pas ce module
-                if (!isDragging) psTooltip.Visibility = Visibility.Collapsed;
+                if (!contexte.isDragging) psTooltip.Visibility = Visibility.Collapsed;
             };
             faisceau.MouseMove += (s, e) =>
             {
@@ -302,41 +309,44 @@ namespace MiniVectorDraw
 
 
 
-            // Redraws in a fixed order from the probe's current state: the beam first, then the
-            // defect marker, then the tooltip position.
-            UpdateTransform = () =>
+            // Redraws in a fixed order from the probe's current state: the beam, its overlays and
+            // the defect marker (AppliquerTransformation), then the tooltip position.
+            contexte.UpdateTransform = () =>
             {
-                DrawTashBeam(nouveauTrad);
-                UpdatePointDefautPos(nouveauTrad);
+                contexte.AppliquerTransformation();
                 UpdatePSTooltipPos(nouveauTrad);
             };
 
-            clickStartPos = new Point();
-            isDragging = false;
-
-            nouveauTrad.Visuel.MouseLeftButtonDown += (s, e) =>
-            {
-                // Holding the right button while pressing the left one toggles tandem pairing
-                // instead of starting a drag. A paired probe is unlinked and an unpaired one
-                // becomes the pending source. Handled stops the press from going further.
-                if (e.LeftButton == MouseButtonState.Pressed && e.MouseDevice.RightButton == MouseButtonState.Pressed)
-                {
-                    if (nouveauTrad.PartenaireTandem != null) RompreLiaisonTandem(nouveauTrad);
-                    else DemarrerLiaisonTandem(nouveauTrad);
-                    e.Handled = true;
-                    return;
-                }
-
-                // Records the probe's current canvas position and captures the mouse on the
-                // element the device targets, so later mouse events keep arriving when the pointer
-                // leaves it.
-                clickStartPos = new Point(Canvas.GetLeft(nouveauTrad.Visuel), Canvas.GetTop(nouveauTrad.Visuel));
-                isDragging = false;
-                e.MouseDevice.Target.CaptureMouse();
-            };
+            // Press, drag, flip, tandem and the right-click menu on the probe.
+            contexte.ConfigurerTraducteurUT(probeVisual);
 
             // Runs once right away so the new probe shows its beam without waiting for input.
-            UpdateTransform();
+            contexte.UpdateTransform();
+        }
+
+        /// <summary>
+        /// Shows the probe's PS tooltip beside the mouse, while it hovers the beam.
+        /// </summary>
+        private void UpdateTooltipPosition(Border tooltip, TraducteurInfo trad, Point mouseOnCanvas)
+        {
+            trad.PSTooltipText.Text = $"PS : {trad.PS:0.#} mm";
+            tooltip.Visibility = Visibility.Visible;
+            Canvas.SetLeft(tooltip, mouseOnCanvas.X + 15);
+            Canvas.SetTop(tooltip, mouseOnCanvas.Y + 15);
+        }
+
+        /// <summary>
+        /// After a redraw, keeps the PS tooltip beside the probe while it is shown or while the
+        /// probe is being dragged (the probe then holds the mouse capture).
+        /// </summary>
+        private void UpdatePSTooltipPos(TraducteurInfo trad)
+        {
+            if (trad.PSTooltip == null) return;
+            if (trad.PSTooltip.Visibility != Visibility.Visible && !trad.Visuel.IsMouseCaptured) return;
+            trad.PSTooltipText.Text = $"PS : {trad.PS:0.#} mm";
+            trad.PSTooltip.Visibility = Visibility.Visible;
+            Canvas.SetLeft(trad.PSTooltip, Canvas.GetLeft(trad.Visuel) + 15);
+            Canvas.SetTop(trad.PSTooltip, Canvas.GetTop(trad.Visuel) + 15);
         }
 
         /// <summary>
