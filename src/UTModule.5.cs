@@ -464,6 +464,34 @@ namespace MiniVectorDraw
                     // Note: Sender sera le TextBlock
                     tb.MouseDown += (s, e) => Canvas_MouseDown(s, e);
 
+                    // Lets the user double-click the point's label to retype it.
+                    void Canvas_MouseDown(object s, MouseButtonEventArgs e)
+                    {
+                        // Only a double-click, with `ClickCount` equal to 2, opens the editor.
+                        // Single clicks pass through.
+                        if (e.ClickCount == 2)
+                        {
+                            e.Handled = true;
+                            var inputW = new InputBoxWindow("Numéro du point :", "Édition", tb.Text);
+                            if (inputW.ShowDialog() == true)
+                            {
+                                // The text from a confirmed dialog is used as it was entered, with
+                                // no check on its format.
+                                tb.Text = inputW.ResponseText;
+
+                                if (def.VisualElement != null)
+                                {
+                                    // The label is re-placed at the handle's centre, which is Left
+                                    // plus half the Width. For example, Left 96 and Width 8 give
+                                    // 100.
+                                    double cx = Canvas.GetLeft(def.VisualElement) + (def.VisualElement.Width / 2.0);
+                                    double cy = Canvas.GetTop(def.VisualElement) + (def.VisualElement.Height / 2.0);
+                                    PositionnerLabel(tb, new Point(cx, cy));
+                                }
+                            }
+                        }
+                    }
+
                     // Label names are built from LabelID, while bottom dots use the collection
                     // index.
                     tb.Name = GenerateName($"Num_{def.LabelID}");
@@ -567,16 +595,66 @@ namespace MiniVectorDraw
                     bool isDragging = false;
                     Point lastMouse = default(Point);
                     double pivotRadius = 0;
-                    Polyline guideFaisceau = null;
+                    Line guideFaisceau = null;
 
                     handle.MouseLeftButtonDown += delegate (object sender, MouseButtonEventArgs e)
                     {
                         isDragging = true;
                         lastMouse = e.GetPosition(Canvas);
+
+                        if (def.Type == BeamPointType.BlueSlave && def.LinkedDef != null)
+                        {
+                            // For a linked BlueSlave, the drag radius is the distance from the
+                            // linked surface point to this backwall point. For example, (0,0) and
+                            // (30,40) give 50.
+                            Point sourcePt = pointsSurface[def.LinkedDef.Index];
+                            Point currentPt = pointsFond[def.Index];
+                            pivotRadius = (currentPt - sourcePt).Length;
+                        }
+
+                        if (def.Type == BeamPointType.BlueMaster || def.Type == BeamPointType.BlueSlave)
+                        {
+                            if (def.LinkedDef != null)
+                            {
+                                guideFaisceau = CreerGuideFaisceau();
+                                // The "ProfilGuide" tag lets `BasculerModeEdition(false)` remove
+                                // this line when edit mode ends.
+                                guideFaisceau.Tag = "ProfilGuide";
+
+                                // A master indexes the surface with its own index and the backwall
+                                // with its link's index. A slave uses the reverse.
+                                if (def.Type == BeamPointType.BlueMaster)
+                                {
+                                    Point pStart = pointsSurface[def.Index];
+                                    Point pEnd = pointsFond[def.LinkedDef.Index];
+                                    MettreAJourGuideFaisceau(guideFaisceau, pStart, pEnd, pointsSurface, def.Index);
+                                }
+                                else
+                                {
+                                    Point pStart = pointsSurface[def.LinkedDef.Index];
+                                    Point pEnd = pointsFond[def.Index];
+                                    MettreAJourGuideFaisceau(guideFaisceau, pStart, pEnd, pointsSurface, def.LinkedDef.Index);
+                                }
+                            }
+                        }
+                        else if (def.Type == BeamPointType.YellowFree)
+                        {
+                            // A YellowFree handle uses one index for both lists. The bounds check
+                            // skips the guide if either list has no point at that index.
+                            if (def.Index < pointsSurface.Count && def.Index < pointsFond.Count)
+                            {
+                                guideFaisceau = CreerGuideFaisceau();
+                                guideFaisceau.Tag = "ProfilGuide";
+                                Point pStart = pointsSurface[def.Index];
+                                Point pEnd = pointsFond[def.Index];
+                                MettreAJourGuideFaisceau(guideFaisceau, pStart, pEnd, pointsSurface, def.Index);
+                            }
+                        }
+
+                        // Captures the mouse on the handle, so the following move and release
+                        // events reach it.
+                        handle.CaptureMouse();
                         e.Handled = true;
-                        // The mouse is captured by the canvas, not by the handle; the release
-                        // handler ends this capture.
-                        Canvas.CaptureMouse();
                     };
 
                     handle.MouseRightButtonDown += Canvas_MouseRightButtonDown;
@@ -595,6 +673,11 @@ namespace MiniVectorDraw
                             // partner is left where it is.
                             def.ContextPoints[def.Index] = newPos;
                             PositionnerCentré(handle, newPos);
+                            // The markers tied to the point (V, 'a', axis, edges, breaks, minima),
+                            // the shared caches and the smoothed surface follow it.
+                            def.OnPositionChanged?.Invoke(newPos);
+                            RefreshCurrentSurfaceCaches();
+                            if (def.IsTop) MettreAJourSurfaceLissee();
 
                             lastMouse = newPos;
                         }
@@ -603,7 +686,7 @@ namespace MiniVectorDraw
                     handle.MouseLeftButtonUp += delegate (object sender, MouseButtonEventArgs e)
                     {
                         isDragging = false;
-                        Canvas.ReleaseMouseCapture();
+                        handle.ReleaseMouseCapture();
 
                         if (guideFaisceau != null)
                         {
@@ -618,6 +701,17 @@ namespace MiniVectorDraw
                             Canvas.Children.Remove(item);
                         }
                     };
+
+                    // Opens the point menu only for YellowFree and BlueMaster handles. For other
+                    // types the event is left unhandled.
+                    void Canvas_MouseRightButtonDown(object s, MouseButtonEventArgs e)
+                    {
+                        if (def.Type == BeamPointType.YellowFree || def.Type == BeamPointType.BlueMaster)
+                        {
+                            e.Handled = true;
+                            AfficherMenuPoint(def, handleDefinitions);
+                        }
+                    }
                 }
             }
 
@@ -627,6 +721,35 @@ namespace MiniVectorDraw
                 // In read-only mode the surface cannot be clicked, and the handles above got no
                 // drag events.
                 hitZone.IsHitTestVisible = false;
+            }
+            else
+            {
+                // A left click on the surface shows every handle (edit mode). Handled stops the
+                // Canvas handler below from hiding them again.
+                hitZone.MouseLeftButtonDown += (s, e) =>
+                {
+                    BasculerModeEdition(true);
+                    e.Handled = true;
+                };
+                // A right click offers to add a point pair where the user clicked. The position is
+                // captured in canvas coordinates now, because the menu item runs later.
+                hitZone.MouseRightButtonDown += (s, e) =>
+                {
+                    e.Handled = true;
+                    Point clickPos = e.GetPosition(Canvas);
+
+                    var menu = new ContextMenu();
+                    var itemAdd = new System.Windows.Controls.MenuItem { Header = "➕ Ajouter un couple de points ici" };
+
+                    itemAdd.Click += (s2, e2) => InsererCoupleJauneGuide(clickPos);
+
+                    menu.Items.Add(itemAdd);
+                    menu.PlacementTarget = hitZone;
+                    menu.IsOpen = true;
+                };
+                // A click elsewhere on the canvas leaves edit mode: the handles are hidden and the
+                // beam guides removed.
+                Canvas.MouseLeftButtonDown += (s, e) => BasculerModeEdition(false);
             }
 
             // AJOUT DES POINTS & CHIFFRES MINI POUR REFERENCE
@@ -654,6 +777,223 @@ namespace MiniVectorDraw
             // Caches are refreshed last, once the collections and handles are stored in their
             // fields.
             RefreshCurrentSurfaceCaches();
+
+            // --- FONCTIONS LOCALES DE L'ÉDITION DU PROFIL ---
+
+            // Rebuilds only the surface curve from `pointsSurface`. Backwall points do not affect
+            // this path.
+            void MettreAJourSurfaceLissee()
+            {
+                ProfilSurfacePath.Data = GetSmoothGeometry(pointsSurface, 0.5);
+            }
+
+            // Finds handles and guides by their string Tag. Guide lines are removed only when
+            // leaving edit mode.
+            void BasculerModeEdition(bool editMode)
+            {
+                var toRemove = new List<UIElement>();
+                foreach (var child in Canvas.Children)
+                {
+                    if (child is FrameworkElement fe)
+                    {
+                        string tag = fe.Tag as string;
+                        if (tag == "ProfilHandle")
+                        {
+                            fe.Visibility = editMode ? Visibility.Visible : Visibility.Collapsed;
+                        }
+                        if (!editMode && tag == "ProfilGuide")
+                        {
+                            toRemove.Add(fe);
+                        }
+                    }
+                }
+                // Removal happens in a second pass, so `Canvas.Children` is not changed while it is
+                // being enumerated.
+                foreach (var g in toRemove) Canvas.Children.Remove(g);
+            }
+
+            // Creates the visual and the drag behaviour for one handle. Surface handles are 8×8
+            // squares and backwall handles are 8×8 circles. In read-only mode the handle is drawn
+            // but gets no mouse handlers.
+            void CreerPoigneeJaune(HandleDef newDef)
+            {
+                Shape newHandle;
+                if (newDef.IsTop)
+                {
+                    newHandle = new Rectangle { Width = 8, Height = 8, Fill = Brushes.Yellow, Stroke = Brushes.Black, StrokeThickness = 1 };
+                }
+                else
+                {
+                    newHandle = new Ellipse { Width = 8, Height = 8, Fill = Brushes.Yellow, Stroke = Brushes.Black, StrokeThickness = 1 };
+                }
+
+                newHandle.Cursor = Cursors.Hand;
+                newHandle.Tag = "ProfilHandle";
+                newHandle.Visibility = Visibility.Visible; 
+
+                // The definition keeps its visual, so the point menu and the label code can find
+                // the shape from the definition.
+                newDef.VisualElement = newHandle; 
+
+                PositionnerCentré(newHandle, newDef.ContextPoints[newDef.Index]);
+                Canvas.Children.Add(newHandle);
+
+                if (!isModeLectureSeule)
+                {
+                    // Each handle has its own drag flag, captured by the lambdas below.
+                    bool isDraggingNew = false;
+                    newHandle.MouseLeftButtonDown += (s, e) => 
+                    {
+                        isDraggingNew = true;
+                        // Capturing the mouse keeps MouseMove events arriving when the cursor
+                        // leaves the small handle during a fast drag.
+                        newHandle.CaptureMouse();
+                        e.Handled = true;
+                    };
+                    newHandle.MouseRightButtonDown += (s, e) =>
+                    {
+                        e.Handled = true;
+                        AfficherMenuPoint(newDef, handleDefinitions);
+                    };
+                    newHandle.MouseMove += (s, e) => 
+                    {
+                        if (!isDraggingNew) return;
+
+                        // The path is pinned at the canvas origin, because its geometry is built
+                        // from canvas coordinates.
+                        Canvas.SetLeft(ProfilSurfacePath, 0);
+                        Canvas.SetTop(ProfilSurfacePath, 0);
+
+                        Point p = e.GetPosition(Canvas);
+                        // The dragged position is written back into the point list, so the smoothed
+                        // path and the refreshed surface caches both see the new point.
+                        newDef.ContextPoints[newDef.Index] = p;
+
+                        PositionnerCentré(newHandle, p);
+                        newDef.OnPositionChanged?.Invoke(p);
+                        RefreshCurrentSurfaceCaches();
+
+                        if (newDef.IsTop) MettreAJourSurfaceLissee();
+                    };
+                    newHandle.MouseLeftButtonUp += (s, e) => 
+                    {
+                        isDraggingNew = false;
+                        newHandle.ReleaseMouseCapture();
+                        e.Handled = true;
+                    };
+                }
+            }
+
+            // Inserts a surface point and a backwall point at the clicked X. Each new Y is
+            // interpolated from the neighbouring pair. Before the first point or after the last,
+            // the Y is copied from the end point. On an empty list, `startY` is used.
+            void InsererCoupleJauneGuide(Point position)
+            {
+                // Finds the first point to the right of the click. If there is none, the index is
+                // set to Count, which appends. For example, X values 10, 50 and 90 with a click at
+                // 70 give an index of 2.
+                int insertIndex = 0;
+                for (int i = 0; i < pointsSurface.Count; i++)
+                {
+                    if (pointsSurface[i].X > position.X)
+                    {
+                        insertIndex = i;
+                        break;
+                    }
+                    if (i == pointsSurface.Count - 1) insertIndex = i + 1;
+                }
+
+                double yFond = startY; 
+
+                if (insertIndex > 0 && insertIndex < pointsFond.Count)
+                {
+                    double x1 = pointsSurface[insertIndex - 1].X;
+                    double x2 = pointsSurface[insertIndex].X;
+                    // Neighbours closer than 0.1 in X would divide by almost zero, so the left
+                    // neighbour's Y is used instead.
+                    if (Math.Abs(x2 - x1) > 0.1)
+                    {
+                        // Backwall Y uses the surface X values for interpolation, so the code
+                        // relies on the pairs sharing X. For example, X 50→90 with a click at 70
+                        // gives a ratio of 0.5, so Y 100→120 becomes 110.
+                        double ratio = (position.X - x1) / (x2 - x1);
+                        yFond = pointsFond[insertIndex - 1].Y + (ratio * (pointsFond[insertIndex].Y - pointsFond[insertIndex - 1].Y));
+                    }
+                    else
+                    {
+                        yFond = pointsFond[insertIndex - 1].Y;
+                    }
+                }
+                else if (insertIndex == 0 && pointsFond.Count > 0)
+                {
+                    yFond = pointsFond[0].Y;
+                }
+                else if (pointsFond.Count > 0)
+                {
+                    yFond = pointsFond[pointsFond.Count - 1].Y;
+                }
+
+                double ySurf = startY; 
+
+                // This is the same interpolation, applied to the surface list's own Y values.
+                if (insertIndex > 0 && insertIndex < pointsSurface.Count)
+                {
+                    double x1 = pointsSurface[insertIndex - 1].X;
+                    double x2 = pointsSurface[insertIndex].X;
+                    if (Math.Abs(x2 - x1) > 0.1)
+                    {
+                        double ratio = (position.X - x1) / (x2 - x1);
+                        ySurf = pointsSurface[insertIndex - 1].Y + (ratio * (pointsSurface[insertIndex].Y - pointsSurface[insertIndex - 1].Y));
+                    }
+                    else
+                    {
+                        ySurf = pointsSurface[insertIndex - 1].Y;
+                    }
+                }
+                else if (insertIndex == 0 && pointsSurface.Count > 0)
+                {
+                    ySurf = pointsSurface[0].Y;
+                }
+                else if (pointsSurface.Count > 0)
+                {
+                    ySurf = pointsSurface[pointsSurface.Count - 1].Y;
+                }
+
+                Point ptS = new Point(position.X, ySurf);
+                Point ptF = new Point(position.X, yFond);
+
+                // Both lists get an insert at the same index, which keeps each surface/backwall
+                // pair aligned.
+                pointsSurface.Insert(insertIndex, ptS);
+                pointsFond.Insert(insertIndex, ptF);
+
+                // Handles at or after the insert point now refer to points one slot later. Their
+                // indices are shifted so each handle still tracks its own point. The list match
+                // uses reference equality.
+                foreach (var def in handleDefinitions)
+                {
+                    if (def.ContextPoints == pointsSurface && def.Index >= insertIndex)
+                        def.Index++;
+
+                    if (def.ContextPoints == pointsFond && def.Index >= insertIndex)
+                        def.Index++;
+                }
+
+                var defSurf = new HandleDef { IsTop = true, Index = insertIndex, Type = BeamPointType.YellowFree, ContextPoints = pointsSurface };
+                var defFond = new HandleDef { IsTop = false, Index = insertIndex, Type = BeamPointType.YellowFree, ContextPoints = pointsFond };
+
+                handleDefinitions.Add(defSurf);
+                handleDefinitions.Add(defFond);
+
+                // The new handles are created after the indices are fixed, so their drag code
+                // writes to the right slot.
+                CreerPoigneeJaune(defSurf);
+                CreerPoigneeJaune(defFond);
+
+                MettreAJourSurfaceLissee(); 
+
+                RefreshCurrentSurfaceCaches();
+            }
         }
     }
 }
