@@ -137,9 +137,9 @@ namespace MiniVectorDraw
 
             /// <summary>
             /// Takes off the canvas every element drawn for this probe, including the diffraction
-            /// layer kept in Visuel.Tag. The optional overlays are null-checked because they are created only
-            /// for some probes or some display settings. The probe is also dropped from
-            /// _listeTraducteurs.
+            /// layer kept in Visuel.Tag. The optional overlays are null-checked because they are
+            /// created only for some probes or some display settings. The probe is also dropped
+            /// from _listeTraducteurs.
             /// </summary>
             internal void SupprimerUT_Click(object sD, RoutedEventArgs eD)
             {
