@@ -438,7 +438,7 @@ namespace MiniVectorDraw
                 return;
             }
 
-            // Uses the indication rows shared with the other two tabs. isUTScan is false here,
+            // Uses the indication rows shared with the other two tabs. isEtalon is false here,
             // whereas the calibration block passes true.
             _utModule.PlacerIndicationDepuisPhysique(ListeIndicationsProfilUT, isEtalon: false);
 
@@ -479,7 +479,7 @@ namespace MiniVectorDraw
             // 4. Paramètres du Profil
             var config = new ProfilPointConfig { Amont = 0, Centre = 0, Aval = 0 };
 
-            // Zero counts on every side, no axis text and asBlocEtalon true draw the reference
+            // Zero counts on every side, no axis text and IsEtalon true draw the reference
             // block without measurement points. The shared indications are then placed on it in
             // scan mode.
             _utModule.DrawProfilLongitudinal(
