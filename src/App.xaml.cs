@@ -16,6 +16,8 @@ namespace MiniVectorDraw
             await System.Threading.Tasks.Task.Delay(2000);
 
             var mainWin = new MainWindow();
+            // Le splash, créé en premier, était devenu la fenêtre principale : la fenêtre d'édition prend sa place
+            this.MainWindow = mainWin;
             mainWin.Show();
 
             splash.Close();

@@ -245,6 +245,12 @@ namespace MiniVectorDraw
                         }
                     }
                 }
+                else if (e.Key == Key.V && _internalClipboardList.Count > 0)
+                {
+                    // Coller : l'état est sauvegardé d'abord pour que Ctrl+Z annule le collage
+                    SaveState();
+                    PasteElement();
+                }
             }
         }
 
