@@ -134,12 +134,14 @@ namespace MiniVectorDraw
                     var childEl = ParseShapeRecursive(subShape, height);
                     if (childEl != null)
                     {
-                        double childX = Canvas.GetLeft(childEl);
-                        double childY = Canvas.GetTop(childEl);
+                        // A Line has no Left/Top/Width/Height (NaN); its end points give its box.
+                        var ln = childEl as System.Windows.Shapes.Line;
+                        double childX = ln != null ? Math.Min(ln.X1, ln.X2) : Canvas.GetLeft(childEl);
+                        double childY = ln != null ? Math.Min(ln.Y1, ln.Y2) : Canvas.GetTop(childEl);
 
                         // Calcul bounds pour recentrer
-                        double right = childX + (childEl?.Width ?? 0);
-                        double bottom = childY + (childEl?.Height ?? 0);
+                        double right = ln != null ? Math.Max(ln.X1, ln.X2) : childX + childEl.Width;
+                        double bottom = ln != null ? Math.Max(ln.Y1, ln.Y2) : childY + childEl.Height;
 
                         minX = Math.Min(minX, childX);
                         minY = Math.Min(minY, childY);
@@ -156,19 +158,20 @@ namespace MiniVectorDraw
                 {
                     if (child is FrameworkElement fe)
                     {
-                        double curX = Canvas.GetLeft(fe);
-                        double curY = Canvas.GetTop(fe);
-                        // Example: children at left 40 and 100 with minX 40 move to 0 and 60.
+                        double curX = Canvas.GetLeft(fe); if (double.IsNaN(curX)) curX = 0;
+                        double curY = Canvas.GetTop(fe); if (double.IsNaN(curY)) curY = 0;
+                        // Example: children at left 40 and 100 with minX 40 move to 0 and 60; a
+                        // line (no Left/Top) is shifted by −minX through its Left/Top.
                         Canvas.SetLeft(fe, curX - minX);
                         Canvas.SetTop(fe, curY - minY);
                     }
                 }
 
                 // Positionnement du conteneur
-                pxLeft = minX;
-                // The container is placed at that minimum corner, replacing the pin-derived
-                // left/top computed above.
-                pxTop = minY;
+                pxLeft += minX;
+                // minX/minY are in the group's own frame, so the container goes to the group's
+                // pin-derived left/top plus that minimum corner.
+                pxTop += minY;
                 
                 result = container;
             }
