@@ -7,7 +7,7 @@
  * Import runs LoadFromSvg and then LoadElements, which walks the XML recursively, turns each g
  * into a Canvas group or a TextBlock and every other tag into a shape, and then restores lock,
  * rotation and position. The custom attributes that export writes (custom-tag, data-locked,
- * raw-smooth, smooth-tolerance) are the ones import reads back, so both sides must change
+ * data-dimension, raw-smooth, smooth-tolerance) are the ones import reads back, so both sides must change
  * together, and every number crosses the file boundary in the invariant culture.
  */
 using System;
@@ -404,8 +404,8 @@ namespace MiniVectorDraw
                     if (customTag != "Group")
                     {
                         // A g that holds exactly a rect followed by a text, and has no custom-tag
-                        // of Group, is the layout that text with a background exports to, so it is
-                        // rebuilt as one TextBlock instead of a group.
+                        // of Group, is the layout that text with a background, a rotation or a
+                        // Border exports to, so it is rebuilt as one TextBlock instead of a group.
                         var children = el.Elements().ToList();
                         // Only the element order and count are checked; other g elements with
                         // those two children are also turned into a TextBlock.
@@ -442,8 +442,11 @@ namespace MiniVectorDraw
                             if (deco.Contains("line-through")) tb.TextDecorations.Add(TextDecorations.Strikethrough);
 
                             // The TextBlock keeps going through the shared code below, where the
-                            // g's data-locked, rotate and translate are applied to it.
+                            // g's data-locked, rotate and translate are applied to it. Text typed
+                            // with the text tool (custom-tag="Border") comes back as its Border,
+                            // which takes the rect's size and background.
                             newElem = tb;
+                            if (customTag == "Border") { newElem = new Border { Width = GetD(rectEl, "width"), Height = GetD(rectEl, "height"), Background = tb.Background ?? Brushes.Transparent, Child = tb }; tb.Background = null; }
                             // on ne break pas, on laisse la suite du traitement (locked/transform) s'appliquer
                         }
                     }
@@ -477,6 +480,18 @@ namespace MiniVectorDraw
 
                         // récursion (les enfants seront eux-mêmes verrouillés si leur data-locked="true")
                         foreach (var c in LoadElements(el, culture)) cvs.Children.Add(c);
+
+                        // cotation : data-dimension redevient le DimensionTag, et DimensionHelper refait
+                        // les six enfants (lignes, flèches Polygon, texte) qu'attendent les adorners,
+                        // avec le texte lu dans le fichier.
+                        if (el.Attribute("data-dimension") != null)
+                        {
+                            var dt = System.Text.Json.JsonSerializer.Deserialize<DimensionTag>(GetS(el, "data-dimension"));
+                            string label = cvs.Children.OfType<TextBlock>().FirstOrDefault()?.Text ?? "";
+                            cvs.Tag = dt; cvs.Children.Clear();
+                            if (dt.Type == "Angular") DimensionHelper.UpdateAngular(cvs, dt.Point1, dt.Point2, dt.OffsetPoint, 1.0, label);
+                            else DimensionHelper.UpdateLinear(cvs, dt.Point1, dt.Point2, dt.OffsetPoint, dt.IsProjected, 1.0, label);
+                        }
 
                         // on applique ici la position globale du groupe (transform="translate")
                         string transform = GetS(el, "transform");
@@ -570,7 +585,7 @@ namespace MiniVectorDraw
                     {
                         // Line endpoints stay in the Line's own coordinates and no Canvas.Left or
                         // Canvas.Top is set, which matches AppendSvgForLine writing the endpoints
-                        // with the offset already added.
+                        // with the Line's position and the offset already added.
                         newElem = new Line
                         {
                             X1 = GetD(el, "x1"),
@@ -600,8 +615,12 @@ namespace MiniVectorDraw
                             if (double.TryParse(el.Attribute("smooth-tolerance")?.Value, NumberStyles.Any, culture, out double t)) tol = t;
 
                             // The raw points are smoothed again on load, so the file stores only
-                            // the clicked points and never the computed curve.
-                            var smoothPath = PelleTraProvider.ConvertPolylineToSmoothPath(pts, tol);
+                            // the clicked points and never the computed curve. As the drawing tool
+                            // does, they are made local to their top-left corner, where the path
+                            // is placed.
+                            double minX = pts.Select(p => p.X).DefaultIfEmpty().Min(), minY = pts.Select(p => p.Y).DefaultIfEmpty().Min();
+                            var localPts = new PointCollection(pts.Select(p => new Point(p.X - minX, p.Y - minY)));
+                            var smoothPath = PelleTraProvider.ConvertPolylineToSmoothPath(localPts, tol);
 
                             // Clonage
                             var newPath = new Path
@@ -613,27 +632,15 @@ namespace MiniVectorDraw
                                 StrokeDashArray = dash,
                                 StrokeLineJoin = PenLineJoin.Round,
                                 StrokeEndLineCap = PenLineCap.Round,
-                                Tag = pts,
-                                ToolTip = tol.ToString(culture)
+                                Tag = new Tags { Kind = "SmoothPath", Points = localPts, Smoothing = tol }
                             };
 
-                            // recaler le path original (il est à la position absolue)
-                            Rect b = newPath.Data.Bounds;
-                            // The smoothed geometry is in absolute coordinates, so the path is
-                            // placed at the top-left of its bounds and the geometry is shifted
-                            // back by the same amount. Example: bounds starting at (120,80) give
-                            // Left = 120 and Top = 80 plus a TranslateTransform of (-120,-80).
-                            Canvas.SetLeft(newPath, b.X);
-                            Canvas.SetTop(newPath, b.Y);
-                            // The geometry is cloned before a transform is assigned to it, so the
-                            // geometry object returned by the smoothing call is not changed.
-                            var localGeom = newPath.Data.Clone();
-                            localGeom.Transform = new TranslateTransform(-b.X, -b.Y);
-                            newPath.Data = localGeom;
+                            // Example: raw points starting at (120,80) give Left = 120 and Top = 80.
+                            Canvas.SetLeft(newPath, minX);
+                            Canvas.SetTop(newPath, minY);
 
-                            // Tag holds the raw points and ToolTip holds the tolerance string.
-                            // ProcessElement relies on the PointCollection tag to choose the raw
-                            // polyline export, so both values must survive editing.
+                            // The Tags (Kind SmoothPath, local points, tolerance) are what the
+                            // smooth-curve adorner edits and ProcessElement writes back as raw points.
                             newElem = newPath;
                         }
                         else
@@ -769,9 +776,9 @@ namespace MiniVectorDraw
                     string transform = GetS(el, "transform");
                     if (transform.Contains("rotate"))
                     {
-                        // Only the angle is kept. For rotate(30, 40, 50) the angle is 30, and the
-                        // centre of rotation is decided by GeometryHelper.ApplyRotation, not by
-                        // the file.
+                        // The angle is applied through GeometryHelper.ApplyRotation; a centre
+                        // given in the file, as in rotate(30, 40, 50), replaces its pivot once the
+                        // position is known (below).
                         double? angle = ParseSvgRotate(transform);
                         if (angle.HasValue)
                         {
@@ -792,6 +799,15 @@ namespace MiniVectorDraw
                             Canvas.SetLeft(newElem, offsets.Item1);
                             Canvas.SetTop(newElem, offsets.Item2);
                         }
+                    }
+
+                    // pivot de rotate(a, cx, cy), en coordonnées du parent, ramené dans le repère de l'élément
+                    var pivot = Regex.Match(transform, @"rotate\(\s*[-\d\.]+[\s,]+([-\d\.]+)[\s,]+([-\d\.]+)\s*\)");
+                    if (pivot.Success && newElem.RenderTransform is RotateTransform prt)
+                    {
+                        double pl = Canvas.GetLeft(newElem), ptop = Canvas.GetTop(newElem);
+                        prt.CenterX = double.Parse(pivot.Groups[1].Value, culture) - (double.IsNaN(pl) ? 0 : pl);
+                        prt.CenterY = double.Parse(pivot.Groups[2].Value, culture) - (double.IsNaN(ptop) ? 0 : ptop);
                     }
 
                     list.Add(newElem);
@@ -941,12 +957,12 @@ namespace MiniVectorDraw
             }
 
             // gestion polylignes
-            if (fe is Path path && path.Tag is PointCollection rawPoints)
+            if (fe is Path path && (path.Tag is PointCollection || path.Tag is Tags { Kind: "SmoothPath" }))
             {
-                // A Path whose Tag is a PointCollection came from the smoothing tool, so it is
-                // written as its raw points. This check must stay ahead of the ordinary Path case,
-                // which would otherwise catch it.
-                AppendSvgForPolylinePath(path, rawPoints, sb, offsetX, offsetY);
+                // A smooth curve (Tags of Kind SmoothPath, or a PointCollection Tag) is written as
+                // its raw points. This check must stay ahead of the ordinary Path case, which
+                // would otherwise catch it.
+                AppendSvgForPolylinePath(path, path.Tag as PointCollection ?? ((Tags)path.Tag).Points, sb, offsetX, offsetY);
                 return; // ok on a géré le path
             }
 
@@ -964,6 +980,8 @@ namespace MiniVectorDraw
             }
             else if (fe is Ellipse el) AppendSvgForEllipse(el, sb, offsetX, offsetY);
             else if (fe is TextBlock tb) AppendSvgForText(tb, sb, offsetX, offsetY, rootCanvas);
+            // texte de l'outil texte : un Border qui porte position, taille, fond et rotation autour d'un TextBlock
+            else if (fe is Border bd && bd.Child is TextBlock btb) AppendSvgForText(btb, sb, offsetX, offsetY, rootCanvas, bd);
         }
 
         // helper groupes
@@ -989,8 +1007,6 @@ namespace MiniVectorDraw
         // l'helper dimension (logique x-ray)
         private static void AppendSvgForDimension(Canvas dimCanvas, StringBuilder sb, double offsetX, double offsetY)
         {
-            // The dimension's Left and Top are kept in x and y because the text writer subtracts
-            // them from the measured midpoint.
             double x = Canvas.GetLeft(dimCanvas); if (double.IsNaN(x)) x = 0;
             double y = Canvas.GetTop(dimCanvas); if (double.IsNaN(y)) y = 0;
 
@@ -998,15 +1014,17 @@ namespace MiniVectorDraw
             double gX = x + offsetX; double gY = y + offsetY;
             // The tag text is escaped because it is placed inside an attribute value and may
             // contain characters that XML reserves.
-            string tagName = System.Security.SecurityElement.Escape(dimCanvas.Tag?.ToString() ?? "Cotation");
+            string tagName = System.Security.SecurityElement.Escape(dimCanvas.Tag as string ?? "Cotation");
             // The dimension's tag is written as custom-tag, so on import it becomes a Canvas with
-            // that same tag, not "Group".
+            // that same tag, not "Group"; a DimensionTag travels as JSON in data-dimension and is
+            // read back into a DimensionTag.
+            string dimAttr = dimCanvas.Tag is DimensionTag dimTag ? " data-dimension=\"" + System.Security.SecurityElement.Escape(System.Text.Json.JsonSerializer.Serialize(dimTag)) + "\"" : "";
             string lockAttr = BaseAdorner.GetIsLocked(dimCanvas) ? " data-locked=\"true\"" : "";
 
             // récup rotation cotation
             double parentAngle = GetGlobalRotation(dimCanvas);
 
-            sb.AppendLine($"  <g transform=\"translate({gX.ToString(Culture)}, {gY.ToString(Culture)})\" custom-tag=\"{tagName}\"{lockAttr}>");
+            sb.AppendLine($"  <g transform=\"translate({gX.ToString(Culture)}, {gY.ToString(Culture)})\" custom-tag=\"{tagName}\"{dimAttr}{lockAttr}>");
 
             // trouver la référence mesure (trait le plus épais)
             var referenceLine = dimCanvas.Children.OfType<Line>().OrderByDescending(l => l.StrokeThickness).FirstOrDefault();
@@ -1022,9 +1040,9 @@ namespace MiniVectorDraw
             {
                 if (dimChild is TextBlock childTb && measureMid != null)
                 {
-                    // The group's Left and Top are passed so that the label centre can be made
-                    // relative to the g translate written above.
-                    AppendSvgForDimensionText(childTb, sb, measureMid.Value, x, y, parentAngle);
+                    // measureMid is already in the dimension canvas's frame, the one the g
+                    // translate above sets up.
+                    AppendSvgForDimensionText(childTb, sb, measureMid.Value, parentAngle);
                 }
                 else
                 {
@@ -1039,13 +1057,12 @@ namespace MiniVectorDraw
 
         // helper texte dans la cotation (X-ray)
         // dessine le texte de la cotation en utilisant l'angle du calque parent
-        private static void AppendSvgForDimensionText(TextBlock childTb, StringBuilder sb, Point measureMid, double grpX, double grpY, double parentAngle)
+        private static void AppendSvgForDimensionText(TextBlock childTb, StringBuilder sb, Point measureMid, double parentAngle)
         {
-            // calcul position centre (relative à la position du calque)
-            double cx = measureMid.X - grpX;
-            // The label centre is the measurement midpoint minus the group position. Example: a
-            // midpoint of (150,40) with the group at (100,20) gives translate(50, 20).
-            double cy = measureMid.Y - grpY;
+            // calcul position centre (repère du calque, que le g parent translate déjà)
+            double cx = measureMid.X;
+            // The label centre is the measurement midpoint, in the dimension canvas's own frame.
+            double cy = measureMid.Y;
 
             // GetFontAttributes writes the font family, size, bold, italic and decorations in the
             // same form that the import reads back.
@@ -1056,46 +1073,40 @@ namespace MiniVectorDraw
             string th = ToRgbHex(childTb.Foreground, out op);
 
             // fond
-            string bgRect = "";
-            bool hasBg = false;
-            // A background is drawn only for a solid brush with a non-zero alpha, so transparent
-            // or non-solid backgrounds are left out.
-            if (childTb.Background is SolidColorBrush bg && bg.Color.A > 0)
-            {
-                hasBg = true;
-                string bH = ToRgbHex(bg, out double bOp);
-                // An explicit Width or Height wins over the rendered size, and ActualWidth is used
-                // only when no explicit size is set.
-                double w = double.IsNaN(childTb.Width) ? childTb.ActualWidth : childTb.Width;
-                double h = double.IsNaN(childTb.Height) ? childTb.ActualHeight : childTb.Height;
-                // Fallback size for unrendered text: 0.6 of the font size per character and 1.5
-                // font sizes tall. Example: "12.5" at size 10 gives a 24 by 15 box, drawn from
-                // (-12,-7.5).
-                if (w < 1 || h < 1) { w = childTb.Text.Length * (childTb.FontSize * 0.6); h = childTb.FontSize * 1.5; }
-                // rectangle dessiné juste avant le texte pour le recouvrement (centré à l'origine locale)
-                bgRect = $"<rect x=\"{(-w / 2).ToString(Culture)}\" y=\"{(-h / 2).ToString(Culture)}\" width=\"{w.ToString(Culture)}\" height=\"{h.ToString(Culture)}\" stroke=\"none\" fill=\"{bH}\" fill-opacity=\"{bOp.ToString(Culture)}\" />";
-            }
+            // The rect is always written (fill "none" for a transparent or non-solid background),
+            // so that import reads the g back as one TextBlock.
+            string bH = ToRgbHex(childTb.Background, out double bOp);
+            // An explicit Width or Height wins over the rendered size, and ActualWidth is used
+            // only when no explicit size is set.
+            double w = double.IsNaN(childTb.Width) ? childTb.ActualWidth : childTb.Width;
+            double h = double.IsNaN(childTb.Height) ? childTb.ActualHeight : childTb.Height;
+            // Fallback size for unrendered text: 0.6 of the font size per character and 1.5
+            // font sizes tall. Example: "12.5" at size 10 gives a 24 by 15 box.
+            if (w < 1 || h < 1) { w = childTb.Text.Length * (childTb.FontSize * 0.6); h = childTb.FontSize * 1.5; }
+            // rectangle dessiné juste avant le texte pour le recouvrement (coin haut-gauche à l'origine locale)
+            string bgRect = $"<rect x=\"0\" y=\"0\" width=\"{w.ToString(Culture)}\" height=\"{h.ToString(Culture)}\" stroke=\"none\" fill=\"{bH}\" fill-opacity=\"{bOp.ToString(Culture)}\" />";
 
             // précaution: si la cotation a tourné depuis que l'utilisateur l'a finie, on conserve l'angle mémorisé par texte
             double angle = GetRotationAngle(childTb) ?? parentAngle;
 
             // An angle stored on the label itself is preferred over the dimension's angle, so
-            // labels that were turned on their own keep their own rotation.
-            string transform = $"translate({cx.ToString(Culture)}, {cy.ToString(Culture)})";
+            // labels that were turned on their own keep their own rotation. The g is translated
+            // to the label's top-left, which import reads back as Left/Top.
+            string transform = $"translate({(cx - w / 2).ToString(Culture)}, {(cy - h / 2).ToString(Culture)})";
             // Angles smaller than a ten-thousandth of a degree are treated as zero, so no rotate
-            // is written for them.
+            // is written for them; the rotation turns around the label centre.
             if (Math.Abs(angle) > 0.0001)
             {
-                transform += " rotate(" + angle.ToString(Culture) + ")";
+                transform = $"rotate({angle.ToString(Culture)}, {cx.ToString(Culture)}, {cy.ToString(Culture)}) " + transform;
             }
 
             // The background rect is written before the text so the text is painted on top of it;
-            // both are centred on the origin of this inner g.
+            // the text is centred on the middle of the rect.
             sb.AppendLine($"    <g transform=\"{transform}\">");
-            if (hasBg) sb.AppendLine($"      {bgRect}");
+            sb.AppendLine($"      {bgRect}");
             // The text is centred horizontally and vertically on the anchor, and its content is
             // escaped so that reserved characters such as < and & stay valid XML.
-            sb.AppendLine($"      <text x=\"0\" y=\"0\"{fs} fill=\"{th}\" text-anchor=\"middle\" dominant-baseline=\"middle\">{System.Security.SecurityElement.Escape(childTb.Text)}</text>");
+            sb.AppendLine($"      <text x=\"{(w / 2).ToString(Culture)}\" y=\"{(h / 2).ToString(Culture)}\"{fs} fill=\"{th}\" text-anchor=\"middle\" dominant-baseline=\"middle\">{System.Security.SecurityElement.Escape(childTb.Text)}</text>");
             sb.AppendLine("    </g>");
         }
 
@@ -1106,20 +1117,22 @@ namespace MiniVectorDraw
         {
             // Style, id and lock come from the shared helper, so the smoothed path keeps its
             // stroke, fill, dashes and lock in the file.
-            var attrs = GetCommonAttributes(path);
+            var attrs = GetCommonAttributes(path, offsetX, offsetY);
+            double left = Canvas.GetLeft(path); if (double.IsNaN(left)) left = 0;
+            double top = Canvas.GetTop(path); if (double.IsNaN(top)) top = 0;
 
             // construction string points
-            var pts = rawPoints.Select(pt => (pt.X + offsetX).ToString(Culture) + "," + (pt.Y + offsetY).ToString(Culture));
-            // Only the outer offset is added to the raw points; the path's Canvas.Left and
-            // Canvas.Top are not added, because the points are taken to be in absolute
-            // coordinates.
+            var pts = rawPoints.Select(pt => (pt.X + left + offsetX).ToString(Culture) + "," + (pt.Y + top + offsetY).ToString(Culture));
+            // The raw points are local to the path, so its Canvas.Left and Canvas.Top are added
+            // to them along with the outer offset.
             string ptsStr = string.Join(" ", pts);
 
             // on recupere la tolérance sauvegardée
             string tolAttr = "";
-            // The tolerance is copied only when ToolTip holds a string, which is the form that
-            // LoadElements stores it in after a reload.
-            if (path.ToolTip is string tt) tolAttr = " smooth-tolerance=\"" + tt + "\"";
+            // The tolerance comes from the Tags' Smoothing, or from a ToolTip string for a
+            // PointCollection Tag.
+            if (path.Tag is Tags { Smoothing: double sm }) tolAttr = " smooth-tolerance=\"" + sm.ToString(Culture) + "\"";
+            else if (path.ToolTip is string tt) tolAttr = " smooth-tolerance=\"" + tt + "\"";
 
             // on ecrit le polyline brut avec l'info point-by-point
             sb.AppendLine($"  <polyline{attrs.Id} points=\"{ptsStr}\" raw-smooth=\"1\" {attrs.Style} {attrs.Transform}{attrs.Lock}{tolAttr} />");
@@ -1130,27 +1143,29 @@ namespace MiniVectorDraw
         {
             // A path with no geometry produces no output at all.
             if (path.Data == null) return;
-            var attrs = GetCommonAttributes(path);
-            string d = path.Data.ToString(Culture);
+            var attrs = GetCommonAttributes(path, offsetX, offsetY);
+            // The d string is written without Data.Transform, whose offset goes into the translate below.
+            var data = path.Data.Clone(); data.Transform = Transform.Identity;
+            string d = data.ToString(Culture);
             // Path, stream and similar geometries turn into path markup with ToString, while other
             // geometry types return their type name. In that case the geometry is flattened into
             // line segments so a d string can be written.
-            if (d.StartsWith("System.Windows.Media")) d = path.Data.GetFlattenedPathGeometry().ToString(Culture);
+            if (d.StartsWith("System.Windows.Media")) d = data.GetFlattenedPathGeometry().ToString(Culture);
 
             // The geometry stays in local coordinates and the element's position travels as a
-            // translate, unlike rects and lines, which write absolute coordinates.
+            // translate, unlike rects and lines, which write absolute coordinates. The offset of
+            // Data.Transform, where a select-tool drag puts the move, is added to it.
             double x = Canvas.GetLeft(path); if (double.IsNaN(x)) x = 0;
             double y = Canvas.GetTop(path); if (double.IsNaN(y)) y = 0;
-            double absX = x + offsetX; double absY = y + offsetY;
+            double absX = x + offsetX + (path.Data.Transform?.Value.OffsetX ?? 0); double absY = y + offsetY + (path.Data.Transform?.Value.OffsetY ?? 0);
             string finalTransform = attrs.Transform;
 
             // A zero position writes no transform attribute at all.
             if (absX != 0 || absY != 0)
             {
                 string t = $"translate({absX.ToString(Culture)}, {absY.ToString(Culture)})";
-                // GetCommonAttributes always returns an empty Transform, so the first branch is
-                // the one taken. The second would insert the translate before the closing quote of
-                // an existing attribute.
+                // For a rotated path the translate goes inside the rotate attribute, before its
+                // closing quote, so the rotate (absolute pivot) applies after the translate.
                 finalTransform = string.IsNullOrEmpty(finalTransform) ? " transform=\"" + t + "\"" : finalTransform.Insert(finalTransform.Length - 1, " " + t);
             }
             sb.AppendLine($"  <path{attrs.Id} d=\"{d}\" {attrs.Style} {finalTransform}{attrs.Lock} />");
@@ -1161,7 +1176,7 @@ namespace MiniVectorDraw
         {
             // Polyline points are written in absolute form as point plus Canvas position plus
             // offset, so import rebuilds them with no Canvas.Left or Canvas.Top.
-            var attrs = GetCommonAttributes(poly);
+            var attrs = GetCommonAttributes(poly, offsetX, offsetY);
             double left = Canvas.GetLeft(poly); if (double.IsNaN(left)) left = 0;
             double top = Canvas.GetTop(poly); if (double.IsNaN(top)) top = 0;
             // Example: point (5,5) with Left = 100 and an offset of -90 is written as "15,...".
@@ -1212,14 +1227,16 @@ namespace MiniVectorDraw
         // export line simple
         private static void AppendSvgForLine(Line ln, StringBuilder sb, double offsetX, double offsetY)
         {
-            var attrs = GetCommonAttributes(ln);
+            var attrs = GetCommonAttributes(ln, offsetX, offsetY);
             // position absolue
-            string x1 = (ln.X1 + offsetX).ToString(Culture);
-            // The endpoints include only the outer offset. The Line's Canvas.Left and Canvas.Top
-            // are not added here, while CalculateBoundsInternal does add them when measuring.
-            string y1 = (ln.Y1 + offsetY).ToString(Culture);
-            string x2 = (ln.X2 + offsetX).ToString(Culture);
-            string y2 = (ln.Y2 + offsetY).ToString(Culture);
+            double left = Canvas.GetLeft(ln); if (double.IsNaN(left)) left = 0;
+            double top = Canvas.GetTop(ln); if (double.IsNaN(top)) top = 0;
+            string x1 = (ln.X1 + left + offsetX).ToString(Culture);
+            // The endpoints include the Line's Canvas.Left and Canvas.Top plus the outer offset,
+            // as CalculateBoundsInternal counts them when measuring.
+            string y1 = (ln.Y1 + top + offsetY).ToString(Culture);
+            string x2 = (ln.X2 + left + offsetX).ToString(Culture);
+            string y2 = (ln.Y2 + top + offsetY).ToString(Culture);
 
             // pas de transform sur la balise ligne mais bien des coords absolues -> dessin local dans groupe ou global
             sb.AppendLine($"  <line{attrs.Id} x1=\"{x1}\" y1=\"{y1}\" x2=\"{x2}\" y2=\"{y2}\" {attrs.Style} stroke-linecap=\"miter\" {attrs.Transform}{attrs.Lock} />");
@@ -1230,7 +1247,7 @@ namespace MiniVectorDraw
         {
             // Rectangles keep SVG's x, y, width and height form directly, matching the rect branch
             // of LoadElements.
-            var attrs = GetCommonAttributes(r);
+            var attrs = GetCommonAttributes(r, offsetX, offsetY);
             double x = Canvas.GetLeft(r); if (double.IsNaN(x)) x = 0;
             double y = Canvas.GetTop(r); if (double.IsNaN(y)) y = 0;
             string absX = (x + offsetX).ToString(Culture);
@@ -1307,7 +1324,7 @@ namespace MiniVectorDraw
         {
             // The box is converted to SVG's centre and radius form, the reverse of the ellipse
             // branch in LoadElements.
-            var attrs = GetCommonAttributes(el);
+            var attrs = GetCommonAttributes(el, offsetX, offsetY);
             double ex = Canvas.GetLeft(el); if (double.IsNaN(ex)) ex = 0;
             double ey = Canvas.GetTop(el); if (double.IsNaN(ey)) ey = 0;
             // Example: Width = 40 and Left = 30 with a zero offset give rx = 20 and cx = 50.
@@ -1320,17 +1337,24 @@ namespace MiniVectorDraw
         }
 
         // export texte
-        private static void AppendSvgForText(TextBlock tb, StringBuilder sb, double offsetX, double offsetY, Canvas rootCanvas)
+        private static void AppendSvgForText(TextBlock tb, StringBuilder sb, double offsetX, double offsetY, Canvas rootCanvas, Border box = null)
         {
+            // Text typed with the text tool sits in a Border (box), which carries the position,
+            // size, background and rotation; the TextBlock gives the text and font.
+            FrameworkElement src = box ?? (FrameworkElement)tb;
             // The common attributes give only id and lock here, because a TextBlock is not a Shape
             // and its Style falls back to no stroke and no fill.
-            var attrs = GetCommonAttributes(tb);
+            var attrs = GetCommonAttributes(src);
             string fontStyle = GetFontAttributes(tb);
             // The rendered size is preferred; an explicit size is used only before layout has run.
-            double w = tb.ActualWidth > 0 ? tb.ActualWidth : tb.Width;
+            double w = src.ActualWidth > 0 ? src.ActualWidth : src.Width;
             if (double.IsNaN(w)) w = 0;
-            double h = tb.ActualHeight > 0 ? tb.ActualHeight : tb.Height;
+            double h = src.ActualHeight > 0 ? src.ActualHeight : src.Height;
             if (double.IsNaN(h)) h = 0;
+            // Unrendered text gets the same fallback size as dimension labels: 0.6 font sizes
+            // per character and 1.5 font sizes tall.
+            if (w < 1) w = tb.Text.Length * (tb.FontSize * 0.6);
+            if (h < 1) h = tb.FontSize * 1.5;
 
             // Déterminer les bornes du TextBlock relativement au canvas racine pour obtenir le vrai centre global
             Rect bounds;
@@ -1339,13 +1363,13 @@ namespace MiniVectorDraw
                 // The text box is mapped into rootCanvas to find its true centre, including any
                 // transform. GenerateSvgString passes null for rootCanvas, and TransformToAncestor
                 // throws on null, so top-level text always takes the fallback below.
-                bounds = tb.TransformToAncestor(rootCanvas).TransformBounds(new Rect(0, 0, w, h));
+                bounds = src.TransformToAncestor(rootCanvas).TransformBounds(new Rect(0, 0, w, h));
             }
             catch
             {
                 // fallback : utiliser les attached canvas left/top si la transformation échoue
-                double left = Canvas.GetLeft(tb);
-                double top = Canvas.GetTop(tb);
+                double left = Canvas.GetLeft(src);
+                double top = Canvas.GetTop(src);
                 // The fallback uses the Canvas position plus the offset, with NaN positions
                 // treated as 0, and ignores any render transform.
                 bounds = new Rect((double.IsNaN(left) ? 0 : left) + offsetX, (double.IsNaN(top) ? 0 : top) + offsetY, w, h);
@@ -1355,39 +1379,32 @@ namespace MiniVectorDraw
             // (20,10) sized 60 by 20 gives a centre of (50,20).
             double cxGlob = bounds.X + bounds.Width / 2;
             double cyGlob = bounds.Y + bounds.Height / 2;
-            double angle = GetGlobalRotation(tb);
+            double angle = GetGlobalRotation(src);
 
-            string bg = "";
             // Only a solid, non-transparent background counts, the same rule as for dimension
             // labels.
-            bool hasBg = tb.Background is SolidColorBrush bgb && bgb.Color.A > 0;
-            if (hasBg)
-            {
-                string bh = ToRgbHex(tb.Background, out double bop);
-                // application de la dimension fallback
-                if (w < 1) w = tb.Text.Length * (tb.FontSize * 0.6);
-                // Unrendered text gets the same fallback size as dimension labels: 0.6 font sizes
-                // per character and 1.5 font sizes tall.
-                if (h < 1) h = tb.FontSize * 1.5;
-                // rect local autour de l'origine (0,0) car le groupe sera translaté vers le centre
-                bg = $"<rect x=\"{(-w / 2).ToString(Culture)}\" y=\"{(-h / 2).ToString(Culture)}\" width=\"{w.ToString(Culture)}\" height=\"{h.ToString(Culture)}\" stroke=\"none\" fill=\"{bh}\" fill-opacity=\"{bop.ToString(Culture)}\" />";
-            }
+            Brush bgBrush = box != null ? box.Background : tb.Background;
+            bool hasBg = bgBrush is SolidColorBrush bgb && bgb.Color.A > 0;
+            string bh = ToRgbHex(bgBrush, out double bop);
+            // rect local de l'origine (0,0) à (w,h) : le groupe est translaté vers le coin haut-gauche
+            string bg = $"<rect x=\"0\" y=\"0\" width=\"{w.ToString(Culture)}\" height=\"{h.ToString(Culture)}\" stroke=\"none\" fill=\"{bh}\" fill-opacity=\"{bop.ToString(Culture)}\" />";
 
-            // s'il y a un background on utilise translate+rotate et on fait le rendu à partir de l'origine
-            if (hasBg || Math.Abs(angle) > 0.0001)
+            // s'il y a un background (ou un Border) on utilise translate+rotate et on fait le rendu à partir de l'origine
+            if (box != null || hasBg || Math.Abs(angle) > 0.0001)
             {
-                // Text with a background or a rotation is written centred at its global centre
-                // inside a translated g, so the rotation turns around the centre.
-                string transform = $"translate({cxGlob.ToString(Culture)}, {cyGlob.ToString(Culture)})";
-                if (Math.Abs(angle) > 0.0001) transform += " rotate(" + angle.ToString(Culture) + ")";
+                // Text with a background, a rotation or a Border is written in a g translated to
+                // its top-left corner (read back as Left/Top), turned around its global centre.
+                string transform = $"translate({(cxGlob - w / 2).ToString(Culture)}, {(cyGlob - h / 2).ToString(Culture)})";
+                if (Math.Abs(angle) > 0.0001) transform = $"rotate({angle.ToString(Culture)}, {cxGlob.ToString(Culture)}, {cyGlob.ToString(Culture)}) " + transform;
 
-                // This g, holding a rect and then a text, is read back by LoadElements as a single
-                // TextBlock with a background.
-                sb.AppendLine($"  <g{attrs.Id} transform=\"{transform}\"{attrs.Lock}>");
-                if (hasBg) sb.AppendLine($"    {bg}");
+                // This g, holding a rect (fill "none" without background) and then a text, is read
+                // back by LoadElements as a single TextBlock, or as a Border around it for
+                // custom-tag="Border".
+                sb.AppendLine($"  <g{attrs.Id} transform=\"{transform}\"{(box != null ? " custom-tag=\"Border\"" : "")}{attrs.Lock}>");
+                sb.AppendLine($"    {bg}");
                 // The foreground opacity returned by ToRgbHex is discarded, so the text colour is
                 // written fully opaque.
-                sb.AppendLine($"    <text x=\"0\" y=\"0\"{fontStyle} fill=\"{ToRgbHex(tb.Foreground, out double o)}\" text-anchor=\"middle\" dominant-baseline=\"middle\">{System.Security.SecurityElement.Escape(tb.Text)}</text>");
+                sb.AppendLine($"    <text x=\"{(w / 2).ToString(Culture)}\" y=\"{(h / 2).ToString(Culture)}\"{fontStyle} fill=\"{ToRgbHex(tb.Foreground, out double o)}\" text-anchor=\"middle\" dominant-baseline=\"middle\">{System.Security.SecurityElement.Escape(tb.Text)}</text>");
                 sb.AppendLine($"  </g>");
             }
             else
@@ -1407,10 +1424,10 @@ namespace MiniVectorDraw
         private struct SvgCommonAttributes { public string Id; public string Lock; public string Style; public string Transform; }
 
         /// <summary>
-        /// Builds the id, lock and style fragments for a shape. Each non-empty fragment starts with
-        /// a space so it can be placed directly after the tag name.
+        /// Builds the id, lock, style and rotation fragments for a shape. Each non-empty fragment
+        /// starts with a space so it can be placed directly after the tag name.
         /// </summary>
-        private static SvgCommonAttributes GetCommonAttributes(FrameworkElement element)
+        private static SvgCommonAttributes GetCommonAttributes(FrameworkElement element, double offsetX = 0, double offsetY = 0)
         {
             var attrs = new SvgCommonAttributes();
 
@@ -1452,9 +1469,18 @@ namespace MiniVectorDraw
             // The join is always written as miter whatever the shape uses; the path import reads
             // it back as Miter.
             attrs.Style = $"stroke=\"{stroke}\" stroke-width=\"{sWidth}\" fill=\"{fill}\" stroke-linejoin=\"miter\" {dashAttr}{opAttr}";
-            // The transform fragment is always empty; callers that need a transform build their
-            // own.
+            // The rotation set by GeometryHelper.ApplyRotation (a RotateTransform) is written as
+            // rotate(a, cx, cy) with its pivot in file coordinates: Canvas position plus
+            // RenderTransformOrigin plus the transform's centre plus the outer offset.
             attrs.Transform = "";
+            if (element.RenderTransform is RotateTransform rt && Math.Abs(rt.Angle) > 0.0001)
+            {
+                double l = Canvas.GetLeft(element); if (double.IsNaN(l)) l = 0;
+                double t = Canvas.GetTop(element); if (double.IsNaN(t)) t = 0;
+                double px = l + element.RenderTransformOrigin.X * element.ActualWidth + rt.CenterX + offsetX;
+                double py = t + element.RenderTransformOrigin.Y * element.ActualHeight + rt.CenterY + offsetY;
+                attrs.Transform = $" transform=\"rotate({rt.Angle.ToString(Culture)}, {px.ToString(Culture)}, {py.ToString(Culture)})\"";
+            }
             return attrs;
         }
 
