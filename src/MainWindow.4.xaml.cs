@@ -54,6 +54,8 @@ public partial class MainWindow : Window
         // Clear also removes the background image and the print-area rectangle; only the
         // print-area rectangle is reinserted below, which is why it was saved first.
         DrawingCanvas.Children.Clear();
+        // The background's path and element are dropped too, so undo cannot bring it back.
+        SetCanvasBackgroundImage("", _backgroundImageOpacity, _isBackgroundLocked);
 
         // Reinserer le rectangle au premier plan
         if (savedPrintAreaRect is not null)

@@ -383,8 +383,15 @@ namespace MiniVectorDraw
             else if (ext == ".svg") { loadedElements = SvgService.LoadFromSvg(filePath); }
             else if (ext == ".vsdx") { loadedElements = VsdxService.Load(filePath); }
 
+            // The background is restored whenever the model carries base64 image data, and this
+            // also holds for a dropped .mvdx file.
+            if (loadedModel != null && !string.IsNullOrEmpty(loadedModel.BackgroundBase64))
+            {
+                SetCanvasBackgroundFromBase64(loadedModel.BackgroundBase64, loadedModel.BackgroundOpacity, loadedModel.BackgroundIsLocked, loadedModel.BackgroundWidth, loadedModel.BackgroundHeight, loadedModel.BackgroundLeft, loadedModel.BackgroundTop);
+            }
+
             // An empty result ends here. For an .mvdx file the view settings above have already
-            // been applied, but no elements, background or modified flag are changed.
+            // been applied, and its background restored, but no elements or modified flag are changed.
             if (loadedElements.Count == 0) return;
 
             // The combined bounds of the loaded set drive the recentring below. The flag passed is
@@ -434,13 +441,6 @@ namespace MiniVectorDraw
                     Vector offset = new Vector(canvasCenter.X - (bounds.X + (bounds.Width / 2)), canvasCenter.Y - (bounds.Y + (bounds.Height / 2)));
                     foreach (var el in loadedElements) ApplyOffsetToElement(el, offset);
                 }
-            }
-
-            // The background is restored whenever the model carries base64 image data, and this
-            // also holds for a dropped .mvdx file.
-            if (loadedModel != null && !string.IsNullOrEmpty(loadedModel.BackgroundBase64))
-            {
-                SetCanvasBackgroundFromBase64(loadedModel.BackgroundBase64, loadedModel.BackgroundOpacity, loadedModel.BackgroundIsLocked, loadedModel.BackgroundWidth, loadedModel.BackgroundHeight, loadedModel.BackgroundLeft, loadedModel.BackgroundTop);
             }
 
             // Events are attached before each element joins the canvas. Elements are added in file
