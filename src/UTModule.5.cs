@@ -725,9 +725,11 @@ namespace MiniVectorDraw
             else
             {
                 // A left click on the surface shows every handle (edit mode). Handled stops the
-                // Canvas handler below from hiding them again.
+                // Canvas handler below from hiding them again. While a probe placement is armed the
+                // click is left to the canvas, which places the probe.
                 hitZone.MouseLeftButtonDown += (s, e) =>
                 {
+                    if (_enModePosePalpeur) return;
                     BasculerModeEdition(true);
                     e.Handled = true;
                 };

@@ -480,8 +480,9 @@ namespace MiniVectorDraw
             if (!isExamen)
             {
                 // Marking the event handled stops it from bubbling to the Canvas handler below,
-                // which would otherwise hide the handles it just showed.
-                surfacePolyline.MouseLeftButtonDown += (s, e) => { foreach (var h in handleDefinitions) if (h.VisualElement != null) h.VisualElement.Visibility = Visibility.Visible; e.Handled = true; };
+                // which would otherwise hide the handles it just showed. An armed probe placement
+                // leaves the click to the canvas.
+                surfacePolyline.MouseLeftButtonDown += (s, e) => { if (_enModePosePalpeur) return; foreach (var h in handleDefinitions) if (h.VisualElement != null) h.VisualElement.Visibility = Visibility.Visible; e.Handled = true; };
                 Canvas.MouseLeftButtonDown += (s, e) => {
                     foreach (var h in handleDefinitions) if (h.VisualElement != null) h.VisualElement.Visibility = Visibility.Hidden;
                     var gList = new List<UIElement>();
@@ -528,6 +529,9 @@ namespace MiniVectorDraw
             // ExtraireProfilVersTableauAvance reads this list. It refers to the handles of the
             // most recent non-empty draw.
             _activeHandles = handleDefinitions;
+            // Yellow couple insertion belongs to the simple profile; a callback left by an earlier
+            // simple profile would insert into its cleared point lists.
+            _insererCoupleJauneCallback = null;
 
             // Fills the shared caches once so they are valid before any drag happens.
             RefreshCurrentSurfaceCaches();
