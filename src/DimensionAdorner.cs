@@ -302,7 +302,8 @@ public class DimensionAdorner : BaseAdorner
         }
 
         var newP1 = new Point(_tag!.Point1.X + e.HorizontalChange, _tag.Point1.Y + e.VerticalChange);
-        _tag.Point1 = _snapProc != null ? _snapProc(newP1) : newP1;
+        // The tag points are local to the dimension canvas, so the grid snap is taken in the parent canvas.
+        _tag.Point1 = _snapProc != null && VisualTreeHelper.GetParent(_dimCanvas) is UIElement canvas ? canvas.TranslatePoint(_snapProc(_dimCanvas.TranslatePoint(newP1, canvas)), _dimCanvas) : newP1;
         UpdateDimension();
     }
 
@@ -317,7 +318,7 @@ public class DimensionAdorner : BaseAdorner
         }
 
         var newP2 = new Point(_tag!.Point2.X + e.HorizontalChange, _tag.Point2.Y + e.VerticalChange);
-        _tag.Point2 = _snapProc != null ? _snapProc(newP2) : newP2;
+        _tag.Point2 = _snapProc != null && VisualTreeHelper.GetParent(_dimCanvas) is UIElement canvas ? canvas.TranslatePoint(_snapProc(_dimCanvas.TranslatePoint(newP2, canvas)), _dimCanvas) : newP2;
         UpdateDimension();
     }
 

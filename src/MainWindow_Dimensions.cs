@@ -478,6 +478,8 @@ namespace MiniVectorDraw
                 Canvas.SetLeft(element, left + offset.X);
                 Canvas.SetTop(element, t + offset.Y);
             }
+            // A rotation pivot given in those same coordinates (SVG import) moves with them.
+            if ((element is Line || element is Polyline) && element.RenderTransform is RotateTransform rt) { rt.CenterX += offset.X; rt.CenterY += offset.Y; }
         }
 
         /// <summary>

@@ -138,6 +138,8 @@ namespace MiniVectorDraw
                         var ln = childEl as System.Windows.Shapes.Line;
                         double childX = ln != null ? Math.Min(ln.X1, ln.X2) : Canvas.GetLeft(childEl);
                         double childY = ln != null ? Math.Min(ln.Y1, ln.Y2) : Canvas.GetTop(childEl);
+                        // A shape at the group's own corner (0, 0) keeps Left/Top unset (NaN) as well.
+                        if (double.IsNaN(childX)) childX = 0; if (double.IsNaN(childY)) childY = 0;
 
                         // Calcul bounds pour recentrer
                         double right = ln != null ? Math.Max(ln.X1, ln.X2) : childX + childEl.Width;
