@@ -549,14 +549,14 @@ public partial class UTModule
             if (string.IsNullOrWhiteSpace(item.ATracer) || !item.ATracer.ToLower().Contains("x"))
                 continue;
 
-            if (!double.TryParse(item.Angle, NumberStyles.Any, CultureInfo.InvariantCulture, out double xMm))
+            if (!double.TryParse(item.Angle?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double xMm))
                 continue;
-            if (!double.TryParse(item.PS, NumberStyles.Any, CultureInfo.InvariantCulture, out double yMm))
+            if (!double.TryParse(item.PS?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double yMm))
                 continue;
 
-            // Angle, PS and petita are read as invariant-culture numbers. A missing or unreadable
+            // Angle, PS and petita are read with either decimal mark. A missing or unreadable
             // petita leaves maxSkip at 0, so the contact falls on the reference anchor.
-            double.TryParse(item.petita, NumberStyles.Any, CultureInfo.InvariantCulture, out double maxSkip);
+            double.TryParse(item.petita?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double maxSkip);
 
             // dB, Delta and Longueur accept a decimal comma by swapping it for a point, and
             // default to 0, 90 and 2 when blank.
@@ -594,7 +594,7 @@ public partial class UTModule
             {
                 Point trueDefautCenter = trajet.Last();
                 double angleVal;
-                if (!double.TryParse(item.Angle, NumberStyles.Any, CultureInfo.InvariantCulture, out angleVal))
+                if (!double.TryParse(item.Angle?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out angleVal))
                 {
                     angleVal = 0;
                 }
