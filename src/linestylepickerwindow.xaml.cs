@@ -58,8 +58,8 @@ public partial class LineStylePickerWindow : Window
         SelectComboItemByTag(CmbStartCap, Parameters.StartCapTag);
         SelectComboItemByTag(CmbEndCap, Parameters.EndCapTag);
 
-        UpdateDashButtonsVisual();
-        UpdateThicknessButtonsVisual(SldThickness.Value);
+        // Les boutons n'entrent dans l'arbre visuel qu'au chargement de la fenêtre : la surbrillance initiale attend Loaded
+        Loaded += (s, e) => { UpdateDashButtonsVisual(); UpdateThicknessButtonsVisual(SldThickness.Value); };
 
         // Active les événements
         CmbStartCap.SelectionChanged += Cap_Changed;
