@@ -13,6 +13,8 @@ namespace MiniVectorDraw
     public class GridManager
     {
         private const double GRID_SIZE = 20.0;
+        // Écart vertical des points de la grille isométrique, partagé par le dessin et l'aimant
+        private static readonly double IsoRowSpacing = 2.0 * GRID_SIZE * Math.Tan(30 * Math.PI / 180);
 
         private bool _showSquareGrid = false;
         private bool _showIsoGrid = false;
@@ -101,7 +103,7 @@ namespace MiniVectorDraw
             if (_showIsoGrid)
             {
                 // Even columns (x = 0, 2·GRID_SIZE) hold points at v/2, odd ones at 0 and v.
-                double v = 2.0 * GRID_SIZE * Math.Tan(30 * Math.PI / 180);
+                double v = IsoRowSpacing;
                 w = 2 * GRID_SIZE;
                 h = v;
                 lines.Children.Add(new LineGeometry(new Point(0, 0), new Point(0, h)));
@@ -143,7 +145,7 @@ namespace MiniVectorDraw
                 // Columns are 20 apart in X, with points every 2·20·tan 30°, about 23.09, in Y;
                 // even-numbered columns are shifted by half of that. Example: (41,10) lands in
                 // column 2, so Y snaps to about 11.55, giving (40, 11.55).
-                double vSpacing = 2.0 * h * Math.Tan(30 * Math.PI / 180);
+                double vSpacing = IsoRowSpacing;
                 int n = (int)Math.Round(currentPoint.X / h);
                 double snapX = n * h;
                 double snapY;

@@ -272,16 +272,13 @@ namespace MiniVectorDraw
 
 
         /// <summary>
-        /// The SVG of the inspected elements, framed on the union of their bounds.
+        /// The SVG of the inspected elements, framed on their combined bounds as Save as SVG does.
         /// </summary>
         private string GenerateSvgCode(List<FrameworkElement> elements)
         {
             try
             {
-                Rect bounds = Rect.Empty;
-                foreach (var el in elements) bounds.Union(ElementHelper.GetElementBounds(el));
-                if (bounds.IsEmpty) bounds = new Rect(0, 0, 0, 0);
-                return SvgService.GenerateSvgString(elements, bounds);
+                return SvgService.GenerateSvgString(elements, SvgService.CalculateBoundsInternal(elements));
             }
             catch (Exception ex)
             {

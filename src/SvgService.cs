@@ -1577,7 +1577,7 @@ namespace MiniVectorDraw
         }
 
         // calcul de bornes interne (version robuste)
-        private static Rect CalculateBoundsInternal(List<FrameworkElement> elements)
+        internal static Rect CalculateBoundsInternal(List<FrameworkElement> elements)
         {
             // The extremes start at the opposite ends of the double range so that the first
             // measured element always sets them.
