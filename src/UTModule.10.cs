@@ -285,7 +285,7 @@ public partial class UTModule
     /// Keeps only ASCII letters, digits and underscores. For example, "Défaut 1" becomes "Dfaut1",
     /// and null or empty input gives "Element".
     /// </summary>
-    private string SanitizeName(string input)
+    private static string SanitizeName(string input)
     {
         if (string.IsNullOrEmpty(input))
             return "Element";
@@ -442,15 +442,15 @@ public partial class UTModule
 
         foreach (IndicationData item in indications)
         {
-            // Rows whose XRef cannot be read as an invariant-culture number are skipped.
-            if (!double.TryParse(item.XRef, NumberStyles.Any, CultureInfo.InvariantCulture, out double xEspece))
+            // Rows whose XRef cannot be read as a number (either decimal mark) are skipped.
+            if (!double.TryParse(item.XRef?.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double xEspece))
                 continue;
 
             // Z defaults to 10 when CoteZ is empty. If CoteZ is present but unreadable, the failed
             // TryParse sets z to 0.
             double z = 10.0;
             if (!string.IsNullOrEmpty(item.CoteZ))
-                double.TryParse(item.CoteZ, NumberStyles.Any, CultureInfo.InvariantCulture, out z);
+                double.TryParse(item.CoteZ.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out z);
 
             double finalX = startX + (xEspece * scaleX);
             double finalY = startY + (z * scaleY);

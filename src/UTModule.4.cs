@@ -58,7 +58,7 @@ namespace MiniVectorDraw
                     // Rows whose dB does not parse rank at -9999, so they are picked only when no
                     // row in the group parses. OrderByDescending is a stable sort, so on equal dB
                     // the earliest row in input order wins.
-                    IndicationData bestXForGroup = g.OrderByDescending(m => double.TryParse(m.dB, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double db) ? db : -9999).FirstOrDefault();
+                    IndicationData bestXForGroup = g.OrderByDescending(m => double.TryParse(m.dB?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double db) ? db : -9999).FirstOrDefault();
                     if (bestXForGroup != null) jumpLabelIndications.Add(bestXForGroup);
                 }
             }
@@ -151,7 +151,7 @@ namespace MiniVectorDraw
                     {
                         // Rows with an unparsable XRef are skipped, and so is every row when the
                         // circumference is zero, because the angle formulas below divide by it.
-                        if (!double.TryParse(m.XRef, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double posX)) continue;
+                        if (!double.TryParse(m.XRef?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double posX)) continue;
                         if (circonference == 0) continue;
 
                         // 🎯 Longueur "p" : défaut ponctuel (Ponct)
@@ -168,7 +168,7 @@ namespace MiniVectorDraw
                         {
                             // A non-punctual row whose Longueur does not parse is skipped
                             // entirely: no marker, arrow or legend row.
-                            if (!double.TryParse(m.Longueur, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lgVal)) continue;
+                            if (!double.TryParse(m.Longueur?.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lgVal)) continue;
                         }
 
                         string cleanAngleXStr = m.Angle?.Replace("°", "").Replace(",", ".").Trim();
@@ -711,7 +711,7 @@ namespace MiniVectorDraw
             dimCanvas.Tag = dim;
 
             DimensionHelper.UpdateLinear(dimCanvas, ptStart, ptEnd, mousePosLevel, true, 1.0, texteValeur, true);
-            dimCanvas.Name = GenerateName("CoteFlat_" + texteValeur);
+            dimCanvas.Name = GenerateName("CoteFlat_" + SanitizeName(texteValeur));
 
             dimCanvas.IsHitTestVisible = true;
             // Z-index 10 puts length and Y dimensions above the Xhm dimensions, which use 8.
@@ -778,9 +778,9 @@ namespace MiniVectorDraw
             dimCanvas.Tag = dim;
 
             DimensionHelper.UpdateLinear(dimCanvas, ptRef, ptXhm, mousePosLevel, true, 1.0, texteValeur, true);
-            // The label, such as "Xhm 12", has its spaces and dots replaced, so the element name
-            // is built only from underscore-joined parts.
-            string safeName = texteValeur.Replace(" ", "_").Replace(".", "_");
+            // The label, such as "Xhm -12", goes through SanitizeName, so the element name keeps
+            // only letters, digits and underscores.
+            string safeName = SanitizeName(texteValeur);
             dimCanvas.Name = GenerateName("CoteXhm_" + safeName);
 
             dimCanvas.IsHitTestVisible = true;

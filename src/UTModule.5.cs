@@ -437,7 +437,7 @@ namespace MiniVectorDraw
                     // so the tick rises above the point.
                     Canvas.SetTop(mufWait, pSurf.Y - mufWait.Height);
 
-                    mufWait.Name = GenerateName($"Tiret_{def.LabelID}");
+                    mufWait.Name = GenerateName($"Tiret_{SanitizeName(def.LabelID)}");
                     Canvas.Children.Add(mufWait);
                     def.StaticMarker = mufWait;
 
@@ -494,7 +494,7 @@ namespace MiniVectorDraw
 
                     // Label names are built from LabelID, while bottom dots use the collection
                     // index.
-                    tb.Name = GenerateName($"Num_{def.LabelID}");
+                    tb.Name = GenerateName($"Num_{SanitizeName(def.LabelID)}");
 
                     // On le pose au-dessus du tiret
                     PositionnerLabel(tb, pSurf);

@@ -69,9 +69,9 @@ namespace MiniVectorDraw
                 StrokeEndLineCap = arrondir ? PenLineCap.Round : PenLineCap.Flat,
                 Fill = Brushes.Transparent,
             };
-            // The degree sign and spaces in the defect text are rewritten so the generated element
-            // name carries neither of them, while the tooltip keeps the original text.
-            path.Name = GenerateName("ArcDefaut" + TexteDefaut).Replace("°", "deg").Replace(" ", "");
+            // The defect text goes through SanitizeName so the generated element name keeps only
+            // letters, digits and underscores, while the tooltip keeps the original text.
+            path.Name = GenerateName("ArcDefaut" + SanitizeName(TexteDefaut));
             // Z-index 5 keeps the arc above the dimension groups at 1.
             Panel.SetZIndex(path, 5);
 
@@ -98,7 +98,7 @@ namespace MiniVectorDraw
             // The helper fills the empty group with the child shapes of the angular dimension, so
             // the group must already carry its Tag before this call.
             DimensionHelper.UpdateAngular(dimGroup, center, pt1, pt2, 1, Long, TradAngle, false);
-            dimGroup.Name = GenerateName("CotationAngDefaut" + TradAngle);
+            dimGroup.Name = GenerateName("CotationAngDefaut" + SanitizeName(TradAngle));
             dimGroup.IsHitTestVisible = true;
             dimGroup.ToolTip = TradAngle + "°";
             Canvas.Children.Add(dimGroup);
@@ -187,8 +187,8 @@ namespace MiniVectorDraw
             context.DrawingCanvas.Children.Add(frame);
             // Both names are built from the value at creation time and are not renamed when the
             // value is edited later.
-            zigzag.Name = $"ProfilPrésenté_{profilValeur}";
-            frame.Name = $"CadreProfilPrésenté_{profilValeur}";
+            zigzag.Name = $"ProfilPrésenté_{SanitizeName(profilValeur.ToString())}";
+            frame.Name = $"CadreProfilPrésenté_{SanitizeName(profilValeur.ToString())}";
 
             context.AttachEventsToElement(zigzag);
             context.AttachEventsToElement(frame);

@@ -730,8 +730,9 @@ namespace MiniVectorDraw
         // --- ÉVÉNEMENTS DE MODIFICATION ---
 
         // Pour l'onglet FTU Circulaire
-        private void DataGridFTUCirc_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        private void DataGridFTUCirc_CellEditEnding(object sender, EventArgs e)
         {
+            // Branché aussi sur RowEditEnding : la fin de ligne relance le calcul et rafraîchit la grille
             // On lance avec une priorité basse (Background) pour attendre que WPF a fini son propre cycle de liaison
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -860,9 +861,9 @@ namespace MiniVectorDraw
             this.Owner.Activate();
         }
         
-        private void DataGridProfil_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        private void DataGridProfil_CellEditEnding(object sender, EventArgs e)
         {
-            // Idem pour le profil
+            // Idem pour le profil (cellule et ligne)
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Only the profile table is recomputed, because the point combos depend on the
@@ -1327,7 +1328,8 @@ namespace MiniVectorDraw
                 }
                 // Items.Refresh makes the grid re-read every row so the computed columns show the
                 // new values; the statistics are then recomputed from them.
-                if (DataGridProfil != null) DataGridProfil.Items.Refresh();
+                // Refresh est refusé pendant l'édition d'une ligne (Tab) : il attend alors RowEditEnding.
+                if (DataGridProfil?.Items is System.ComponentModel.IEditableCollectionView vp && !vp.IsAddingNew && !vp.IsEditingItem) DataGridProfil.Items.Refresh();
                 CalculerStatsProfil();
             }
             else
@@ -1348,7 +1350,7 @@ namespace MiniVectorDraw
                     m.EpCorrigee = Math.Round(m.Epaisseur - m.Incertitude, 2);
                 }
 
-                if (DataGridMesuresFTUCirc != null) DataGridMesuresFTUCirc.Items.Refresh();
+                if (DataGridMesuresFTUCirc?.Items is System.ComponentModel.IEditableCollectionView vc && !vc.IsAddingNew && !vc.IsEditingItem) DataGridMesuresFTUCirc.Items.Refresh();
                 // The result boxes are refreshed from the newly corrected rows.
                 UpdateResultatsFTU();
             }
@@ -1600,8 +1602,8 @@ namespace MiniVectorDraw
                 }
             }
 
-            // On rafraîchit l'affichage
-            grid.Items.Refresh();
+            // On valide la ligne en cours d'édition avant de rafraîchir l'affichage (sinon Refresh lève une exception)
+            if (grid.CommitEdit(DataGridEditingUnit.Row, true)) grid.Items.Refresh();
         }
 
         // --- MENUS ---
