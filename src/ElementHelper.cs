@@ -351,14 +351,8 @@ namespace MiniVectorDraw
                 if (path.Data != null)
                 {
                     // Path geometry is in the element's own coordinates, so the Canvas position is
-                    // added afterwards. Only a TranslateTransform on the geometry is added on top
-                    // here.
+                    // added afterwards. Data.Bounds already includes the geometry's own Transform.
                     bounds = path.Data.Bounds;
-                    // Apply path transforms (e.g. TranslateTransform) relative to Canvas origin
-                    if (path.Data.Transform is TranslateTransform tt)
-                    {
-                        bounds.Offset(tt.X, tt.Y);
-                    }
                 }
                 if (!bounds.IsEmpty)
                 {

@@ -79,6 +79,8 @@ namespace MiniVectorDraw
                 // snapshot without notice.
                 if (clone != null)
                 {
+                    // On nettoie les effets visuels (Glow) de la sélection
+                    clone.Effect = null;
                     snapshot.Add(clone);
                 }
             }

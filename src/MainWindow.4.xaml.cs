@@ -258,11 +258,11 @@ public partial class MainWindow : Window
         Canvas.SetLeft(imgRect, double.IsNaN(left) ? 0 : left);
         Canvas.SetTop(imgRect, double.IsNaN(top) ? 0 : top);
         // The element gets its name and interaction handlers before joining the canvas, and
-        // SaveState runs after the add, so the recorded state already contains the image.
+        // SaveState runs before the add, so one undo removes the image.
         imgRect.Name = GenerateName("ImageRect");
         AttachEventsToElement(imgRect);
-        DrawingCanvas.Children.Add(imgRect);
         SaveState();
+        DrawingCanvas.Children.Add(imgRect);
         UpdateSelectionInfo();
     }
 
@@ -545,10 +545,10 @@ public partial class MainWindow : Window
                             Canvas.SetTop(imgRect, double.IsNaN(top) ? 0 : top);
                             imgRect.Name = GenerateName("ImageRect");
                             AttachEventsToElement(imgRect);
-                            DrawingCanvas.Children.Add(imgRect);
-                            // The undo state is recorded after the image is added; read or decode
+                            // The undo state is recorded before the image is added; read or decode
                             // errors show a message and add nothing.
                             SaveState();
+                            DrawingCanvas.Children.Add(imgRect);
                             UpdateSelectionInfo();
                         }
                     }

@@ -1127,6 +1127,7 @@ namespace MiniVectorDraw
                 else if (_selectedElement != null)
 
                     toDelete.Add(_selectedElement);
+                _multiSelectionList.Clear();
                 SelectElement(null); // Désélectionner d'abord
 
                 foreach (var element in toDelete)

@@ -326,8 +326,8 @@ namespace MiniVectorDraw
         /// Ends a Bezier drawing. The two end points and two control points are stored in the Tag
         /// in the order P1, P2, CP1, CP2, for quadratic and cubic curves alike, and then the
         /// geometry and those points are shifted so the path's bounds start at its Canvas position.
-        /// The drawing state is reset, mouse capture released and SaveState called even when the
-        /// current element is not a Path.
+        /// The drawing state is reset and mouse capture released even when the current element is
+        /// not a Path. The undo state was recorded at the first click.
         /// </summary>
         private void FinalizeBezier()
         {
@@ -359,7 +359,6 @@ namespace MiniVectorDraw
             {
                 DrawingCanvas.ReleaseMouseCapture();
             }
-            SaveState();
         }
 
         /// <summary>

@@ -215,14 +215,13 @@ namespace MiniVectorDraw
                 // LORSQUE L'ON CLIQUE DANS LE VIDE
                 if (e.Source == DrawingCanvas)
                 {
-                    this.SelectElement(null); // Efface le contour pointillé global instantanément
-
                     // Reset strict des effets graphiques de groupe
                     foreach (var item in _multiSelectionList)
                     {
                         item.Effect = null;
                     }
                     _multiSelectionList.Clear();
+                    this.SelectElement(null); // Efface le contour pointillé global instantanément
 
                     // Here _isDrawingActive means "rubber-band selection in progress": MouseMove
                     // sends it to UpdateSelectionRectangle and MouseUp to PerformZoneSelection.
@@ -710,13 +709,11 @@ namespace MiniVectorDraw
             this.AttachEventsToElement(finalShape);
             this.DrawingCanvas.Children.Add(finalShape);
             // Selection is queued on the dispatcher instead of called directly, so it runs after
-            // this method returns; SaveState below therefore records the state before the new
-            // shape is selected.
+            // this method returns. The undo state was recorded at the first click.
             System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 this.SelectElement(finalShape);
             }, System.Windows.Threading.DispatcherPriority.Render);
-            this.SaveState();
         }
     }
 }

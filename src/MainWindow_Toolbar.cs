@@ -5,7 +5,7 @@
  * are selected, it also rebuilds _globalSelectionBorder around their combined bounds and wires the
  * three mouse handlers to it. Those handlers share _lastDragPoint and _isDraggingActive: a press
  * starts a drag at a snapped point, each move shifts the elements and the frame by the snapped
- * delta, and a release ends the drag and saves state.
+ * delta, and a release ends the drag. State is saved at the press.
  */
 using System;
 using System.Text.RegularExpressions;
@@ -182,6 +182,8 @@ namespace MiniVectorDraw
                 return;
             }
 
+            // Recorded once per drag, before anything moves, so one undo puts the set back.
+            SaveState();
             // The drag origin is snapped too, so later deltas are differences between snapped
             // positions.
             _lastDragPoint = _gridManager.SnapToGrid(e.GetPosition(DrawingCanvas));
@@ -274,8 +276,6 @@ namespace MiniVectorDraw
             }
             catch { }
 
-            // Runs once per drag on release, not on every move step.
-            SaveState();
             UpdateSelectionInfo();
 
             e.Handled = true;
