@@ -32,15 +32,7 @@ namespace MiniVectorDraw
         {
             _adornedPath = adornedElement;
 
-            // Tag is expected to hold at least three points. If it holds anything else, the three
-            // points stay at (0,0), and the first geometry update replaces Tag with a fresh
-            // four-entry array.
-            if (_adornedPath.Tag is Point[] pts && pts.Length >= 3)
-            {
-                _p1 = pts[0];
-                _p2 = pts[1];
-                _p3 = pts[2];
-            }
+            ReadPoints();
 
             _ghostPath = CreateGhostPath();
 
@@ -55,6 +47,22 @@ namespace MiniVectorDraw
             _endThumb.DragDelta += (s, e) => HandlePointDrag(ref _p3, e);
 
             UpdateGeometry();
+            // OffsetElement décale les points du Tag : comme LineAdorner, l'adorner les relit après
+            // chaque mise en page, puis reconstruit l'arc et replace les poignées sur la forme.
+            _adornedPath.LayoutUpdated += (s, e) => { if (_adornedPath.Tag is Point[] pts && pts.Length >= 3 && pts[0] != _p1) { ReadPoints(); UpdateGeometry(); InvalidateArrange(); } };
+        }
+
+        private void ReadPoints()
+        {
+            // Tag is expected to hold at least three points. If it holds anything else, the three
+            // points stay at (0,0), and the first geometry update replaces Tag with a fresh
+            // four-entry array.
+            if (_adornedPath.Tag is Point[] pts && pts.Length >= 3)
+            {
+                _p1 = pts[0];
+                _p2 = pts[1];
+                _p3 = pts[2];
+            }
         }
 
         private void HandlePointDrag(ref Point pointToUpdate, DragDeltaEventArgs e)

@@ -42,17 +42,7 @@ namespace MiniVectorDraw
         {
             _adornedPath = adornedElement;
 
-            if (_adornedPath.Tag is Tags tags)
-            {
-                // Points are read by position: start, end and first control, then the second
-                // control only for a cubic with a fourth entry.
-                _isCubic = tags.Kind == "BezierCubic";
-                _p1 = tags.Points[0];
-                _p2 = tags.Points[1];
-                _cp1 = tags.Points[2];
-                if (_isCubic && tags.Points.Count > 3)
-                    _cp2 = tags.Points[3];
-            }
+            ReadPoints();
 
             _ghostPath = CreateGhostPath();
 
@@ -86,11 +76,29 @@ namespace MiniVectorDraw
             }
 
             UpdateGeometry();
+            // OffsetElement décale les points du Tags : comme LineAdorner, l'adorner les relit après
+            // chaque mise en page, puis reconstruit la courbe, ses guides et ses poignées sur la forme.
+            _adornedPath.LayoutUpdated += (s, e) => { if (_adornedPath.Tag is Tags t && t.Points[0] != _p1) { ReadPoints(); UpdateGeometry(); InvalidateArrange(); } };
         }
 
         #endregion Constructors
 
         #region Methods
+
+        private void ReadPoints()
+        {
+            if (_adornedPath.Tag is Tags tags)
+            {
+                // Points are read by position: start, end and first control, then the second
+                // control only for a cubic with a fourth entry.
+                _isCubic = tags.Kind == "BezierCubic";
+                _p1 = tags.Points[0];
+                _p2 = tags.Points[1];
+                _cp1 = tags.Points[2];
+                if (_isCubic && tags.Points.Count > 3)
+                    _cp2 = tags.Points[3];
+            }
+        }
 
         private void HandleDrag(ref Point pt, DragDeltaEventArgs e)
         {
