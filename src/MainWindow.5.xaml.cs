@@ -284,10 +284,12 @@ namespace MiniVectorDraw
                     // Endpoints are first taken back to DrawingCanvas space by adding the group
                     // origin. If the group was rotated, each endpoint is then turned about the
                     // group centre, which bakes the group's rotation into the line's coordinates.
+                    // La ligne garde son propre Canvas.Left/Top (cLeft/cTop) : le centre est donc
+                    // pris dans son repère, décalé d'autant.
                     if (groupAngle != 0)
                     {
-                        p1 = Maths.RotatePoint(p1, groupCenterX, groupCenterY, groupAngle);
-                        p2 = Maths.RotatePoint(p2, groupCenterX, groupCenterY, groupAngle);
+                        p1 = Maths.RotatePoint(p1, groupCenterX - cLeft, groupCenterY - cTop, groupAngle);
+                        p2 = Maths.RotatePoint(p2, groupCenterX - cLeft, groupCenterY - cTop, groupAngle);
                     }
 
                     line.X1 = p1.X;
