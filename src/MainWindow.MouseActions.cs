@@ -68,28 +68,7 @@ namespace MiniVectorDraw
 
                 // With an arrow at either end, the smooth curve and the arrowheads are merged into
                 // one GeometryGroup, which replaces the path's Data.
-                if (isStartArrow || isEndArrow)
-                {
-                    GeometryGroup combinedGeom = new GeometryGroup();
-                    combinedGeom.Children.Add(smoothPath.Data);
-
-                    // An arrowhead needs a direction taken from two points, so a stroke with fewer
-                    // than two points gets none; the start head sits on the first point and is
-                    // aimed from the second.
-                    if (isStartArrow && normPoints.Count > 1)
-                    {
-                        combinedGeom.Children.Add(PelleTraProvider.CreateArrowHead(normPoints[0], normPoints[1], p.StrokeThickness));
-                    }
-                    if (isEndArrow && normPoints.Count > 1)
-                    {
-                        // The end head sits on the last point and takes its direction from the
-                        // point before it.
-                        combinedGeom.Children.Add(PelleTraProvider.CreateArrowHead(normPoints.Last(), normPoints[normPoints.Count - 2], p.StrokeThickness));
-                    }
-
-                    if (combinedGeom.CanFreeze) combinedGeom.Freeze();
-                    smoothPath.Data = combinedGeom;
-                }
+                smoothPath.Data = PelleTraProvider.AddArrowHeads(smoothPath.Data, normPoints, isStartArrow, isEndArrow, p.StrokeThickness);
 
                 smoothPath.Stroke = freezeStroke;
                 smoothPath.StrokeThickness = p.StrokeThickness;

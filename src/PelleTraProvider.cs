@@ -295,6 +295,34 @@ namespace MiniVectorDraw
 			return g;
 		}
 
+		/// <summary>
+		/// Pointes de flèche d'une courbe lissée (FinalizeDrawing, SmoothPathAdorner) : sans pointe
+		/// demandée, la courbe est rendue telle quelle.
+		/// </summary>
+		public static Geometry AddArrowHeads(Geometry curve, PointCollection normPoints, bool isStartArrow, bool isEndArrow, double thickness)
+		{
+			if (!isStartArrow && !isEndArrow) return curve;
+			GeometryGroup combinedGeom = new GeometryGroup();
+			combinedGeom.Children.Add(curve);
+
+			// An arrowhead needs a direction taken from two points, so a stroke with fewer
+			// than two points gets none; the start head sits on the first point and is
+			// aimed from the second.
+			if (isStartArrow && normPoints.Count > 1)
+			{
+				combinedGeom.Children.Add(CreateArrowHead(normPoints[0], normPoints[1], thickness));
+			}
+			if (isEndArrow && normPoints.Count > 1)
+			{
+				// The end head sits on the last point and takes its direction from the
+				// point before it.
+				combinedGeom.Children.Add(CreateArrowHead(normPoints.Last(), normPoints[normPoints.Count - 2], thickness));
+			}
+
+			if (combinedGeom.CanFreeze) combinedGeom.Freeze();
+			return combinedGeom;
+		}
+
 
 		/// <summary>
 		/// Створення чистої геометрії для відрізка зі стрілками (без обертання Transform)
