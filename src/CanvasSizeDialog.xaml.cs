@@ -53,7 +53,7 @@ public partial class CanvasSizeDialog : Window
     /// </summary>
     private readonly Dictionary<string, Size> _presets = new()
     {
-        { "A5", new Size(842, 595) },
+        { "A5", new Size(794, 559) },
         { "A4", new Size(1123, 794) },
         { "A3", new Size(1587, 1123) },
         { "A2", new Size(2245, 1587) },

@@ -489,13 +489,17 @@ namespace MiniVectorDraw
             try
             {
                 List<FrameworkElement> elements = new();
-                // The extension test ignores case; anything that does not end in .mvdx is read as
-                // SVG.
+                // The extension test ignores case; a .vsdx is read through VsdxService, as the drop
+                // does, and anything else that does not end in .mvdx is read as SVG.
                 bool isMvdx = filePath.EndsWith(".mvdx", StringComparison.OrdinalIgnoreCase);
 
                 if (isMvdx)
                 {
                     elements = MvdxService.Load(filePath, out _);
+                }
+                else if (filePath.EndsWith(".vsdx", StringComparison.OrdinalIgnoreCase))
+                {
+                    elements = VsdxService.Load(filePath);
                 }
                 else
                 {

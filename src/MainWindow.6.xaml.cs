@@ -36,7 +36,7 @@ namespace MiniVectorDraw
         
         /// <summary>
         /// Element currently selected on the canvas; the font button only treats it as a target
-        /// when it is a TextBlock.
+        /// when it is a TextBlock or a Border around one.
         /// </summary>
         private FrameworkElement _selectedElement; 
         /// <summary>
@@ -215,8 +215,8 @@ namespace MiniVectorDraw
             else return;
 
             // An arrow on either end needs a Path. A Line is replaced by a new Path at the same
-            // child index, so the stacking order is kept, and the new Path gets its events
-            // attached and is selected.
+            // child index with its Left/Top, rotation, Name and Z-index, so it stays in place, and
+            // the new Path gets its events attached and is selected.
             if (p.StartCapTag == "Arrow" || p.EndCapTag == "Arrow")
             {
                 Path pArr;
@@ -226,7 +226,8 @@ namespace MiniVectorDraw
                 {
                     // The new Path's Tag keeps both endpoints, so a later call reaches the Point[]
                     // branch again.
-                    pArr = new Path { Tag = new Point[] { p1, p2 } };
+                    pArr = new Path { Tag = new Point[] { p1, p2 }, Name = element.Name, RenderTransform = element.RenderTransform, RenderTransformOrigin = element.RenderTransformOrigin };
+                    Canvas.SetLeft(pArr, Canvas.GetLeft(element)); Canvas.SetTop(pArr, Canvas.GetTop(element)); Panel.SetZIndex(pArr, Panel.GetZIndex(element));
                     int idxArr = DrawingCanvas.Children.IndexOf(element);
                     DrawingCanvas.Children.RemoveAt(idxArr);
                     DrawingCanvas.Children.Insert(idxArr, pArr);
@@ -259,8 +260,10 @@ namespace MiniVectorDraw
                         X1 = p1.X,
                         Y1 = p1.Y,
                         X2 = p2.X,
-                        Y2 = p2.Y
+                        Y2 = p2.Y,
+                        Name = element.Name, RenderTransform = element.RenderTransform, RenderTransformOrigin = element.RenderTransformOrigin
                     };
+                    Canvas.SetLeft(newLine, Canvas.GetLeft(element)); Canvas.SetTop(newLine, Canvas.GetTop(element)); Panel.SetZIndex(newLine, Panel.GetZIndex(element));
                     int idx = DrawingCanvas.Children.IndexOf(element);
                     DrawingCanvas.Children.RemoveAt(idx);
                     DrawingCanvas.Children.Insert(idx, newLine);
@@ -344,7 +347,8 @@ namespace MiniVectorDraw
                 FinalizeTextCreation();
             }
 
-            TextBlock? targetText = _selectedElement as TextBlock;
+            FrameworkElement selectedText = _selectedElement;
+            TextBlock? targetText = GetTargetTextBlock(_selectedElement);
 
             FontFamily fam;
             double size;
@@ -417,7 +421,7 @@ namespace MiniVectorDraw
                     DrawingCanvas.Focus();
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        SelectElement(targetText);
+                        SelectElement(selectedText);
                     }));
                 }
             }

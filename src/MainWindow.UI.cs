@@ -733,15 +733,16 @@ if (_selectedElement is Shape s)
 	if (_currentFillBrush.Color.A == 0) s.Fill = null;
 	else s.Fill = _currentFillBrush;
 }
-else if (_selectedElement is TextBlock tb)
+else if (GetTargetTextBlock(_selectedElement) is TextBlock tb)
 {
 tb.Foreground = _currentStrokeBrush;
 // Text uses the stroke brush as its foreground and the fill brush as its background, with the same
-// transparent-to-null rule.
+// transparent-to-null rule; a Border wrapper carries that background itself, as the SVG import does.
 if (_currentFillBrush.Color.A == 0)
 	tb.Background = null;
 else
 	tb.Background = _currentFillBrush;
+if (_selectedElement is Border bd) { bd.Background = tb.Background ?? Brushes.Transparent; tb.Background = null; }
 tb.FontFamily = _currentFontFamily;
 tb.FontSize = _currentFontSize;
 tb.FontWeight = _currentFontWeight;

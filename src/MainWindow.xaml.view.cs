@@ -66,6 +66,9 @@ namespace MiniVectorDraw
             // values can reach the file because SaveConfig allows named floating-point literals.
             if (!double.IsNaN(settings.WindowLeft) && !double.IsInfinity(settings.WindowLeft)) Left = settings.WindowLeft;
             if (!double.IsNaN(settings.WindowTop) && !double.IsInfinity(settings.WindowTop)) Top = settings.WindowTop;
+            // A restored position overrides the XAML's CenterScreen, which WPF would otherwise apply
+            // over it; with none (first start), the window still opens centred.
+            if (!double.IsNaN(Left) && !double.IsNaN(Top)) WindowStartupLocation = WindowStartupLocation.Manual;
             // Width and height must also exceed 100 to be applied.
             if (!double.IsNaN(settings.WindowWidth) && !double.IsInfinity(settings.WindowWidth) && settings.WindowWidth > 100) Width = settings.WindowWidth;
             if (!double.IsNaN(settings.WindowHeight) && !double.IsInfinity(settings.WindowHeight) && settings.WindowHeight > 100) Height = settings.WindowHeight;

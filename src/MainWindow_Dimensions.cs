@@ -496,12 +496,13 @@ namespace MiniVectorDraw
                 cm.IsOpen = false;
             }
 
-            // The callback writes the new multiplier and text-scaling flag back into the window
-            // and marks the document as modified.
+            // The callback writes the new multiplier and text-scaling flag back into the window,
+            // restyles the dimensions on the canvas and marks the document as modified.
             DimensionSettingsWindow settingsWin = new DimensionSettingsWindow(_dimensionStrokeMultiplier, _dimensionScaleText, (newVal, newScaleText) =>
             {
                 _dimensionStrokeMultiplier = newVal;
                 _dimensionScaleText = newScaleText;
+                foreach (UIElement child in DrawingCanvas.Children) if (child is Canvas dim && IsDimension(dim.Tag)) ApplyStyleToDimension(dim);
                 _isModified = true;
             })
             {
@@ -510,8 +511,7 @@ namespace MiniVectorDraw
             };
 
             settingsWin.ShowDialog();
-            // Runs whether or not the dialog applied anything; existing dimensions are only
-            // restyled through ApplyStyleToDimension.
+            // Runs whether or not the dialog applied anything.
             SaveConfig();
         }
 
