@@ -1129,7 +1129,6 @@ namespace MiniVectorDraw
                 else if (_selectedElement != null)
 
                     toDelete.Add(_selectedElement);
-                _multiSelectionList.Clear();
                 SelectElement(null); // Désélectionner d'abord
 
                 foreach (var element in toDelete)

@@ -525,8 +525,7 @@ private void PerformZoneSelection()
 // removes that rectangle.
 if (_selectionRectVisuel == null) return;
 Rect zone = new Rect(Canvas.GetLeft(_selectionRectVisuel), Canvas.GetTop(_selectionRectVisuel), _selectionRectVisuel.Width, _selectionRectVisuel.Height);
-// Clearing first removes the old adorners and glows. The list is then emptied explicitly, because
-// a null selection does not clear it.
+// Clearing first removes the old adorners, glows and multi-selection.
 SelectElement(null);
 _multiSelectionList.Clear();
 
@@ -591,7 +590,7 @@ FinalizeSelectionUi();
 
 /// <summary>
 /// Adorners are always removed from the previously adorned element. The multi-selection is kept
-/// when Ctrl is held, or when clearing to null.
+/// when Ctrl is held; clearing to null drops it in ResetSelectionUi.
 /// </summary>
 private void HandleSelectionClearing(FrameworkElement newElement)
 {
@@ -693,12 +692,14 @@ UpdateSelectionInfo();
 }
 
 /// <summary>
-/// Resets the rotation box and removes the glows without clearing `_multiSelectionList`.
+/// Resets the rotation box, removes the glows and clears `_multiSelectionList`.
 /// </summary>
 private void ResetSelectionUi()
 {
 if (TxtRotationInput != null) TxtRotationInput.Text = "0";
 foreach (var el in _multiSelectionList) el.Effect = null;
+// Plus rien n'est sélectionné : le cadre pointillé global part avec la liste (RefreshToolbarUi).
+_multiSelectionList.Clear();
 UpdateInspectorFromSelection();
 UpdateSelectionInfo();
 RefreshToolbarUi();

@@ -215,13 +215,14 @@ namespace MiniVectorDraw
                 // LORSQUE L'ON CLIQUE DANS LE VIDE
                 if (e.Source == DrawingCanvas)
                 {
+                    this.SelectElement(null); // Efface le contour pointillé global instantanément
+
                     // Reset strict des effets graphiques de groupe
                     foreach (var item in _multiSelectionList)
                     {
                         item.Effect = null;
                     }
                     _multiSelectionList.Clear();
-                    this.SelectElement(null); // Efface le contour pointillé global instantanément
 
                     // Here _isDrawingActive means "rubber-band selection in progress": MouseMove
                     // sends it to UpdateSelectionRectangle and MouseUp to PerformZoneSelection.

@@ -300,8 +300,6 @@ namespace MiniVectorDraw
         /// </summary>
         private void BtnUndo_Click(object sender, RoutedEventArgs e)
         {
-            foreach (var el in _multiSelectionList) el.Effect = null;
-            _multiSelectionList.Clear();
             SelectElement(null);
             var restoredPaths = _historyManager.Undo(DrawingCanvas);
             // A null result means there was no state to return to, and the canvas is left
@@ -317,8 +315,6 @@ namespace MiniVectorDraw
         /// </summary>
         private void BtnRedo_Click(object sender, RoutedEventArgs e)
         {
-            foreach (var el in _multiSelectionList) el.Effect = null;
-            _multiSelectionList.Clear();
             SelectElement(null);
             var restoredPaths = _historyManager.Redo(DrawingCanvas);
             if (restoredPaths != null)

@@ -556,7 +556,7 @@ namespace MiniVectorDraw
 
             if (group.Children[5] is TextBlock textLabel)
             {
-                // With text scaling on, a multiplier of 1.5 gives a 15% larger stroke and an
+                // With text scaling on, a multiplier of 1.5 gives a 50% larger stroke and an
                 // 18-point label; with it off, the label stays at 12.
                 if (_dimensionScaleText)
                 {
