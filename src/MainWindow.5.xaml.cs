@@ -1051,8 +1051,6 @@ namespace MiniVectorDraw
             // BACKGROUND-tagged items.
             SelectElement(null);
 
-            _multiSelectionList.Clear();
-
 
 
             foreach (UIElement child in DrawingCanvas.Children)

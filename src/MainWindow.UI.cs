@@ -527,7 +527,6 @@ if (_selectionRectVisuel == null) return;
 Rect zone = new Rect(Canvas.GetLeft(_selectionRectVisuel), Canvas.GetTop(_selectionRectVisuel), _selectionRectVisuel.Width, _selectionRectVisuel.Height);
 // Clearing first removes the old adorners, glows and multi-selection.
 SelectElement(null);
-_multiSelectionList.Clear();
 
 foreach (var child in DrawingCanvas.Children)
 {

@@ -215,14 +215,7 @@ namespace MiniVectorDraw
                 // LORSQUE L'ON CLIQUE DANS LE VIDE
                 if (e.Source == DrawingCanvas)
                 {
-                    this.SelectElement(null); // Efface le contour pointillé global instantanément
-
-                    // Reset strict des effets graphiques de groupe
-                    foreach (var item in _multiSelectionList)
-                    {
-                        item.Effect = null;
-                    }
-                    _multiSelectionList.Clear();
+                    this.SelectElement(null); // Efface le contour pointillé global, les lueurs et la sélection multiple
 
                     // Here _isDrawingActive means "rubber-band selection in progress": MouseMove
                     // sends it to UpdateSelectionRectangle and MouseUp to PerformZoneSelection.

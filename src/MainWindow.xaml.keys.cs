@@ -260,10 +260,9 @@ namespace MiniVectorDraw
         /// </summary>
         private void PasteElement()
         {
+            // SelectElement(null) empties the list, so the new selection holds only the pasted
+            // elements.
             SelectElement(null);
-            // The list is cleared explicitly after SelectElement(null), so the new selection holds
-            // only the pasted elements.
-            _multiSelectionList.Clear();
 
             foreach (var item in _internalClipboardList)
             {
