@@ -177,6 +177,7 @@ namespace MiniVectorDraw
             if (fe is System.Windows.Shapes.Shape s && s.RenderedGeometry != null)
             {
                 Rect bounds = s.RenderedGeometry.Bounds;
+                if (bounds.IsEmpty) return Rect.Empty;
                 double sw = s.StrokeThickness / 2.0;
                 bounds.Inflate(sw, sw);
 
