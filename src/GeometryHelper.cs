@@ -62,8 +62,8 @@ namespace MiniVectorDraw
         /// <summary>
         /// Returns corners in the order top-left, top-right, bottom-right, bottom-left. A Canvas
         /// whose Tag text starts with "Cotation" is measured as the axis-aligned envelope of its
-        /// children, with no rotation applied. Every other element's box is turned about its own
-        /// center.
+        /// children, with no rotation applied. Every other element's box is turned about the pivot
+        /// ApplyRotation uses.
         /// </summary>
         public static Point[] GetRotatedElementCorners(FrameworkElement element)
         {
@@ -173,8 +173,10 @@ namespace MiniVectorDraw
 
             // Worked example: Canvas.Left 100, Canvas.Top 50, width 40 and height 20 give center
             // (120,60). This is the same pivot ApplyRotation sets at half the size in element
-            // space.
-            Point center = new Point(left + w2 / 2, top + h2 / 2);
+            // space; a Line uses its endpoints' midpoint instead.
+            Point center = element is Line rotLine
+                ? new Point(left + (rotLine.X1 + rotLine.X2) / 2, top + (rotLine.Y1 + rotLine.Y2) / 2)
+                : new Point(left + w2 / 2, top + h2 / 2);
             Point[] corners = {
                 new Point(left, top),
                 new Point(left + w2, top),
