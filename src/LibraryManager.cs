@@ -440,7 +440,12 @@ namespace MiniVectorDraw
 
                     _previewCanvas.Children.Add(innerCanvas);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _previewCanvas.Children.Clear();
+                    _previewCanvas.Tag = null;
+                    MessageBox.Show("Erreur : " + ex.Message);
+                }
             }
         }
 
