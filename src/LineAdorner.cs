@@ -7,6 +7,7 @@
  * and _p2 follow the shape's current state. Locking blocks both kinds of drag and hides the
  * endpoint thumbs.
  */
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -214,9 +215,9 @@ public class LineAdorner : BaseAdorner
         Point localStart;
         Point localEnd;
 
-        // The dragged end is identified by comparing its value with _p1, so the moved point lands
-        // on the X1/Y1 side only when it was the first endpoint.
-        if (targetPoint == _p1)
+        // The dragged end is identified by whether targetPoint refers to the _p1 field, so the
+        // moved point lands on the X1/Y1 side only when it was the first endpoint.
+        if (Unsafe.AreSame(ref targetPoint, ref _p1))
         {
             localStart = new Point(movingCanvas.X - left + pad, movingCanvas.Y - top + pad);
             localEnd = new Point(fixedCanvas.X - left + pad, fixedCanvas.Y - top + pad);
