@@ -203,16 +203,24 @@ public partial class MainWindow : Window
         }
 
         var bitmap = new BitmapImage();
-        using (var ms = new MemoryStream(imgBytes))
+        try
         {
-            bitmap.BeginInit();
-            // OnLoad decodes all pixels during EndInit, so the stream can be disposed when the
-            // using block ends. Freezing makes the bitmap immutable and shareable.
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.StreamSource = ms;
-            bitmap.EndInit();
+            using (var ms = new MemoryStream(imgBytes))
+            {
+                bitmap.BeginInit();
+                // OnLoad decodes all pixels during EndInit, so the stream can be disposed when the
+                // using block ends. Freezing makes the bitmap immutable and shareable.
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = ms;
+                bitmap.EndInit();
+            }
+            if (bitmap.CanFreeze) bitmap.Freeze();
         }
-        if (bitmap.CanFreeze) bitmap.Freeze();
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Erreur image : {ex.Message}");
+            return;
+        }
 
         // A bitmap with no pixels in either dimension is ignored without a message; this also
         // prevents dividing by a zero height below.
