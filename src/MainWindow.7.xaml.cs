@@ -261,8 +261,10 @@ public partial class MainWindow : Window
 
         double baseWidth = bounds.Width;
         double baseHeight = bounds.Height;
-        // A flat shape with zero height is treated as height 1 to avoid dividing by zero.
+        // A flat shape with zero height or width is treated as 1 on that side to avoid dividing by
+        // zero.
         if (baseHeight == 0) baseHeight = 1;
+        if (baseWidth == 0) baseWidth = 1;
         // For example, bounds of 200 by 100 give ratio 2, and a click at dx 100, dy 0 gives
         // radiusY = sqrt(10000/4 + 0) = 50 and radiusX = 100, which puts the click on the ellipse.
         double ratio = baseWidth / baseHeight;
