@@ -640,6 +640,7 @@ namespace MiniVectorDraw
                 _currentDashArray = result.DashArray;
                 _currentStartCapTag = result.StartCapTag;
                 _currentEndCapTag = result.EndCapTag;
+                _currentSmoothingTolerance = result.Smoothing;
 
                 if (_selectedElement != null)
                 {
