@@ -402,8 +402,8 @@ namespace MiniVectorDraw
 
             if (_isDrawingActive && _currentDrawingElement != null)
             {
-                Point endPoint = e.GetPosition(this.DrawingCanvas);
-                // The end point is raw while the start was snapped. A click without movement gives
+                Point endPoint = _gridManager.SnapToGrid(e.GetPosition(this.DrawingCanvas));
+                // The end point is snapped like the start. A click without movement gives
                 // a distance near 0, below MIN_DRAG_DISTANCE, so the empty shape is removed and
                 // FinalizeDrawing is never called.
                 if (Maths.GetDistance(_startDragPoint, endPoint) < MIN_DRAG_DISTANCE)
