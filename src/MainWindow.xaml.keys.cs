@@ -194,9 +194,9 @@ namespace MiniVectorDraw
                 }
                 else if (e.Key == Key.C)
                 {
-                    // Copy runs only when _selectedElement is set. In that case a non-empty
+                    // Copy runs when _selectedElement is set or _multiSelectionList is filled. A non-empty
                     // _multiSelectionList takes precedence over the single element.
-                    if (_selectedElement != null)
+                    if (_selectedElement != null || _multiSelectionList.Count > 0)
                     {
                         var elementsToCopy = new List<FrameworkElement>();
                         if (_multiSelectionList.Count > 0)
