@@ -143,10 +143,14 @@ namespace MiniVectorDraw
 
 			// Малюємо через p2 до p3 (дуга як 2 сегменти)
 			// Draw through p2 to p3 (arc as 2 segments)
-			fArc.Segments.Add(new ArcSegment(p2, new Size(r, r), 0, false, sweep, true));
+			// A sub-arc is large when the third point and the centre lie on opposite sides of its chord.
+			static double Side(Point a, Point b, Point q) => (b.X - a.X) * (q.Y - a.Y) - (b.Y - a.Y) * (q.X - a.X);
+			bool large1 = Side(p1, p2, p3) * Side(p1, p2, centerPt) < 0;
+			bool large2 = Side(p2, p3, p1) * Side(p2, p3, centerPt) < 0;
+			fArc.Segments.Add(new ArcSegment(p2, new Size(r, r), 0, large1, sweep, true));
 			// The arc is drawn as p1 to p2, then p2 to p3, each with radius r, no rotation,
-			// isLargeArc false and the shared sweep.
-			fArc.Segments.Add(new ArcSegment(p3, new Size(r, r), 0, false, sweep, true));
+			// its own isLargeArc flag and the shared sweep.
+			fArc.Segments.Add(new ArcSegment(p3, new Size(r, r), 0, large2, sweep, true));
 
 			arcGeo.Figures.Add(fArc);
 			group.Children.Add(arcGeo);
