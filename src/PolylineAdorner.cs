@@ -72,6 +72,7 @@ public class PolylineAdorner : BaseAdorner
         _ghostPath.MouseLeftButtonDown += GhostPath_MouseLeftButtonDown;
         _ghostPath.MouseMove += GhostPath_MouseMove;
         _ghostPath.MouseLeftButtonUp += GhostPath_MouseLeftButtonUp;
+        _ghostPath.LostMouseCapture += (s, e) => _isDraggingShape = false;
         
         BuildPointsVisuals();
         
@@ -278,7 +279,7 @@ public class PolylineAdorner : BaseAdorner
         {
             base.OnMouseMove(e);
             // Hints are skipped when the shape is locked, when hints are off, or when the pointer
-            // is over a vertex or the anchor handle; otherwise the add-point hint shows within 10
+            // is over a vertex or the anchor handle; otherwise the add-point hint shows within 5
             // units of an edge.
             if (BaseAdorner.GetIsLocked(_selectedShape) || !IsTooltipVisible || _isHoveringThumb || _anchorHandle.IsMouseOver) return;
             var mousePos = e.GetPosition(this);
@@ -389,7 +390,7 @@ public class PolylineAdorner : BaseAdorner
             var pB = _selectedShape.TranslatePoint(_points[(i + 1) % n], this);
             
             var (dist, _) = GetDistanceToSegment(mousePos, pA, pB);
-            if (dist < 10) return true;
+            if (dist < 5) return true;
         }
         return false;
     }
