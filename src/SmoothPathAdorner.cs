@@ -85,6 +85,7 @@ namespace MiniVectorDraw
             _ghostPath.MouseLeftButtonDown += GhostPath_MouseLeftButtonDown;
             _ghostPath.MouseMove += GhostPath_MouseMove;
             _ghostPath.MouseLeftButtonUp += GhostPath_MouseLeftButtonUp;
+            _ghostPath.LostMouseCapture += GhostPath_LostMouseCapture;
 
             #endregion
 
@@ -112,6 +113,12 @@ namespace MiniVectorDraw
             _ghostPath.MouseLeftButtonDown -= GhostPath_MouseLeftButtonDown;
             _ghostPath.MouseMove -= GhostPath_MouseMove;
             _ghostPath.MouseLeftButtonUp -= GhostPath_MouseLeftButtonUp;
+            _ghostPath.LostMouseCapture -= GhostPath_LostMouseCapture;
+        }
+
+        private void GhostPath_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            _isDraggingShape = false;
         }
 
         private void BuildPointsVisuals()
