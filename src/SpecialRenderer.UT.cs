@@ -211,6 +211,15 @@ namespace MiniVectorDraw
             if (diffLayer != null)
             {
                 if (trad.Visuel.Parent is Panel p) p.Children.Remove(diffLayer);
+                foreach (var el in diffLayer.Children.OfType<Ellipse>())
+                {
+                    el.BeginAnimation(UIElement.OpacityProperty, null);
+                    if (el.RenderTransform is ScaleTransform rt)
+                    {
+                        rt.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                        rt.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                    }
+                }
                 trad.Visuel.Tag = null; 
             }
 
