@@ -32,6 +32,9 @@ namespace MiniVectorDraw
         private static ToolTip _actionToolTip;
         private static TextBlock _actionToolTipText;
 
+        // Set by TryCopyGeometryToClipboard: true only when the geometry text reached the clipboard.
+        private static bool _geometryCopied;
+
         // Acces global
         public static bool IsDebugModeEnabled { get; set; } = false;
 
@@ -295,14 +298,14 @@ namespace MiniVectorDraw
                     // At most the first 10 points are listed, with one decimal each; Trim then
                     // drops the trailing newline before the row is added.
                     for (int i = 0; i < Math.Min(points.Count, 10); i++) sample += $"[{i}] {points[i].X:F1}; {points[i].Y:F1}\n";
-                    if (points.Count > 10) sample += "... (Liste complète copiée)";
+                    if (points.Count > 10) sample += _geometryCopied ? "... (Liste complète copiée)" : "...";
                     AddRow("Aperçu", sample.Trim(), Brushes.DarkSlateGray, null, grid, ref currentRow);
-                    AddRow("Action", "📋 Liste complète copiée !", Brushes.Green, null, grid, ref currentRow);
+                    AddRow("Action", _geometryCopied ? "📋 Liste complète copiée !" : "⚠️ Copie impossible (presse-papiers indisponible)", _geometryCopied ? Brushes.Green : Brushes.Red, null, grid, ref currentRow);
                 }
                 else if (pathStr != null)
                 {
                     AddRow("Path Data", pathStr, Brushes.DarkSlateGray, "Syntaxe SVG (M L Z...)", grid, ref currentRow);
-                    AddRow("Action", "📋 Data copié !", Brushes.Green, null, grid, ref currentRow);
+                    AddRow("Action", _geometryCopied ? "📋 Data copié !" : "⚠️ Copie impossible (presse-papiers indisponible)", _geometryCopied ? Brushes.Green : Brushes.Red, null, grid, ref currentRow);
                 }
             }
 
@@ -357,6 +360,7 @@ namespace MiniVectorDraw
         {
             // Clipboard.SetText can throw when another process holds the clipboard; the catch
             // keeps such a failure from breaking the debug click.
+            _geometryCopied = false;
             try
             {
                 string result = null;
@@ -371,6 +375,7 @@ namespace MiniVectorDraw
                 if (!string.IsNullOrEmpty(result))
                 {
                     Clipboard.SetText(result);
+                    _geometryCopied = true;
                 }
             }
             catch (Exception) { }
