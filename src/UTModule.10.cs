@@ -430,10 +430,11 @@ public partial class UTModule
         // 1. Nettoyage des anciens défauts
         foreach (DefautPhysique d in _defautsActifs)
         {
-            // Only Visuel is removed here; any beam line stored in FaisceauVisuel is left on the
-            // canvas.
+            // Both Visuel and any beam line stored in FaisceauVisuel are removed from the canvas.
             if (d.Visuel != null)
                 _context.DrawingCanvas.Children.Remove(d.Visuel);
+            if (d.FaisceauVisuel != null)
+                _context.DrawingCanvas.Children.Remove(d.FaisceauVisuel);
         }
         _defautsActifs.Clear();
 
