@@ -155,6 +155,7 @@ namespace MiniVectorDraw
                 if (nouveauTrad.FaisceauRayleigh != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauRayleigh);
                 if (nouveauTrad.AScanContainer != null) pv.Canvas.Children.Remove(nouveauTrad.AScanContainer);
                 if (nouveauTrad.USUnitContainer != null) pv.Canvas.Children.Remove(nouveauTrad.USUnitContainer);
+                pv.RompreLiaisonTandem(nouveauTrad);
                 pv._listeTraducteurs.Remove(nouveauTrad);
                 if (nouveauTrad.PSTooltip != null) pv.Canvas.Children.Remove(nouveauTrad.PSTooltip);
             }
@@ -464,12 +465,17 @@ namespace MiniVectorDraw
                     }
                     else
                     {
-                        // With the transmitted beam hidden, the end marker and the diffraction
-                        // layer kept in Visuel.Tag are hidden as well.
+                        // With the transmitted beam hidden, the end marker, the diffraction
+                        // layer kept in Visuel.Tag and the beam overlays are hidden as well.
                         faisceau.Visibility = Visibility.Collapsed;
                         pointDefaut.Visibility = Visibility.Collapsed;
                         var tubeBox = nouveauTrad.Visuel.Tag as Canvas;
                         if (tubeBox != null) tubeBox.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.FaisceauDiv1 != null) nouveauTrad.FaisceauDiv1.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.FaisceauDiv2 != null) nouveauTrad.FaisceauDiv2.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.FaisceauConversion != null) nouveauTrad.FaisceauConversion.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.HHasConversionLabel != null) nouveauTrad.HHasConversionLabel.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.FaisceauRayleigh != null) nouveauTrad.FaisceauRayleigh.Visibility = Visibility.Collapsed;
                     }
 
                     string rTxt = "a: --";
@@ -550,6 +556,9 @@ namespace MiniVectorDraw
                 {
                     if (contexte.pv._traducteurSourceEnAttente != contexte.nouveauTrad) // Clic sur soi-même, on ignore
                     {
+                        contexte.pv.RompreLiaisonTandem(contexte.pv._traducteurSourceEnAttente);
+                        contexte.pv.RompreLiaisonTandem(contexte.nouveauTrad);
+
                         // Création du lien
                         contexte.pv._traducteurSourceEnAttente.PartenaireTandem = contexte.nouveauTrad;
                         // Each probe's PartenaireTandem points at the other, so the pairing goes
