@@ -26,6 +26,8 @@ namespace MiniVectorDraw
 {
     public partial class UTModule
     {
+        private MouseButtonEventHandler _profilCanvasClickHandler;
+
         /// <summary>
         /// Rebuilds the whole editable profile from scratch on each call. Each handle gets its own
         /// closure state for dragging, and every shape shares the same two PointCollections.
@@ -483,7 +485,8 @@ namespace MiniVectorDraw
                 // which would otherwise hide the handles it just showed. An armed probe placement
                 // leaves the click to the canvas.
                 surfacePolyline.MouseLeftButtonDown += (s, e) => { if (_enModePosePalpeur) return; foreach (var h in handleDefinitions) if (h.VisualElement != null) h.VisualElement.Visibility = Visibility.Visible; e.Handled = true; };
-                Canvas.MouseLeftButtonDown += (s, e) => {
+                if (_profilCanvasClickHandler != null) Canvas.MouseLeftButtonDown -= _profilCanvasClickHandler;
+                _profilCanvasClickHandler = (s, e) => {
                     foreach (var h in handleDefinitions) if (h.VisualElement != null) h.VisualElement.Visibility = Visibility.Hidden;
                     var gList = new List<UIElement>();
                     // Guides are gathered into a separate list first, because removing items from
@@ -491,6 +494,7 @@ namespace MiniVectorDraw
                     foreach (var child in Canvas.Children) if (child is Line gLine && gLine.Tag as string == "ProfilGuide") gList.Add(gLine);
                     foreach (var gObj in gList) Canvas.Children.Remove(gObj);
                 };
+                Canvas.MouseLeftButtonDown += _profilCanvasClickHandler;
             }
 
             // Génération des BrisureRect au départ (Premier et Dernier point)
