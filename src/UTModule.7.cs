@@ -19,6 +19,11 @@ namespace MiniVectorDraw;
 
 public partial class UTModule
 {
+    private HandleDef _petitaPositionHandle;
+    private Action<Point> _petitaPositionHandler;
+    private HandleDef _vPositionHandle;
+    private Action<Point> _vPositionHandler;
+
     // ===========================================================================
     // 2. METHODE PETITA (LIAISON TERMINALE)
     // ===========================================================================
@@ -27,6 +32,8 @@ public partial class UTModule
         // Removes every existing Petita stem, arrow and label from the Canvas and clears their
         // references, on all handles and not only the target, so the marker appears on only one
         // point after this call.
+        if (_petitaPositionHandle != null) _petitaPositionHandle.OnPositionChanged -= _petitaPositionHandler;
+
         foreach (var h in allHandles)
         {
             if (h.Petita_Line != null)
@@ -175,7 +182,9 @@ public partial class UTModule
         updateGeometry(p);
         // Each move recomputes everything from the new point; dir keeps the side chosen at
         // creation even if the point is dragged across the axis.
-        targetDef.OnPositionChanged += newPos => updateGeometry(newPos);
+        _petitaPositionHandler = newPos => updateGeometry(newPos);
+        _petitaPositionHandle = targetDef;
+        targetDef.OnPositionChanged += _petitaPositionHandler;
 
         // ActiverModeStagiaire is called with a point 160 units above the target, after the marker
         // is drawn.
@@ -311,7 +320,9 @@ public partial class UTModule
         // =========================================================================
         // 4. MISE A JOUR DES POSITIONS (MOUVEMENT DRAG)
         // =========================================================================
-        targetDef.OnPositionChanged += newPos =>
+        if (_vPositionHandle != null) _vPositionHandle.OnPositionChanged -= _vPositionHandler;
+
+        _vPositionHandler = newPos =>
         {
             // The stem's base follows the dragged point and keeps its 80-unit height.
             tige.X1 = newPos.X;
@@ -334,6 +345,8 @@ public partial class UTModule
             // is once at creation below.
             MettreAJourDistanceV(allHandles);
         };
+        _vPositionHandle = targetDef;
+        targetDef.OnPositionChanged += _vPositionHandler;
 
         MettreAJourDistanceV(allHandles);
     }
