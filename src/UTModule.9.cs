@@ -318,6 +318,7 @@ namespace MiniVectorDraw
 
                 if (targetX >= minX && targetX <= maxX)
                 {
+                    if (p2.X == p1.X) return new System.Windows.Point(targetX, p1.Y);
                     double slope = (p2.Y - p1.Y) / (p2.X - p1.X);
                     return new System.Windows.Point(targetX, p1.Y + slope * (targetX - p1.X));
                 }
