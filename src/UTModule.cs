@@ -202,14 +202,17 @@ namespace MiniVectorDraw
                 // present.
                 if (!screenCanvas.Children.Contains(trad.DacVisualCurve))
                 {
+                    (VisualTreeHelper.GetParent(trad.DacVisualCurve) as Panel)?.Children.Remove(trad.DacVisualCurve);
                     screenCanvas.Children.Add(trad.DacVisualCurve);
                 }
                 if (trad.DacCurveMinus6dB != null && !screenCanvas.Children.Contains(trad.DacCurveMinus6dB))
                 {
+                    (VisualTreeHelper.GetParent(trad.DacCurveMinus6dB) as Panel)?.Children.Remove(trad.DacCurveMinus6dB);
                     screenCanvas.Children.Add(trad.DacCurveMinus6dB);
                 }
                 if (trad.DacCurveMinus12dB != null && !screenCanvas.Children.Contains(trad.DacCurveMinus12dB))
                 {
+                    (VisualTreeHelper.GetParent(trad.DacCurveMinus12dB) as Panel)?.Children.Remove(trad.DacCurveMinus12dB);
                     screenCanvas.Children.Add(trad.DacCurveMinus12dB);
                 }
                 // The curves are positioned with the same 230 × 200 view as the gate, so both line
