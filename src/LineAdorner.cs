@@ -41,6 +41,7 @@ public class LineAdorner : BaseAdorner
         _ghostPath.MouseLeftButtonDown += GhostPath_MouseLeftButtonDown;
         _ghostPath.MouseLeftButtonUp += GhostPath_MouseLeftButtonUp;
         _ghostPath.MouseMove += GhostPath_MouseMove;
+        _ghostPath.LostMouseCapture += (s, e) => _isMovingElement = false;
 
         _startThumb = CreateThumb(Cursors.Cross, ColorStart);
         _endThumb = CreateThumb(Cursors.Cross, ColorEnd);
