@@ -21,6 +21,8 @@ namespace MiniVectorDraw
 {
     public partial class UTModule
     {
+        private MouseButtonEventHandler _profilLongitudinalClickHandler;
+
         // --- FONCTION PRINCIPALE ---
         public void DrawProfilLongitudinal(
             IEnumerable<MesureProfil> mesures,
@@ -751,7 +753,9 @@ namespace MiniVectorDraw
                 };
                 // A click elsewhere on the canvas leaves edit mode: the handles are hidden and the
                 // beam guides removed.
-                Canvas.MouseLeftButtonDown += (s, e) => BasculerModeEdition(false);
+                if (_profilLongitudinalClickHandler != null) Canvas.MouseLeftButtonDown -= _profilLongitudinalClickHandler;
+                _profilLongitudinalClickHandler = (s, e) => BasculerModeEdition(false);
+                Canvas.MouseLeftButtonDown += _profilLongitudinalClickHandler;
             }
 
             // AJOUT DES POINTS & CHIFFRES MINI POUR REFERENCE
