@@ -1,6 +1,0 @@
-namespace MiniVectorDraw
-{
-    public partial class UTModule
-    {
-    }
-}
