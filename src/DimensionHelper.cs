@@ -18,7 +18,7 @@ namespace MiniVectorDraw
     public static class DimensionHelper
     {
         // Conversion millimètres -> pixels (96 dpi)
-        private const double MmToPixels = 3.7795275590551185;
+        private const double MmToPixels = Constants.PxPerMm;
 
         // Méthode utilitaire pour extraire les 6 derniers caractères du nom
         private static string ExtractGuidPart(string generatedName)

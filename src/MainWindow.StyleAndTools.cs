@@ -293,7 +293,7 @@ namespace MiniVectorDraw
             if (ToolbarLinePreview == null || ToolbarArrowPreview == null || BtnLineStyle == null) return;
 
             // Mise à jour du texte
-            double mmVal = thick / (96.0 / 25.4);
+            double mmVal = thick / Constants.PxPerMm;
             if (ToolbarThicknessValue != null) ToolbarThicknessValue.Text = $"{mmVal:F1}";
             if (ToolbarThicknessUnit != null) ToolbarThicknessUnit.Text = "mm";
 

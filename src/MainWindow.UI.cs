@@ -326,8 +326,8 @@ var tickBrush = new SolidColorBrush(Colors.Goldenrod);
 double viewportW = CanvasScroll.ViewportWidth;
 // Converts the visible pixel range into step indices relative to the origin. A negative start
 // means the viewport begins left of the frame.
-double startcmX = System.Math.Floor(((0 - origin.X)) / (3.7795275590551185 * currentScale));
-double endcmX = System.Math.Ceiling(((viewportW - origin.X)) / (3.7795275590551185 * currentScale));
+double startcmX = System.Math.Floor(((0 - origin.X)) / (Constants.PxPerMm * currentScale));
+double endcmX = System.Math.Ceiling(((viewportW - origin.X)) / (Constants.PxPerMm * currentScale));
 // Extends the range by one major interval on each side. The pixel filter below then drops any step
 // outside the viewport plus a 20-pixel margin.
 double x1 = startcmX - zoomFactor * 10;
@@ -335,7 +335,7 @@ endcmX = endcmX + zoomFactor * 10;
 for (double x = x1; x <= endcmX; x++)
 {
 int xi= (int)System.Math.Round(x);
-double posX = origin.X + x * 3.7795275590551185 * currentScale;
+double posX = origin.X + x * Constants.PxPerMm * currentScale;
 
 // Filtre pour éviter le rendu en dehors de la zone visible (optimisation)
 if (posX < -20 || posX > viewportW + 20) continue;
@@ -386,14 +386,14 @@ RulerTop.Children.Add(lblX);
 // Règle Verticale (Position canvas Y basée sur origine Y)
 double viewportH = CanvasScroll.ViewportHeight;
 // This applies the same step-index range and margin as the horizontal ruler, on the Y axis.
-double startcmY = System.Math.Floor(((0 - origin.Y)) / (3.7795275590551185 * currentScale));
-double endcmY = System.Math.Ceiling(((viewportH - origin.Y)) / (3.7795275590551185 * currentScale));
+double startcmY = System.Math.Floor(((0 - origin.Y)) / (Constants.PxPerMm * currentScale));
+double endcmY = System.Math.Ceiling(((viewportH - origin.Y)) / (Constants.PxPerMm * currentScale));
 double y1 = startcmY - zoomFactor * 10;
 endcmY = endcmY + zoomFactor * 10;
 for (double y = y1; y <= endcmY; y++)
 {
 int yi= (int)System.Math.Round(y);
-double posY = origin.Y + y * 3.7795275590551185 * currentScale;
+double posY = origin.Y + y * Constants.PxPerMm * currentScale;
 
 if (posY < -20 || posY > viewportH + 20) continue;
 

@@ -88,14 +88,14 @@ namespace MiniVectorDraw
         {
             var p = new ParametresPhysiques();
             p.IsZero = (trad.Angle == "0°" || trad.Angle == "0");
-            p.Velocity = p.IsZero ? 5920.0 : 3250.0;
+            p.Velocity = p.IsZero ? Constants.VELOCITY_L : Constants.VELOCITY_T;
             p.DiameterMm = p.IsZero ? 10.0 : 9.0;
             double diameterM = p.DiameterMm / 1000.0;
-            p.FreqHz = trad.Frequency * 1e6;
+            p.FreqHz = trad.Frequency * Constants.FREQ_MULTIPLIER;
             p.LambdaM = p.Velocity / p.FreqHz;
             // Clamped to 1 so Asin stays defined. A zero Frequency makes the wavelength infinite,
             // the clamp applies and TanGamma becomes huge, while the near field becomes 0.
-            double sinAlpha = 0.51 * (p.LambdaM / diameterM);
+            double sinAlpha = Constants.K_FACTOR_BEAM_SPREAD * (p.LambdaM / diameterM);
             if (sinAlpha > 1.0) sinAlpha = 1.0;
             p.TanGamma = Math.Tan(Math.Asin(sinAlpha));
             p.ChampProcheMm = (diameterM * diameterM * p.FreqHz) / (4.0 * p.Velocity) * 1000.0;
@@ -118,7 +118,7 @@ namespace MiniVectorDraw
                 // Skips defects whose horizontal offset from the probe exceeds 1.5 times the range
                 // in drawing units; PS 100 mm gives about 567 units. Nearer defects are still
                 // traced along the beam.
-                if (Math.Abs(defaut.Position.X - probePos.X) > trad.PS * 3.7795275590551185 * 1.5) continue;
+                if (Math.Abs(defaut.Position.X - probePos.X) > trad.PS * Constants.PxPerMm * 1.5) continue;
                 DetecterEchosDefaut(trad, defaut, physParams, MmToScreenX, echosDetectes);
             }
 
@@ -192,7 +192,7 @@ namespace MiniVectorDraw
             // Perpendicular distance from the defect centre to the beam segment in drawing units;
             // the next line converts it to mm.
             double distPcm = DistancePointSegment(defaut.Position, p1, p2);
-            double distToSegmentMm = distPcm / 3.7795275590551185;
+            double distToSegmentMm = distPcm / Constants.PxPerMm;
             double distProjPcm = (defaut.Position - p1).Length;
             // By Pythagoras, the squared distance from p1 along the segment to the point nearest
             // the defect. A negative difference from rounding gives 0.
@@ -204,12 +204,12 @@ namespace MiniVectorDraw
             // segment.
             if (distCorrigeeMm > segLength + 2) return null;
 
-            double currentSoundPathMm = (distParcourue + distCorrigeeMm) / 3.7795275590551185;
+            double currentSoundPathMm = (distParcourue + distCorrigeeMm) / Constants.PxPerMm;
             
             double rayonFaisceau6dBMm = CalculerRayonFaisceau(currentSoundPathMm, physParams);
             // Gap between the beam axis and the defect edge, floored at 0 when the axis passes
             // through the defect.
-            double distEffectiveMm = Math.Max(0, distToSegmentMm - defaut.Rayon / 3.7795275590551185);
+            double distEffectiveMm = Math.Max(0, distToSegmentMm - defaut.Rayon / Constants.PxPerMm);
 
             // Reflectors farther than 1.7 beam radii from the axis give no echo; at that edge the
             // field factor below is about 0.5^(1.7²) ≈ 0.135.
@@ -309,10 +309,10 @@ namespace MiniVectorDraw
             // Both surface heights are looked up at the defect's X, converted to mm and compared
             // with 3 mm.
             var surfacePoint = GetSurfacePointAtX(_currentBottomPointCollection, defaut.Position.X);
-            bool hitsBottom = Math.Abs(surfacePoint.Y - defaut.Position.Y) / 3.7795275590551185 < 3.0;
+            bool hitsBottom = Math.Abs(surfacePoint.Y - defaut.Position.Y) / Constants.PxPerMm < 3.0;
             
             var topPoint = GetSurfacePointAtX(_currentSurfacePointCollection, defaut.Position.X);
-            bool hitsTop = Math.Abs(topPoint.Y - defaut.Position.Y) / 3.7795275590551185 < 3.0;
+            bool hitsTop = Math.Abs(topPoint.Y - defaut.Position.Y) / Constants.PxPerMm < 3.0;
 
             return EstAngleVertical(defaut.Angle) && (hitsBottom || hitsTop);
         }
@@ -381,7 +381,7 @@ namespace MiniVectorDraw
 
             if (distCorrigeeMm > segLength + 2) return null;
 
-            double currentSoundPathMmEdge = (distParcourue + distCorrigeeMm) / 3.7795275590551185;
+            double currentSoundPathMmEdge = (distParcourue + distCorrigeeMm) / Constants.PxPerMm;
             // Tip echoes start from a fixed 0.05 reference and take only gain, near-field and
             // attenuation factors. At GainFactor 1 with no losses a tip gives 0.05, above the 0.01
             // cut-off.
@@ -419,7 +419,7 @@ namespace MiniVectorDraw
                     // totalDistMm stays in drawing units for the shadow test, while distMm is the
                     // mm sound path placed on the trace.
                     double totalDistMm = currentDistParcourueMm + segLengthMm;
-                    double distMm = totalDistMm / 3.7795275590551185;
+                    double distMm = totalDistMm / Constants.PxPerMm;
 
                     double? amp = CalculerEchoFond(trad, p1, p2, distMm, totalDistMm, probePos, echosDetectes, physParams);
                     if (amp != null)
@@ -511,7 +511,7 @@ namespace MiniVectorDraw
                 if (IsPointOnPolyline(p2, _currentSurfacePoints, 1.0))
                 {
                     double totalDistMm = currentDistParcourueMm + segLengthMm;
-                    double distMm = totalDistMm / 3.7795275590551185;
+                    double distMm = totalDistMm / Constants.PxPerMm;
 
                     double? amp = CalculerEchoSurface(trad, p1, p2, distMm, totalDistMm, probePos, echosDetectes, physParams);
                     if (amp != null)
@@ -711,9 +711,9 @@ namespace MiniVectorDraw
 
                 // Thickness under the reflector feeds CalculerBond. Depth is measured from the top
                 // surface and surface distance horizontally from the probe, all converted to mm.
-                double thicknessMm = Math.Abs(surfMid.Y - surfacePoint.Y) / 3.7795275590551185;
-                double depthMm = Math.Abs(echo.pos.Y - surfacePoint.Y) / 3.7795275590551185;
-                double surfaceDistMm = Math.Abs(echo.pos.X - probePos.X) / 3.7795275590551185;
+                double thicknessMm = Math.Abs(surfMid.Y - surfacePoint.Y) / Constants.PxPerMm;
+                double depthMm = Math.Abs(echo.pos.Y - surfacePoint.Y) / Constants.PxPerMm;
+                double surfaceDistMm = Math.Abs(echo.pos.X - probePos.X) / Constants.PxPerMm;
 
                 string bondStatus = CalculerBond(trad, echo.distMm, thicknessMm);
 
@@ -777,7 +777,7 @@ namespace MiniVectorDraw
             System.Windows.Point partnerPos = new System.Windows.Point(System.Windows.Controls.Canvas.GetLeft(trad.PartenaireTandem.Visuel), System.Windows.Controls.Canvas.GetTop(trad.PartenaireTandem.Visuel));
             // The total path is the emitter's path to the defect plus the straight line from the
             // defect to the partner, in mm.
-            double distToPartnerMm = (partnerPos - defaut.Position).Length / 3.7795275590551185, totalDistMm = currentSoundPathMm + distToPartnerMm;
+            double distToPartnerMm = (partnerPos - defaut.Position).Length / Constants.PxPerMm, totalDistMm = currentSoundPathMm + distToPartnerMm;
 
             System.Windows.Vector vecDaToPartner = partnerPos - defaut.Position, vecInc = p2 - p1;
             // The reflected direction mirrors the incident segment angle as 180 − angle. relTheta

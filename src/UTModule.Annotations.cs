@@ -80,7 +80,7 @@ public partial class UTModule
     /// </summary>
     public void AddScaleIndicator(Point position, double sizeMm = 30)
     {
-        double pixelLength = sizeMm * 3.7795275590551185;
+        double pixelLength = sizeMm * Constants.PxPerMm;
         double mmThickness = 20;
 
         // On nomme le groupe dans le constructeur
@@ -116,7 +116,7 @@ public partial class UTModule
         // exceeds the limit.
         for (int mm = 0; mm <= sizeMm; mm += 10)
         {
-            double px = x0 + (mm * 3.7795275590551185);
+            double px = x0 + (mm * Constants.PxPerMm);
             scaleCanvas.Children.Add(new Line { X1 = px, Y1 = y0, X2 = px, Y2 = y0 + 5, Stroke = Brushes.Black });
             // The 0 label is skipped on X because the Y loop already prints a 0 at the shared
             // corner.
@@ -132,7 +132,7 @@ public partial class UTModule
         for (int mm = 0; mm <= sizeMm; mm += 10)
         {
             // Y grows downward in WPF, so subtracting moves each tick up from the origin.
-            double py = y0 - (mm * 3.7795275590551185);
+            double py = y0 - (mm * Constants.PxPerMm);
             scaleCanvas.Children.Add(new Line { X1 = x0, Y1 = py, X2 = x0 - 5, Y2 = py, Stroke = Brushes.Black });
             TextBlock yLabel = new TextBlock { Text = mm.ToString(), FontSize = 9 };
             Canvas.SetLeft(yLabel, x0 - 18);
@@ -574,7 +574,7 @@ public partial class UTModule
                 double.TryParse(item.Longueur.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out longueurDefaut);
 
             // --- 4. LA DISTANCE PHYSIQUE ABSOLUE ---
-            double ancreAbsolue = ancreReference + (maxSkip * 3.7795275590551185);
+            double ancreAbsolue = ancreReference + (maxSkip * Constants.PxPerMm);
 
             // On ancre le faisceau exactement sur la surface extérieure de la tôle (Contact)
             Point impactPoint = GetSurfacePointAtX(_currentSurfacePointCollection, ancreAbsolue);
@@ -587,7 +587,7 @@ public partial class UTModule
 
             // PS in mm is converted to canvas units before tracing; for example 15 mm gives about
             // 56.7.
-            PointCollection trajet = CalculerTrajetFaisceau(impactPoint, angleSigned, yMm * 3.7795275590551185, false);
+            PointCollection trajet = CalculerTrajetFaisceau(impactPoint, angleSigned, yMm * Constants.PxPerMm, false);
 
             // A trace with fewer than two points cannot supply both a probe point and a defect
             // point, so the row is dropped.

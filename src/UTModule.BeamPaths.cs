@@ -655,7 +655,7 @@ namespace MiniVectorDraw
             Vector normale = CalculerNormaleAuPoint(startPoint, paroiFrappee);
 
             // 2. Réfraction angulaire de l'onde (Transversale 3250 m/s vers Longitudinale 5920 m/s)
-            Vector? rebondDir = CalculerVecteurSnell(incidentDir, normale, 3250, 5920);
+            Vector? rebondDir = CalculerVecteurSnell(incidentDir, normale, Constants.VELOCITY_T, Constants.VELOCITY_L);
 
             // The speed ratio 5920/3250 ≈ 1.82 pushes sin θ2 past 1 once the shear incidence
             // exceeds about 33.3°. At 30° the converted wave leaves at about 65.6°; at 45° none

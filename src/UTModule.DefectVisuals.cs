@@ -71,7 +71,7 @@ namespace MiniVectorDraw
                 // The line runs from -rayonPixel/2 to +rayonPixel/2, so its total length is
                 // tailleMm times this factor and it is centred on the defect point; 10 mm gives
                 // about 37.8 units.
-                double rayonPixel = tailleMm * 3.7795275590551185;
+                double rayonPixel = tailleMm * Constants.PxPerMm;
                 double diametreTrait = 2;
 
                 // Hitbox
@@ -111,7 +111,7 @@ namespace MiniVectorDraw
             {
                 // The base diameter of 2 is scaled by the dB factor: at 20 dB the dot is 2 × 1.5 ×
                 // 3.7795 ≈ 11.3 units across.
-                double diametrePixel = 2.0 * scaleFactor * 3.7795275590551185;
+                double diametrePixel = 2.0 * scaleFactor * Constants.PxPerMm;
                 symbole = new Ellipse
                 {
                     Width = diametrePixel,

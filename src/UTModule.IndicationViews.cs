@@ -416,7 +416,7 @@ namespace MiniVectorDraw
             double scaleRatioX = GetStandardScaleRatio(scaleRatioX_Raw);
             // 3.7795275590551185 equals 96 / 25.4. Dividing it by the chosen ratio gives the drawn
             // length per axis unit, about 0.756 for ratio 5.
-            double scaleFactorX = 3.7795275590551185 / scaleRatioX;
+            double scaleFactorX = Constants.PxPerMm / scaleRatioX;
 
             // The vertical ratio is a fifth of the raw horizontal one, clamped to at least 1. Y
             // offsets are therefore drawn up to five times larger than X at the same ratio; with
@@ -424,7 +424,7 @@ namespace MiniVectorDraw
             double scaleRatioY_Raw = scaleRatioX_Raw / 5.0;
             if (scaleRatioY_Raw < 1) scaleRatioY_Raw = 1;
             double scaleRatioY = GetStandardScaleRatio(scaleRatioY_Raw);
-            double scaleFactorY = 3.7795275590551185 / scaleRatioY;
+            double scaleFactorY = Constants.PxPerMm / scaleRatioY;
 
             // Never zero, so the Xhm band is always placed at least one row below the length
             // dimensions.

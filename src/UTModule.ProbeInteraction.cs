@@ -240,7 +240,7 @@ namespace MiniVectorDraw
                     double.TryParse(nouveauTrad.Angle.Replace("°", ""), out angleDeg);
 
                     // Facteur de conversion mm -> pixels
-                    double pxParMm = 3.7795275590551185;
+                    double pxParMm = Constants.PxPerMm;
                     // The probe angle is added to the surface tilt, and its sign is reversed when
                     // the probe is flipped. Example: tilt 5.71 and angle 45 give 50.71, or -39.29
                     // when flipped.
@@ -263,13 +263,13 @@ namespace MiniVectorDraw
                             // ≈ 8.51 mm and sin ≈ 0.0951, so the spread is about 5.46°. The clamp
                             // at 1 keeps Asin from returning NaN at low frequencies.
                             bool isNewZero = (nouveauTrad.Angle == "0°" || nouveauTrad.Angle == "0");
-                            double D6 = isNewZero ? 5920 : 3250;
-                            double d_mm = (isNewZero ? 6.35 : 9) / 1000.0;
+                            double D6 = isNewZero ? Constants.VELOCITY_L : Constants.VELOCITY_T;
+                            double d_mm = (isNewZero ? Constants.DIAMETER_PROBE_ZERO : Constants.DIAMETER_PROBE_ANGLE) / 1000.0;
                             double freqMHz_local = nouveauTrad.Frequency;
-                            double f_Hz_local = freqMHz_local * 1e6;
+                            double f_Hz_local = freqMHz_local * Constants.FREQ_MULTIPLIER;
                             double N_mm_local = (d_mm * d_mm * f_Hz_local) / (4 * D6) * 1000;
                             double fd6_local = D6 / f_Hz_local;
-                            double sinVal_local = 0.51 * (fd6_local / d_mm);
+                            double sinVal_local = Constants.K_FACTOR_BEAM_SPREAD * (fd6_local / d_mm);
                             if (sinVal_local > 1.0) sinVal_local = 1.0;
                             double divergenceRad = Math.Asin(sinVal_local);
                             double divergenceDeg = divergenceRad * 180 / Math.PI;
@@ -285,7 +285,7 @@ namespace MiniVectorDraw
                             // copies of the main beam.
                             if (nouveauTrad.PS > N_mm_local)
                             {
-                                double N_pix_local = N_mm_local * 3.7795275590551185;
+                                double N_pix_local = N_mm_local * Constants.PxPerMm;
                                 Point junction = origin;
                                 pts1.Add(origin); pts2.Add(origin);
 
@@ -313,7 +313,7 @@ namespace MiniVectorDraw
 
                                 // The length left after the junction is converted to pixels in the
                                 // same way as PS, so each edge is traced for PS − N millimetres.
-                                double remainingPS_mm = (nouveauTrad.PS - N_mm_local) * 3.7795275590551185;
+                                double remainingPS_mm = (nouveauTrad.PS - N_mm_local) * Constants.PxPerMm;
                                 var divPath1 = pv.CalculerTrajetFaisceau(junction, a1_deg, remainingPS_mm, false);
                                 var divPath2 = pv.CalculerTrajetFaisceau(junction, a2_deg, remainingPS_mm, false);
 
@@ -455,7 +455,7 @@ namespace MiniVectorDraw
 
                             Point dtSurf = pv.GetSurfacePointAtX(pv._currentSurfacePointCollection, hitSurface.X);
                             Point dtBott = pv.GetSurfacePointAtX(pv._currentBottomPointCollection, hitSurface.X);
-                            double epP = Math.Abs(dtBott.Y - dtSurf.Y) / 3.7795275590551185;
+                            double epP = Math.Abs(dtBott.Y - dtSurf.Y) / Constants.PxPerMm;
                             if (epP > 0.1) bTxt = $"Fond: {epP:F1}mm";
                         }
                         else

@@ -360,7 +360,7 @@ namespace MiniVectorDraw
             }
             // WPF units are 1/96 inch, so 96 / 25.4 = 3.7795... units make one millimetre.
             // Example: a segment (0,0)-(30,40) fully in range is 50 units, about 13.2 mm.
-            return (totalLength / 3.7795275590551185);
+            return (totalLength / Constants.PxPerMm);
         }
 
         /// <summary>

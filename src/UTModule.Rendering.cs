@@ -419,7 +419,7 @@ namespace MiniVectorDraw
                 // Wall thickness is turned into an inward offset: it is divided by scaleFactor and
                 // multiplied by the same constant used for each reading below. The threshold
                 // circle is drawn only when the resulting radius stays positive.
-                double radiusSeuil = rayon - (epSeuil * (1.0 / scaleFactor) * 3.7795275590551185); 
+                double radiusSeuil = rayon - (epSeuil * (1.0 / scaleFactor) * Constants.PxPerMm); 
                 if (radiusSeuil > 0)
                     TracerCercleCarac(new Point(cx, cy), radiusSeuil);
             }
@@ -464,7 +464,7 @@ namespace MiniVectorDraw
 
                 // A thicker wall is plotted further inside the circle, so the dashed profile
                 // traces the inner surface.
-                double currentRadius = rayon - (m.Epaisseur * (1.0 / scaleFactor) * 3.7795275590551185);
+                double currentRadius = rayon - (m.Epaisseur * (1.0 / scaleFactor) * Constants.PxPerMm);
                 var pCur = Maths.GetPointOnEllipse(cx, cy, currentRadius, currentRadius, currentAngle);
                 Point p = new Point(pCur.Item1, pCur.Item2);
                 polyPoints.Add(p);

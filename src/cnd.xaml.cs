@@ -402,7 +402,7 @@ namespace MiniVectorDraw
             // offset 100 from Centre Y.
             double minX = ListeMesuresProfilUT.Min(m => m.PositionX);
             double maxX = ListeMesuresProfilUT.Max(m => m.PositionX);
-            double longueurTotaleMm = (maxX - minX) * 3.7795275590551185;
+            double longueurTotaleMm = (maxX - minX) * Constants.PxPerMm;
             double originX = cx - (longueurTotaleMm / 2.0);
             double originY = cy + 100;
 
@@ -413,8 +413,8 @@ namespace MiniVectorDraw
                 ListeMesuresProfilUT,
                 originX,
                 originY,
-                3.7795275590551185,
-                3.7795275590551185,
+                Constants.PxPerMm,
+                Constants.PxPerMm,
                 false,    // Mode UT
                 true,     // Afficher le texte de l'axe X
                 true,    // Afficher le cartouche 
@@ -472,7 +472,7 @@ namespace MiniVectorDraw
             // Calcul de l'origine pour centrer le bloc (permet d'avoir 0 en Amont/Aval facilement)
             double minX = ListeMesuresProfilUT.Min(m => m.PositionX);
             double maxX = ListeMesuresProfilUT.Max(m => m.PositionX);
-            double longueurTotaleMm = (maxX - minX) * 3.7795275590551185; // Conversion mm vers pixel
+            double longueurTotaleMm = (maxX - minX) * Constants.PxPerMm; // Conversion mm vers pixel
             double originX = cx - (longueurTotaleMm / 2.0);
             double originY = cy + 100; // Décalage vertical par rapport au centre Y de l'objet
 
@@ -486,8 +486,8 @@ namespace MiniVectorDraw
                 ListeMesuresProfilUT,
                 originX,
                 originY,
-                3.7795275590551185,
-                3.7795275590551185,
+                Constants.PxPerMm,
+                Constants.PxPerMm,
                 TraceMini: false,    // Mode UT
                 false,           // Pas de texte d'axe X
                  true,    // Afficher le cartouche 
@@ -537,8 +537,8 @@ namespace MiniVectorDraw
                         ListeMesuresProfilUTAvance,
                         originXAdv,
                         originYAdv,
-                        3.7795275590551185, // Échelle X
-                        3.7795275590551185  // Échelle Y
+                        Constants.PxPerMm, // Échelle X
+                        Constants.PxPerMm  // Échelle Y
                     );
 
                     // Mettre le focus sur la fenêtre principale
@@ -829,7 +829,7 @@ namespace MiniVectorDraw
             // same way as the UT profile.
             double minX = ListeMesuresProfilFTU.Min(m => m.PositionX);
             double maxX = ListeMesuresProfilFTU.Max(m => m.PositionX);
-            double longueurTotaleMm = (maxX - minX) * 3.7795275590551185;
+            double longueurTotaleMm = (maxX - minX) * Constants.PxPerMm;
             double originX = cx - (longueurTotaleMm / 2.0);
             double originY = cy + 100;
 
@@ -846,8 +846,8 @@ namespace MiniVectorDraw
               ListeMesuresProfilFTU,
                  originX,
                   originY,
-               3.7795275590551185,
-               3.7795275590551185,
+               Constants.PxPerMm,
+               Constants.PxPerMm,
               TraceMini: true,
                false,
                false,

@@ -43,7 +43,7 @@ public partial class LineStylePickerWindow : Window
         SldThickness.ValueChanged -= SldThickness_ValueChanged;
 
         // La slider travaille en millimètres
-        SldThickness.Value = Parameters.Thickness / 3.7795275590551185;
+        SldThickness.Value = Parameters.Thickness / Constants.PxPerMm;
         
         // The slider already holds the converted value here, e.g. a Thickness of 7.559 gives 2.0
         // mm, shown as "2.0 mm".
@@ -225,7 +225,7 @@ public partial class LineStylePickerWindow : Window
         double mm = e.NewValue;
         
         // Conversion échelle native UserUnit WPF (3.7795 unités par mm à 96 DPI)
-        double thicknessVal = mm * 3.7795275590551185;
+        double thicknessVal = mm * Constants.PxPerMm;
         // Example: 0.5 mm becomes about 1.89 units, the value that the preview and the caller use.
         Parameters.Thickness = thicknessVal;
 
