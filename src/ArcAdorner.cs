@@ -91,7 +91,7 @@ namespace MiniVectorDraw
                 sweepDirection = ptsWithFlags[3].Y == 1;
             }
 
-            Geometry arcGeo = PelleTraProvider.CreateArcGeometry(
+            Geometry arcGeo = GeometryProvider.CreateArcGeometry(
                 _p1,
                 _p2,
                 _p3,

@@ -192,10 +192,10 @@ namespace MiniVectorDraw
         public TextBlock TxtSurfaceDist { get; set; }
         public TextBlock TxtAmplitude { get; set; }
         public TextBlock TxtLeg { get; set; }
-        public TextBlock HHasConversionLabel { get; set; }
+        public TextBlock ConversionLabel { get; set; }
         /// <summary>
         /// The setter is internal, so only code in this assembly can change it; it is a flag,
-        /// separate from the HHasConversionLabel text block above.
+        /// separate from the ConversionLabel text block above.
         /// </summary>
         public bool HasConversionLabel { get; internal set; }
 

@@ -251,7 +251,7 @@ public class LineAdorner : BaseAdorner
             p.Tag = new Point[] { localStart, localEnd };
             // The Tag keeps the new local endpoints so ReadPoints can recover them on the next
             // arrange.
-            p.Data = PelleTraProvider.CreateArrowGeometry(localStart, localEnd, p.StrokeThickness, hasStart, hasEnd);
+            p.Data = GeometryProvider.CreateArrowGeometry(localStart, localEnd, p.StrokeThickness, hasStart, hasEnd);
         }
 
         _p1 = localStart;

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             {
                 bool hasStartArrow = _currentStartCapTag == "Arrow";
                 bool hasEndArrow = _currentEndCapTag == "Arrow";
-                arcPath.Data = PelleTraProvider.CreateArcGeometry(_arcP1, _arcP2, clickedPoint, hasStartArrow, hasEndArrow, _currentThickness);
+                arcPath.Data = GeometryProvider.CreateArcGeometry(_arcP1, _arcP2, clickedPoint, hasStartArrow, hasEndArrow, _currentThickness);
                 // The tag keeps the three defining points plus a fourth point whose X and Y hold
                 // the start and end arrow flags as 1 or 0; for example, an end arrow only gives
                 // (0,1).
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
         {
             bool hasStartArrow = _currentStartCapTag == "Arrow";
             bool hasEndArrow = _currentEndCapTag == "Arrow";
-            arcPath.Data = PelleTraProvider.CreateArcGeometry(_arcP1, _arcP2, currentPoint, hasStartArrow, hasEndArrow, _currentThickness);
+            arcPath.Data = GeometryProvider.CreateArcGeometry(_arcP1, _arcP2, currentPoint, hasStartArrow, hasEndArrow, _currentThickness);
         }
     }
 
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateConcentricArcVisual(Path path, Point currentPoint)
     {
-        path.Data = PelleTraProvider.CreateConcentricArcGeometry(
+        path.Data = GeometryProvider.CreateConcentricArcGeometry(
             _concentricArcCenter, _concentricArcStartPoint, currentPoint,
             _concentricArcRadiusX, _concentricArcRadiusY,
             _currentStartCapTag == "Arrow", _currentEndCapTag == "Arrow",

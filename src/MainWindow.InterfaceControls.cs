@@ -656,7 +656,7 @@ namespace MiniVectorDraw
                         // then rebuilt from the nodes with the current smoothing tolerance.
                         if (orig != null && double.TryParse(orig, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _))
                         {
-                            path.Data = PelleTraProvider.ConvertPolylineToSmoothPath(nodes, _currentSmoothingTolerance).Data;
+                            path.Data = GeometryProvider.ConvertPolylineToSmoothPath(nodes, _currentSmoothingTolerance).Data;
                         }
                     }
                 }

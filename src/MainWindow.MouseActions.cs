@@ -47,7 +47,7 @@ namespace MiniVectorDraw
 
                 // The smoothed path is built from the shifted points, so its geometry is local to
                 // the stroke's corner.
-                Path smoothPath = PelleTraProvider.ConvertPolylineToSmoothPath(normPoints, _currentSmoothingTolerance);
+                Path smoothPath = GeometryProvider.ConvertPolylineToSmoothPath(normPoints, _currentSmoothingTolerance);
                 
                 // The Tag keeps the unsmoothed points and the tolerance next to the smoothed
                 // geometry.
@@ -68,7 +68,7 @@ namespace MiniVectorDraw
 
                 // With an arrow at either end, the smooth curve and the arrowheads are merged into
                 // one GeometryGroup, which replaces the path's Data.
-                smoothPath.Data = PelleTraProvider.AddArrowHeads(smoothPath.Data, normPoints, isStartArrow, isEndArrow, p.StrokeThickness);
+                smoothPath.Data = GeometryProvider.AddArrowHeads(smoothPath.Data, normPoints, isStartArrow, isEndArrow, p.StrokeThickness);
 
                 smoothPath.Stroke = freezeStroke;
                 smoothPath.StrokeThickness = p.StrokeThickness;
@@ -122,7 +122,7 @@ namespace MiniVectorDraw
                     Fill = l.Stroke,
                     Tag = new Point[] { start, end },
                     Name = l.Name,
-                    Data = PelleTraProvider.CreateArrowGeometry(start, end, l.StrokeThickness, isStart, isEnd)
+                    Data = GeometryProvider.CreateArrowGeometry(start, end, l.StrokeThickness, isStart, isEnd)
                 };
 
                 Canvas.SetLeft(arrowPath, minX);

@@ -87,7 +87,7 @@ namespace MiniVectorDraw
             {
                 bool sArr = p.StartCapTag == "Arrow";
                 bool eArr = p.EndCapTag == "Arrow";
-                pathArc.Data = PelleTraProvider.CreateArcGeometry(ptsArc[0], ptsArc[1], ptsArc[2], sArr, eArr, p.Thickness);
+                pathArc.Data = GeometryProvider.CreateArcGeometry(ptsArc[0], ptsArc[1], ptsArc[2], sArr, eArr, p.Thickness);
                 // The fourth point stores the arrow flags as 1 or 0 in X and Y, so a start arrow
                 // only gives (1, 0). The new array always has exactly four entries.
                 Point[] newPtsArc = new Point[] { ptsArc[0], ptsArc[1], ptsArc[2], new Point(sArr ? 1 : 0, eArr ? 1 : 0) };
@@ -145,7 +145,7 @@ namespace MiniVectorDraw
                         double tol = smoothTol > 0 ? smoothTol : _currentSmoothingTolerance;
                         // Only Data is taken from the converted path; its other properties are
                         // discarded.
-                        pathGeom = PelleTraProvider.ConvertPolylineToSmoothPath(pts, tol).Data;
+                        pathGeom = GeometryProvider.ConvertPolylineToSmoothPath(pts, tol).Data;
                     }
                     else
                     {
@@ -168,8 +168,8 @@ namespace MiniVectorDraw
 
                     // Each arrowhead is aimed along its end segment. For points (0,0), (10,0),
                     // (10,10), the end arrow sits at (10,10) and points away from (10,0).
-                    if (sArr) gtotal.Children.Add(PelleTraProvider.CreateArrowHead(pts[0], pts[1], p.Thickness));
-                    if (eArr) gtotal.Children.Add(PelleTraProvider.CreateArrowHead(pts.Last(), pts[pts.Count - 2], p.Thickness));
+                    if (sArr) gtotal.Children.Add(GeometryProvider.CreateArrowHead(pts[0], pts[1], p.Thickness));
+                    if (eArr) gtotal.Children.Add(GeometryProvider.CreateArrowHead(pts.Last(), pts[pts.Count - 2], p.Thickness));
 
                     pathPoly.Data = gtotal;
 
@@ -242,7 +242,7 @@ namespace MiniVectorDraw
 
                 bool sArr = p.StartCapTag == "Arrow";
                 bool eArr = p.EndCapTag == "Arrow";
-                pArr.Data = PelleTraProvider.CreateArrowGeometry(p1, p2, p.Thickness, sArr, eArr);
+                pArr.Data = GeometryProvider.CreateArrowGeometry(p1, p2, p.Thickness, sArr, eArr);
             }
             else
             {
@@ -315,7 +315,7 @@ namespace MiniVectorDraw
                 ToolbarArrowPreview.StrokeDashArray = displayDash;
                 // The arrow sample is a 60-unit horizontal segment from the origin, with an
                 // arrowhead on each end whose tag is "Arrow".
-                ToolbarArrowPreview.Data = PelleTraProvider.CreateArrowGeometry(new Point(0, 0), new Point(60, 0), displayThick, startTag == "Arrow", endTag == "Arrow");
+                ToolbarArrowPreview.Data = GeometryProvider.CreateArrowGeometry(new Point(0, 0), new Point(60, 0), displayThick, startTag == "Arrow", endTag == "Arrow");
             }
             else
             {

@@ -93,7 +93,7 @@ namespace MiniVectorDraw
         {
             // The surface is smoothed with a factor of 0.5, and only the Data of the returned path
             // is kept on the existing Path element.
-            _surfacePath.Data = PelleTraProvider.ConvertPolylineToSmoothPath(_ptsSurf, 0.5).Data;
+            _surfacePath.Data = GeometryProvider.ConvertPolylineToSmoothPath(_ptsSurf, 0.5).Data;
             _fondPoly.Points = _ptsFond;
             InvalidateArrange();
         }

@@ -393,10 +393,10 @@ namespace MiniVectorDraw
         /// </summary>
         private void RefreshGeometry()
         {
-            var geo = PelleTraProvider.ConvertPolylineToSmoothPath(_originalPoints, _tolerance).Data;
+            var geo = GeometryProvider.ConvertPolylineToSmoothPath(_originalPoints, _tolerance).Data;
             // Une courbe groupée avec ses pointes (FinalizeDrawing) les garde : ses bouts Triangle
             // marquent les extrémités fléchées, redessinées sur les points courants.
-            if (_selectedPath.Data is GeometryGroup) geo = PelleTraProvider.AddArrowHeads(geo, _originalPoints, _selectedPath.StrokeStartLineCap == PenLineCap.Triangle, _selectedPath.StrokeEndLineCap == PenLineCap.Triangle, _selectedPath.StrokeThickness);
+            if (_selectedPath.Data is GeometryGroup) geo = GeometryProvider.AddArrowHeads(geo, _originalPoints, _selectedPath.StrokeStartLineCap == PenLineCap.Triangle, _selectedPath.StrokeEndLineCap == PenLineCap.Triangle, _selectedPath.StrokeThickness);
             _selectedPath.Data = geo;
             if (_ghostPath != null) _ghostPath.Data = geo.Clone();
         }

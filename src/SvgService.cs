@@ -631,7 +631,7 @@ namespace MiniVectorDraw
                             // is placed.
                             double minX = pts.Select(p => p.X).DefaultIfEmpty().Min(), minY = pts.Select(p => p.Y).DefaultIfEmpty().Min();
                             var localPts = new PointCollection(pts.Select(p => new Point(p.X - minX, p.Y - minY)));
-                            var smoothPath = PelleTraProvider.ConvertPolylineToSmoothPath(localPts, tol);
+                            var smoothPath = GeometryProvider.ConvertPolylineToSmoothPath(localPts, tol);
 
                             // Clonage
                             var newPath = new Path

@@ -356,7 +356,7 @@ namespace MiniVectorDraw
             public double Delta { get; set; } = 90.0;
             public double Angle { get; set; } = 0;
             public string Classification { get; set; }
-            public double Oriantation { get; set; } = 0.0;
+            public double Orientation { get; set; } = 0.0;
             public double dB { get; set; } = 0.0;
         }
     }

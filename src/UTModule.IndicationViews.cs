@@ -30,7 +30,7 @@ namespace MiniVectorDraw
         /// - Points de défauts (Ponct) marqués directement sur le cercle
         /// - Légende des cotes, échelle, profil et axes
         /// </summary>
-        public void DrawCIrcAnalysis(IEnumerable<IndicationData> mesures, double cx, double cy, double rayonBase, double circonference, double rotationOrigine, bool isFlippedH, double profil, bool isEnPlein)
+        public void DrawCircAnalysis(IEnumerable<IndicationData> mesures, double cx, double cy, double rayonBase, double circonference, double rotationOrigine, bool isFlippedH, double profil, bool isEnPlein)
         {
             // The undo step is recorded before the working layer is cleared, so it comes ahead of
             // every change this method makes.

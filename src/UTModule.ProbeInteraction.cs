@@ -148,7 +148,7 @@ namespace MiniVectorDraw
                 pv.Canvas.Children.Remove(nouveauTrad.PointDefaut);
                 if (nouveauTrad.Visuel.Tag is Canvas diffLayer) pv.Canvas.Children.Remove(diffLayer);
                 if (nouveauTrad.FaisceauConversion != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauConversion);
-                if (nouveauTrad.HHasConversionLabel != null) pv.Canvas.Children.Remove(nouveauTrad.HHasConversionLabel);
+                if (nouveauTrad.ConversionLabel != null) pv.Canvas.Children.Remove(nouveauTrad.ConversionLabel);
                 if (nouveauTrad.InfoLabelContainer != null) pv.Canvas.Children.Remove(nouveauTrad.InfoLabelContainer);
                 if (nouveauTrad.FaisceauDiv1 != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauDiv1);
                 if (nouveauTrad.FaisceauDiv2 != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauDiv2);
@@ -346,7 +346,7 @@ namespace MiniVectorDraw
                             if (!viz.ShowConversion || faisceau.Points.Count < 2)
                             {
                                 nouveauTrad.FaisceauConversion.Visibility = Visibility.Collapsed;
-                                if (nouveauTrad.HHasConversionLabel != null) nouveauTrad.HHasConversionLabel.Visibility = Visibility.Collapsed;
+                                if (nouveauTrad.ConversionLabel != null) nouveauTrad.ConversionLabel.Visibility = Visibility.Collapsed;
                             }
                             else
                             {
@@ -370,9 +370,9 @@ namespace MiniVectorDraw
                                     // reused. It is placed beside the middle point of the bounce
                                     // path.
                                     Point mid = bounce[bounce.Count / 2];
-                                    if (nouveauTrad.HHasConversionLabel == null)
+                                    if (nouveauTrad.ConversionLabel == null)
                                     {
-                                        nouveauTrad.HHasConversionLabel = new TextBlock
+                                        nouveauTrad.ConversionLabel = new TextBlock
                                         {
                                             Text = "L (Conv.)",
                                             FontSize = 7,
@@ -380,17 +380,17 @@ namespace MiniVectorDraw
                                             Background = new SolidColorBrush(Color.FromArgb(180, 0, 0, 0)),
                                             Padding = new Thickness(2)
                                         };
-                                        Panel.SetZIndex(nouveauTrad.HHasConversionLabel, 95);
-                                        pv.Canvas.Children.Add(nouveauTrad.HHasConversionLabel);
+                                        Panel.SetZIndex(nouveauTrad.ConversionLabel, 95);
+                                        pv.Canvas.Children.Add(nouveauTrad.ConversionLabel);
                                     }
-                                    Canvas.SetLeft(nouveauTrad.HHasConversionLabel, mid.X + 5);
-                                    Canvas.SetTop(nouveauTrad.HHasConversionLabel, mid.Y - 15);
-                                    nouveauTrad.HHasConversionLabel.Visibility = Visibility.Visible;
+                                    Canvas.SetLeft(nouveauTrad.ConversionLabel, mid.X + 5);
+                                    Canvas.SetTop(nouveauTrad.ConversionLabel, mid.Y - 15);
+                                    nouveauTrad.ConversionLabel.Visibility = Visibility.Visible;
                                 }
                                 else
                                 {
                                     nouveauTrad.FaisceauConversion.Visibility = Visibility.Collapsed;
-                                    if (nouveauTrad.HHasConversionLabel != null) nouveauTrad.HHasConversionLabel.Visibility = Visibility.Collapsed;
+                                    if (nouveauTrad.ConversionLabel != null) nouveauTrad.ConversionLabel.Visibility = Visibility.Collapsed;
                                 }
                             }
                         }
@@ -474,7 +474,7 @@ namespace MiniVectorDraw
                         if (nouveauTrad.FaisceauDiv1 != null) nouveauTrad.FaisceauDiv1.Visibility = Visibility.Collapsed;
                         if (nouveauTrad.FaisceauDiv2 != null) nouveauTrad.FaisceauDiv2.Visibility = Visibility.Collapsed;
                         if (nouveauTrad.FaisceauConversion != null) nouveauTrad.FaisceauConversion.Visibility = Visibility.Collapsed;
-                        if (nouveauTrad.HHasConversionLabel != null) nouveauTrad.HHasConversionLabel.Visibility = Visibility.Collapsed;
+                        if (nouveauTrad.ConversionLabel != null) nouveauTrad.ConversionLabel.Visibility = Visibility.Collapsed;
                         if (nouveauTrad.FaisceauRayleigh != null) nouveauTrad.FaisceauRayleigh.Visibility = Visibility.Collapsed;
                     }
 

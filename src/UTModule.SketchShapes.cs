@@ -64,7 +64,7 @@ namespace MiniVectorDraw
                 IsHitTestVisible = true,
                 ToolTip = TexteDefaut + "°",
                 Tag = new Point[] { pt1, dPt, pt2, new Point(0, 0) },
-                Data = PelleTraProvider.CreateArcGeometry(pt1, dPt, pt2, false, false, thickness),
+                Data = GeometryProvider.CreateArcGeometry(pt1, dPt, pt2, false, false, thickness),
                 StrokeStartLineCap = arrondir ? PenLineCap.Round : PenLineCap.Flat,
                 StrokeEndLineCap = arrondir ? PenLineCap.Round : PenLineCap.Flat,
                 Fill = Brushes.Transparent,

@@ -42,7 +42,7 @@ namespace MiniVectorDraw
         /// </summary>
         private GestionIncertitudes.CalculateurIncertitude? _calculateurIncertitude;
         /// <summary>
-        /// Toggled by the circle button and passed as the last argument of DrawCIrcAnalysis. It
+        /// Toggled by the circle button and passed as the last argument of DrawCircAnalysis. It
         /// starts false, which matches the button's dotted caption set in XAML.
         /// </summary>
         private bool _isCerclePlein = false;
@@ -240,7 +240,7 @@ namespace MiniVectorDraw
             if (!double.TryParse(TxtProfil.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double profilPres)) return;
 
             // Appel Module Traceur
-            _utModule.DrawCIrcAnalysis(
+            _utModule.DrawCircAnalysis(
                 indications,
                 cx, cy, diam / 2.0,
                circonf,

@@ -261,7 +261,7 @@ public partial class LineStylePickerWindow : Window
             PreviewPathArrow.Visibility = Visibility.Visible;
             PreviewPathArrow.StrokeThickness = Parameters.Thickness;
             PreviewPathArrow.StrokeDashArray = Parameters.DashArray;
-            PreviewPathArrow.Data = PelleTraProvider.CreateArrowGeometry(start, end, Parameters.Thickness, startArrow, endArrow);
+            PreviewPathArrow.Data = GeometryProvider.CreateArrowGeometry(start, end, Parameters.Thickness, startArrow, endArrow);
         }
         else
         {

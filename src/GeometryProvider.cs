@@ -20,7 +20,7 @@ namespace MiniVectorDraw
 	// УТИЛІТАРНИЙ КЛАС: Провайдер геометрії для малювання.
 	// ---------------------
 
-	internal class PelleTraProvider
+	internal class GeometryProvider
 	{
         /// <summary>
         /// Створення геометрії дуги через три точки (2 сегменти).
