@@ -580,7 +580,7 @@ namespace MiniVectorDraw
             // The initial pulse at 0 mm is drawn as a spike when its column is on screen, allowing
             // 5 px to the left. It reaches the top in HF mode and y = 10 otherwise.
             double entX = MmToScreenX(0.0);
-            if (entX >= -5 && entX < (double)width)
+            if (entX >= -5 && entX < width)
             {
                 newPoints.Add(new System.Windows.Point(entX, baseY));
                 newPoints.Add(new System.Windows.Point(entX + 2, trad.IsHFMode ? baseY - maxAmp : 10));
@@ -594,7 +594,7 @@ namespace MiniVectorDraw
 
             // Columns start at 7, just past the initial pulse spike, and step one pixel at a time
             // to the trace width.
-            for (double x = 7; x < (double)width; x++)
+            for (double x = 7; x < width; x++)
             {
                 double currentNoise = 0.0005;
                 // Noise is ±0.05 % of full scale times the gain factor, so 20 dB more gain makes
@@ -623,14 +623,14 @@ namespace MiniVectorDraw
                             // The measured path is rebuilt from the pixel position, so it matches
                             // the echo's mm path under the same window.
                             double pathMm = displayStartMm + xPos * displayRangeMm;
-                            echoForMeasurements = ((double)maxGateHeightAmp, defectPos, pathMm);
+                            echoForMeasurements = (maxGateHeightAmp, defectPos, pathMm);
                         }
                     }
                 }
 
                 // HF mode multiplies by a sine of the column as a carrier. Rectified mode clamps
                 // peaks at 5 px from the top, so saturated echoes flatten.
-                if (trad.IsHFMode) yVal = baseY - yVal * Math.Sin((double)x * 1.5);
+                if (trad.IsHFMode) yVal = baseY - yVal * Math.Sin(x * 1.5);
                 else { yVal = baseY - yVal; if (yVal < 5) yVal = 5; }
                 newPoints.Add(new System.Windows.Point(x, yVal));
             }

@@ -606,10 +606,10 @@ namespace MiniVectorDraw
 
                     // The horizontal position is the canvas offset from the origin handle divided
                     // by a fixed factor, and it is rounded to 0.1 when stored.
-                    double positionX = ((double)(pSurf.X - A_Abs)) / Constants.PxPerMm;
+                    double positionX = (pSurf.X - A_Abs) / Constants.PxPerMm;
                     // The depth inverts vY = startY + PositionY × scaleY. For example, startY 100,
                     // scaleY 2 and a surface Y of 130 give 15.
-                    double profondeur_mm = ((double)(pSurf.Y - _cachedStartY)) / _cachedScaleY;
+                    double profondeur_mm = (pSurf.Y - _cachedStartY) / _cachedScaleY;
 
 #pragma warning disable CS0618
                     // The thickness is the straight distance between the surface and bottom
