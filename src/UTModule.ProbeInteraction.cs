@@ -86,7 +86,7 @@ namespace MiniVectorDraw
                         // replacement lands on the same spot on the surface.
                         double oldLeft = Canvas.GetLeft(nouveauTrad.Visuel);
                         double oldTop = Canvas.GetTop(nouveauTrad.Visuel);
-                        if (nouveauTrad.Visuel.Tag is Canvas oldDiffLayer) pv.Canvas.Children.Remove(oldDiffLayer);
+                        pv.RetirerCoucheDiffraction(nouveauTrad);
                         pv.Canvas.Children.Remove(nouveauTrad.Visuel);
                         // Straight probes are drawn with DessinerMSWQC5 and angled probes with
                         // DessinerMWB. Both receive the current Frequency.
@@ -146,7 +146,7 @@ namespace MiniVectorDraw
                 pv.Canvas.Children.Remove(nouveauTrad.Visuel);
                 pv.Canvas.Children.Remove(nouveauTrad.Faisceau);
                 pv.Canvas.Children.Remove(nouveauTrad.PointDefaut);
-                if (nouveauTrad.Visuel.Tag is Canvas diffLayer) pv.Canvas.Children.Remove(diffLayer);
+                pv.RetirerCoucheDiffraction(nouveauTrad);
                 if (nouveauTrad.FaisceauConversion != null) pv.Canvas.Children.Remove(nouveauTrad.FaisceauConversion);
                 if (nouveauTrad.ConversionLabel != null) pv.Canvas.Children.Remove(nouveauTrad.ConversionLabel);
                 if (nouveauTrad.InfoLabelContainer != null) pv.Canvas.Children.Remove(nouveauTrad.InfoLabelContainer);

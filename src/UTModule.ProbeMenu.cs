@@ -194,7 +194,7 @@ public partial class UTModule
                 double l = Canvas.GetLeft(owner.contexte.nouveauTrad.Visuel);
                 double t = Canvas.GetTop(owner.contexte.nouveauTrad.Visuel);
                 
-                if (owner.contexte.nouveauTrad.Visuel.Tag is Canvas oldDiffLayer) owner.contexte.pv.Canvas.Children.Remove(oldDiffLayer);
+                owner.contexte.pv.RetirerCoucheDiffraction(owner.contexte.nouveauTrad);
                 owner.contexte.pv.Canvas.Children.Remove(owner.contexte.nouveauTrad.Visuel);
                 // An angle of "0°" or "0" selects `DessinerMSWQC5`, which takes the frequency
                 // only. Any other angle uses `DessinerMWB`, which takes both the angle and the

@@ -207,27 +207,13 @@ namespace MiniVectorDraw
             // The layer from the previous call is kept in the probe visual's Tag. It is removed
             // before anything else so that calls replace the markers instead of stacking them,
             // including calls that then return early.
-            Canvas diffLayer = trad.Visuel.Tag as Canvas;
-            if (diffLayer != null)
-            {
-                if (trad.Visuel.Parent is Panel p) p.Children.Remove(diffLayer);
-                foreach (var el in diffLayer.Children.OfType<Ellipse>())
-                {
-                    el.BeginAnimation(UIElement.OpacityProperty, null);
-                    if (el.RenderTransform is ScaleTransform rt)
-                    {
-                        rt.BeginAnimation(ScaleTransform.ScaleXProperty, null);
-                        rt.BeginAnimation(ScaleTransform.ScaleYProperty, null);
-                    }
-                }
-                trad.Visuel.Tag = null; 
-            }
+            RetirerCoucheDiffraction(trad);
 
             if (!trad.BeamVisuSettings.ShowDiffraction) return;
 
             if (!(trad.Visuel.Parent is Canvas parentCanvas)) return;
 
-            diffLayer = new Canvas { IsHitTestVisible = false }; 
+            var diffLayer = new Canvas { IsHitTestVisible = false }; 
 
             // Only the first and last points are used, so detection works on the straight chord
             // between the beam's ends and ignores any intermediate points.
@@ -245,6 +231,26 @@ namespace MiniVectorDraw
                 parentCanvas.Children.Add(diffLayer);
                 trad.Visuel.Tag = diffLayer;
             }
+        }
+
+        /// <summary>
+        /// Takes the diffraction layer kept in the probe visual's Tag off the canvas and stops the
+        /// endless ripple animations, so a removed layer leaves no animation clock running.
+        /// </summary>
+        private void RetirerCoucheDiffraction(TraducteurInfo trad)
+        {
+            if (!(trad.Visuel.Tag is Canvas diffLayer)) return;
+            Canvas.Children.Remove(diffLayer);
+            foreach (var el in diffLayer.Children.OfType<Ellipse>())
+            {
+                el.BeginAnimation(UIElement.OpacityProperty, null);
+                if (el.RenderTransform is ScaleTransform rt)
+                {
+                    rt.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                    rt.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                }
+            }
+            trad.Visuel.Tag = null;
         }
 
         private bool DetecterPointesDiffractionNV(TraducteurInfo trad, Point pStart, Point pEnd, Canvas diffLayer)
