@@ -15,10 +15,11 @@ namespace MiniVectorDraw
     public partial class SettingsWindow : Window
     {
         /// <summary>
-        /// Compared with the password box text on every change; a match is the only way to clear
-        /// the exam checkbox.
+        /// SHA-256 (hexadécimal) du mot de passe, comparé à celui du texte saisi à chaque
+        /// changement ; seule une concordance décoche le mode examen. Le mot de passe lui-même
+        /// n'est pas dans le programme.
         /// </summary>
-        private const string PassExamModeKey = "toto";
+        private const string PassExamModeKey = "31F7A65E315586AC198BD798B6629CE4903D0899476D5741A9F32E2E521B6A66";
 
         /// <summary>
         /// These are set only by Save, so after a cancel ShowExplorer and ToolTipVisible read true,
@@ -180,7 +181,7 @@ namespace MiniVectorDraw
         {
             // Runs on every keystroke, so the unlock happens as soon as the full text matches,
             // with no separate confirm step.
-            if (PswExamUnlock.Password == PassExamModeKey)
+            if (Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(PswExamUnlock.Password))) == PassExamModeKey)
             {
                 ChkExamMode.IsChecked = false;
                 PnlAdminPass.Visibility = Visibility.Collapsed;
