@@ -85,7 +85,7 @@ namespace MiniVectorDraw
                 } else if (e.Key == Key.Enter) {
                     var caretIndex = _activeFloatingTextBox.CaretIndex;
                     _activeFloatingTextBox.Text = _activeFloatingTextBox.Text.Insert(caretIndex, Environment.NewLine);
-                    _activeFloatingTextBox.CaretIndex = caretIndex + 1;
+                    _activeFloatingTextBox.CaretIndex = caretIndex + Environment.NewLine.Length;
                     e.Handled = true;
                 } else if (e.Key == Key.Escape) {
                     // Escape discards the typed text, and if an existing TextBlock was being
@@ -308,9 +308,11 @@ namespace MiniVectorDraw
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonUp(e);
-            if (_isDraggingActive && _selectedElement != null)
+            if (_isDraggingActive)
             {
-                _selectedElement.ReleaseMouseCapture();
+                // The capture belongs to the clicked shape, which a Ctrl-click may have just
+                // removed from the selection, so it is released wherever it is.
+                Mouse.Capture(null);
                 _isDraggingActive = false;
             }
         }
