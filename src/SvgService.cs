@@ -154,11 +154,12 @@ namespace MiniVectorDraw
             double COORDINATE_THRESHOLD = 100;
 
             // --- Fonction locale 1 : Trouver les bornes ---
-            Action<XElement> findBounds = null;
+            Action<XElement, double, double> findBounds = null;
             // First recursive pass, read-only: it collects the smallest x-like and y-like values
             // from positional attributes, path data and group translations, counting only values
-            // whose absolute size exceeds COORDINATE_THRESHOLD.
-            findBounds = (el) =>
+            // whose absolute size exceeds COORDINATE_THRESHOLD. gx and gy hold the translations of
+            // the enclosing groups, which the children's coordinates are relative to.
+            findBounds = (el, gx, gy) =>
             {
                 foreach (var attr in new[] { "x", "y", "x1", "y1", "x2", "y2" })
                 {
@@ -174,42 +175,44 @@ namespace MiniVectorDraw
                         {
                             // The attribute name decides the axis: x, x1 and x2 feed minX, while
                             // y, y1 and y2 feed minY.
-                            if (attr.StartsWith("x") && val < minX) minX = val;
-                            if (attr.StartsWith("y") && val < minY) minY = val;
+                            if (attr.StartsWith("x") && gx + val < minX) minX = gx + val;
+                            if (attr.StartsWith("y") && gy + val < minY) minY = gy + val;
                         }
                     }
                 }
                 if (el.Attribute("d") != null)
                 {
-                    // Path data is read as alternating x,y numbers with command letters skipped,
-                    // so "M 150 200 L 300 400" yields the points (150,200) and (300,400).
+                    // Only absolute coordinates are read, each on the axis its command gives it, so
+                    // "M 150 200 l 300 400 V 250" yields x 150, y 200 and y 250.
                     var points = ExtractPointsFromPath(el.Attribute("d").Value);
                     foreach (var p in points)
                     {
-                        if (Math.Abs(p.Item1) > COORDINATE_THRESHOLD && p.Item1 < minX) minX = p.Item1;
-                        if (Math.Abs(p.Item2) > COORDINATE_THRESHOLD && p.Item2 < minY) minY = p.Item2;
+                        if (Math.Abs(p.Item1) > COORDINATE_THRESHOLD && gx + p.Item1 < minX) minX = gx + p.Item1;
+                        if (Math.Abs(p.Item2) > COORDINATE_THRESHOLD && gy + p.Item2 < minY) minY = gy + p.Item2;
                     }
                 }
                 // A group's translate is treated as a coordinate of its own, because the group's
                 // children are drawn relative to it and the group position therefore adds to the
                 // drawing's extent.
+                double tx = 0, ty = 0;
                 if (el.Name.LocalName == "g" && el.Attribute("transform") != null)
                 {
                     var t = ParseTranslate(el.Attribute("transform").Value);
                     if (t != null)
                     {
-                        if (Math.Abs(t.Item1) > COORDINATE_THRESHOLD && t.Item1 < minX) minX = t.Item1;
-                        if (Math.Abs(t.Item2) > COORDINATE_THRESHOLD && t.Item2 < minY) minY = t.Item2;
+                        tx = t.Item1; ty = t.Item2;
+                        if (Math.Abs(t.Item1) > COORDINATE_THRESHOLD && gx + t.Item1 < minX) minX = gx + t.Item1;
+                        if (Math.Abs(t.Item2) > COORDINATE_THRESHOLD && gy + t.Item2 < minY) minY = gy + t.Item2;
                     }
                 }
                 // Recursion is depth-first over element children only; text nodes and attributes
                 // of other names do not affect the bounds.
-                foreach (var child in el.Elements()) findBounds(child);
+                foreach (var child in el.Elements()) findBounds(child, gx + tx, gy + ty);
             };
 
             // When no coordinate passes the threshold, minX stays at MaxValue and the original
             // string is returned unchanged, with no viewBox rewrite.
-            findBounds(root);
+            findBounds(root, 0, 0);
 
             // Si rien trouvé, sortie
             if (minX == double.MaxValue) return svgContent;
@@ -225,10 +228,14 @@ namespace MiniVectorDraw
             maxY = double.MinValue;
 
             // --- Fonction locale 2 : Décaler et calculer le nouveau Max ---
-            Action<XElement> applyTransform = null;
+            Action<XElement, double, double, double, double> applyTransform = null;
             // Second recursive pass, which changes the document: it rewrites every coordinate it
             // recognises and tracks the largest shifted x and y to size the final viewBox.
-            applyTransform = (el) =>
+            // offX and offY are the offsets for this element: 0 on an axis where an enclosing
+            // group's translate was shifted, since its children, drawn relative to it, already
+            // follow. gx and gy (the shifted translations of the enclosing groups) turn their
+            // coordinates into drawing ones for the maximums.
+            applyTransform = (el, offX, offY, gx, gy) =>
             {
                 // Fonction interne pour appliquer offset si c'est une vraie coordonnée
                 double Shift(double val, double off)
@@ -247,7 +254,7 @@ namespace MiniVectorDraw
                         double val = ParseDouble(el.Attribute(attr).Value);
                         // The axis offset is chosen from the first letter of the attribute name,
                         // matching the rule used in findBounds.
-                        double off = attr.StartsWith("x") ? offsetX : offsetY;
+                        double off = attr.StartsWith("x") ? offX : offY;
                         double newVal = Shift(val, off);
 
                         // Values are written back rounded to at most two decimals through
@@ -255,8 +262,8 @@ namespace MiniVectorDraw
                         // hundredths.
                         el.SetAttributeValue(attr, FormatDouble(newVal));
 
-                        if (attr.StartsWith("x") && newVal > maxX) maxX = newVal;
-                        if (attr.StartsWith("y") && newVal > maxY) maxY = newVal;
+                        if (attr.StartsWith("x") && gx + newVal > maxX) maxX = gx + newVal;
+                        if (attr.StartsWith("y") && gy + newVal > maxY) maxY = gy + newVal;
                     }
                 }
 
@@ -269,45 +276,39 @@ namespace MiniVectorDraw
                     double x = ParseDouble(el.Attribute("x").Value);
                     double w = ParseDouble(el.Attribute("width")?.Value ?? "0");
                     double h = ParseDouble(el.Attribute("height")?.Value ?? "0");
-                    if (x + w > maxX) maxX = x + w;
+                    if (gx + x + w > maxX) maxX = gx + x + w;
 
                     // A rect without a y is read as y = 0, which makes its height alone the bottom
                     // edge.
                     double y = ParseDouble(el.Attribute("y")?.Value ?? "0");
-                    if (y + h > maxY) maxY = y + h;
+                    if (gy + y + h > maxY) maxY = gy + y + h;
                 }
 
                 // Cas spécifique PATH : on update le string 'd'
                 if (el.Attribute("d") != null)
                 {
                     string d = el.Attribute("d").Value;
-                    // Each match is one number, optionally followed by a separator and a second
-                    // number, and the pair is treated as x then y. The separator is rewritten as a
-                    // single space, so "150,200" becomes "10 60" when the offsets are -140 and
-                    // -140.
-                    el.Attribute("d").Value = Regex.Replace(d, @"([\-+]?[0-9]*\.?[0-9]+)(?:[\s,]+([\-+]?[0-9]*\.?[0-9]+))?", m =>
+                    // Each match is a command letter or one number. A number is shifted only when
+                    // its command makes it an absolute coordinate, on the axis that command gives
+                    // it, so "M150,200 l300-50" becomes "M10,60 l300-50" when the offsets are
+                    // -140 and -140.
+                    char cmd = '\0'; int index = 0; bool first = true;
+                    el.Attribute("d").Value = Regex.Replace(d, PathTokenPattern, m =>
                     {
-                        double xVal = ParseDouble(m.Groups[1].Value);
-                        double shiftedX = Shift(xVal, offsetX);
-                        if (shiftedX > maxX) maxX = shiftedX;
+                        if (char.IsLetter(m.Value[0])) { first = cmd == '\0'; cmd = m.Value[0]; index = 0; return m.Value; }
+                        char axis = PathAxis(cmd, index++, first);
+                        if (axis == '\0') return m.Value;
 
-                        string result = FormatDouble(shiftedX);
-
-                        // A lone number with no partner is shifted as an x value, so single-value
-                        // commands such as H, and V values standing alone, are moved along the x
-                        // axis.
-                        if (m.Groups[2].Success) // Y existe
-                        {
-                            double yVal = ParseDouble(m.Groups[2].Value);
-                            double shiftedY = Shift(yVal, offsetY);
-                            if (shiftedY > maxY) maxY = shiftedY;
-                            result += " " + FormatDouble(shiftedY);
-                        }
-                        return result;
+                        double shifted = Shift(ParseDouble(m.Value), axis == 'x' ? offX : offY);
+                        if (axis == 'x' && gx + shifted > maxX) maxX = gx + shifted;
+                        if (axis == 'y' && gy + shifted > maxY) maxY = gy + shifted;
+                        // A number joined to the one before by its sign keeps a separator.
+                        return (m.Value[0] == '-' || m.Value[0] == '+' ? " " : "") + FormatDouble(shifted);
                     });
                 }
 
                 // Cas spécifique GROUPE transform
+                double groupX = 0, groupY = 0, childOffX = offX, childOffY = offY;
                 if (el.Name.LocalName == "g" && el.Attribute("transform") != null)
                 {
                     string t = el.Attribute("transform").Value;
@@ -321,19 +322,22 @@ namespace MiniVectorDraw
                             double tx = ParseDouble(m.Groups[1].Value);
                             double ty = m.Groups[2].Success ? ParseDouble(m.Groups[2].Value) : 0;
 
-                            double newTx = Shift(tx, offsetX);
-                            double newTy = Shift(ty, offsetY);
+                            double newTx = Shift(tx, offX);
+                            double newTy = Shift(ty, offY);
+                            groupX = newTx; groupY = newTy;
+                            if (newTx != tx) childOffX = 0;
+                            if (newTy != ty) childOffY = 0;
                             return $"translate({FormatDouble(newTx)}, {FormatDouble(newTy)})";
                         });
                     }
                 }
 
-                // Children are processed after their parent's own attributes, so a group's
-                // translate and its children's coordinates are each shifted on their own.
-                foreach (var child in el.Elements()) applyTransform(child);
+                // Children are processed after their parent's own attributes; once a group's
+                // translate is shifted, its children are left where they are relative to it.
+                foreach (var child in el.Elements()) applyTransform(child, childOffX, childOffY, gx + groupX, gy + groupY);
             };
 
-            applyTransform(root);
+            applyTransform(root, offsetX, offsetY, 0, 0);
 
             // 3. Mise à jour du ViewBox et Width/Height
             double finalWidth = maxX + margin;
@@ -1951,17 +1955,42 @@ namespace MiniVectorDraw
         }
 
         /// <summary>
-        /// Pairs the numbers in path data in order, first and second, third and fourth, and so on,
-        /// ignoring the command letters.
+        /// One number or command letter of path data; "150-200" and ".5.5" each give two numbers.
+        /// </summary>
+        private const string PathTokenPattern = @"[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?|[A-Za-z]";
+
+        /// <summary>
+        /// Axis of the number at position index after command cmd: 'x' or 'y' for an absolute
+        /// coordinate, '\0' for a relative move or an arc radius, rotation or flag. An m that
+        /// opens the path gives an absolute first pair.
+        /// </summary>
+        private static char PathAxis(char cmd, int index, bool firstCommand)
+        {
+            if (char.IsLower(cmd) && !(cmd == 'm' && firstCommand && index < 2)) return '\0';
+            switch (char.ToUpperInvariant(cmd))
+            {
+                case 'H': return 'x';
+                case 'V': return 'y';
+                case 'Z': return '\0';
+                case 'A': return index % 7 == 5 ? 'x' : index % 7 == 6 ? 'y' : '\0';
+                default: return index % 2 == 0 ? 'x' : 'y';
+            }
+        }
+
+        /// <summary>
+        /// Gives each absolute coordinate of the path data in order, with NaN on the other axis,
+        /// so "M 150 200 l 30 40 H 300" yields (150, NaN), (NaN, 200) and (300, NaN).
         /// </summary>
         private static List<Tuple<double, double>> ExtractPointsFromPath(string d)
         {
             var points = new List<Tuple<double, double>>();
-            var matches = Regex.Matches(d, @"([\-+]?[0-9]*\.?[0-9]+)");
-            // The loop stops before a final unpaired number, so an odd count drops the last value.
-            for (int i = 0; i < matches.Count - 1; i += 2)
+            char cmd = '\0'; int index = 0; bool first = true;
+            foreach (Match m in Regex.Matches(d, PathTokenPattern))
             {
-                points.Add(new Tuple<double, double>(ParseDouble(matches[i].Value), ParseDouble(matches[i + 1].Value)));
+                if (char.IsLetter(m.Value[0])) { first = cmd == '\0'; cmd = m.Value[0]; index = 0; continue; }
+                char axis = PathAxis(cmd, index++, first);
+                if (axis == 'x') points.Add(new Tuple<double, double>(ParseDouble(m.Value), double.NaN));
+                if (axis == 'y') points.Add(new Tuple<double, double>(double.NaN, ParseDouble(m.Value)));
             }
             return points;
         }
