@@ -55,6 +55,8 @@ namespace MiniVectorDraw
             // With no measurement the method stops here; First, Last and Max below each need at
             // least one element.
             if (listeMesures.Count == 0) return;
+            // Without a point configuration, the default point counts are used.
+            configPoints ??= new ProfilPointConfig();
 
             // Variables locales
             PointCollection pointsSurface = new PointCollection();
@@ -345,9 +347,9 @@ namespace MiniVectorDraw
                 Tag = "ProfilSurfaceLisse"
             };
 
-            // The smoothed path is computed once from the surface points at this moment, while the
-            // bottom polyline and the hit zone share the live collections. Insertion order also
-            // sets the z-order.
+            // The smoothed path is built from the surface points here and rebuilt by
+            // MettreAJourSurfaceLissee when a surface point moves, while the bottom polyline and
+            // the hit zone share the live collections. Insertion order also sets the z-order.
             Canvas.Children.Add(ProfilSurfacePath);
             Canvas.Children.Add(polylineFond);
             // A Transparent stroke still takes hit tests in WPF, so the 20 px band makes the
