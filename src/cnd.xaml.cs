@@ -239,6 +239,12 @@ namespace MiniVectorDraw
             if (!double.TryParse(TxtCirconference.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double circonf)) return;
             if (!double.TryParse(TxtProfil.Text.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out double profilPres)) return;
 
+            if (_utModule == null)
+            {
+                if (this.Owner is MainWindow mw) _utModule = new UTModule(mw);
+                else { MessageBox.Show("Erreur : Impossible d'accéder à la fenêtre principale."); return; }
+            }
+
             // Appel Module Traceur
             _utModule.DrawCircAnalysis(
                 indications,
@@ -249,12 +255,6 @@ namespace MiniVectorDraw
                 profilPres,
                 _isCerclePlein
             );
-
-            if (_utModule == null)
-            {
-                if (this.Owner is MainWindow mw) _utModule = new UTModule(mw);
-                else { MessageBox.Show("Erreur : Impossible d'accéder à la fenêtre principale."); return; }
-            }
 
             // Brings the main drawing window to the front after each drawing while this window
             // stays open.
