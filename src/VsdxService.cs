@@ -52,7 +52,7 @@ namespace MiniVectorDraw
                         var doc = System.Xml.Linq.XDocument.Load(stream);
                         // Read once and passed down, so every top-level shape flips its Y
                         // coordinate against the same height.
-                        double pageHeight = GetPageHeight(doc);
+                        double pageHeight = GetPageHeight(doc, archive, pageEntry);
 
                         var shapesNode = doc.Root?.Element(V + "Shapes");
                         if (shapesNode != null)
@@ -226,8 +226,9 @@ namespace MiniVectorDraw
 
                 // Rotation
                 double angleRad = GetCellVal(shapeXml, "Angle");
-                // Angle is in radians; anything within 0.001 of zero is treated as no rotation.
-                if (Math.Abs(angleRad) > 0.001)
+                // Angle is in radians; anything within 0.001 of zero is treated as no rotation. A
+                // line's Angle is its own direction, already drawn by its absolute end points.
+                if (Math.Abs(angleRad) > 0.001 && !(result is System.Windows.Shapes.Line))
                 {
                     // The sign flips because page Y points up and screen Y points down, so a
                     // counter-clockwise page angle is a negative screen angle. Example: 0.5236 rad
@@ -290,7 +291,7 @@ namespace MiniVectorDraw
 
         // --- UTILITAIRES ---
 
-        private static double GetPageHeight(System.Xml.Linq.XDocument doc)
+        private static double GetPageHeight(System.Xml.Linq.XDocument doc, ZipArchive archive, ZipArchiveEntry pageEntry)
         {
             // Only the first PageProps element anywhere in the document is examined.
             var pageProps = doc.Descendants(V + "PageProps").FirstOrDefault();
@@ -299,8 +300,23 @@ namespace MiniVectorDraw
                 var hStr = pageProps.Attribute("PageHeight")?.Value;
                 if (double.TryParse(hStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double h)) return h;
             }
-            // This is the fallback when the attribute is absent or not a number; every top-level Y
-            // flip then uses 11.
+            // A package keeps the size in the PageSheet of the page's entry in pages.xml; that
+            // entry's Rel id is the one pages.xml.rels gives to the page part.
+            var pagesEntry = archive.GetEntry("visio/pages/pages.xml");
+            var relsEntry = archive.GetEntry("visio/pages/_rels/pages.xml.rels");
+            if (pagesEntry != null && relsEntry != null)
+            {
+                System.Xml.Linq.XDocument pages, rels;
+                using (var s = pagesEntry.Open()) pages = System.Xml.Linq.XDocument.Load(s);
+                using (var s = relsEntry.Open()) rels = System.Xml.Linq.XDocument.Load(s);
+                string relId = rels.Root?.Elements().FirstOrDefault(r => r.Attribute("Target")?.Value == pageEntry.Name)?.Attribute("Id")?.Value;
+                var sheet = pages.Root?.Elements(V + "Page")
+                    .FirstOrDefault(pg => pg.Element(V + "Rel")?.Attributes().FirstOrDefault(a => a.Name.LocalName == "id")?.Value == relId)
+                    ?.Element(V + "PageSheet");
+                if (sheet != null && GetCellVal(sheet, "PageHeight") > 0) return GetCellVal(sheet, "PageHeight");
+            }
+            // This is the fallback when no page height can be read; every top-level Y flip then
+            // uses 11.
             return 11.0;
         }
 
