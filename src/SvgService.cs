@@ -464,6 +464,15 @@ namespace MiniVectorDraw
                             if (customTag == "Border") { newElem = new Border { Width = GetD(rectEl, "width"), Height = GetD(rectEl, "height"), Background = tb.Background ?? Brushes.Transparent, Child = tb }; tb.Background = null; }
                             // on ne break pas, on laisse la suite du traitement (locked/transform) s'appliquer
                         }
+                        // AppendSvgForImage writes an image inside a g that carries its rotation
+                        // and lock, with a border rect after it when it has a stroke; it comes
+                        // back as that one image, and the g's rotate and lock apply below.
+                        else if (children.Count >= 1 && children.Count <= 2 && children[0].Name.LocalName.ToLower() == "image" && (children.Count == 1 || children[1].Name.LocalName.ToLower() == "rect"))
+                        {
+                            var parts = LoadElements(el, culture);
+                            newElem = parts[0];
+                            if (parts.Count == 2 && parts[1] is Rectangle border && newElem is Rectangle img) { img.Stroke = border.Stroke; img.StrokeThickness = border.StrokeThickness; }
+                        }
                     }
 
                     // 3. SI ce n'était pas un TextBlock caché, OU si c'était un groupe explicite
@@ -805,9 +814,9 @@ namespace MiniVectorDraw
                     // --- geo translate ---
                     if (transform.Contains("translate"))
                     {
-                        // A translate overrides any x, y, cx or cy position set above. Because
-                        // images are exported inside a g, a rotated image's rotate sits on that g,
-                        // which is not read back here.
+                        // A translate overrides any x, y, cx or cy position set above. A rotated
+                        // image's rotate sits on its g, read here when the g is rebuilt as the
+                        // image.
                         var offsets = ParseTranslate(transform);
                         if (offsets != null)
                         {
@@ -1320,8 +1329,8 @@ namespace MiniVectorDraw
 
             string transformStr = tList.Count > 0 ? " transform=\"" + string.Join(" ", tList) + "\"" : "";
 
-            // Id and lock go on the wrapping g. On import this g becomes a group, because its
-            // single image child does not match the rect-plus-text rule.
+            // Id and lock go on the wrapping g. On import this g, holding an image and perhaps
+            // its border rect, becomes that image again.
             sb.AppendLine($"  <g{attrs.Id}{transformStr}{attrs.Lock}>");
             sb.AppendLine($"    <image x=\"{(x + offsetX).ToString(Culture)}\" y=\"{(y + offsetY).ToString(Culture)}\" width=\"{((FrameworkElement)r).Width.ToString(Culture)}\" height=\"{((FrameworkElement)r).Height.ToString(Culture)}\" xlink:href=\"{dataUri}\" preserveAspectRatio=\"none\" />");
 
@@ -1595,10 +1604,11 @@ namespace MiniVectorDraw
                 // récupération position
                 double left = Canvas.GetLeft(el); if (double.IsNaN(left)) left = 0;
                 double top = Canvas.GetTop(el); if (double.IsNaN(top)) top = 0;
-                // The rendered size is used; elements that have never been laid out read 0 and
-                // fall into the explicit-size fallback below.
-                double w = el.ActualWidth;
-                double h = el.ActualHeight;
+                // The rendered size is used; an element never laid out, or a group Canvas that
+                // takes no size from its children, reads 0 and gives its explicit size instead,
+                // NaN when none is set.
+                double w = el.ActualWidth > 0 ? el.ActualWidth : el.Width;
+                double h = el.ActualHeight > 0 ? el.ActualHeight : el.Height;
 
                 // Lines are measured by their endpoints shifted by the element's Canvas position.
                 if (el is Line l)
