@@ -288,22 +288,15 @@ namespace MiniVectorDraw
                 if (el.Attribute("d") != null)
                 {
                     string d = el.Attribute("d").Value;
-                    // Each match is a command letter or one number. A number is shifted only when
-                    // its command makes it an absolute coordinate, on the axis that command gives
+                    // Only absolute coordinates are shifted, each on the axis its command gives
                     // it, so "M150,200 l300-50" becomes "M10,60 l300-50" when the offsets are
                     // -140 and -140.
-                    char cmd = '\0'; int index = 0; bool first = true;
-                    el.Attribute("d").Value = Regex.Replace(d, PathTokenPattern, m =>
+                    el.Attribute("d").Value = MapPathCoordinates(d, (val, axis) =>
                     {
-                        if (char.IsLetter(m.Value[0])) { first = cmd == '\0'; cmd = m.Value[0]; index = 0; return m.Value; }
-                        char axis = PathAxis(cmd, index++, first);
-                        if (axis == '\0') return m.Value;
-
-                        double shifted = Shift(ParseDouble(m.Value), axis == 'x' ? offX : offY);
+                        double shifted = Shift(val, axis == 'x' ? offX : offY);
                         if (axis == 'x' && gx + shifted > maxX) maxX = gx + shifted;
                         if (axis == 'y' && gy + shifted > maxY) maxY = gy + shifted;
-                        // A number joined to the one before by its sign keeps a separator.
-                        return (m.Value[0] == '-' || m.Value[0] == '+' ? " " : "") + FormatDouble(shifted);
+                        return shifted;
                     });
                 }
 
@@ -1994,15 +1987,29 @@ namespace MiniVectorDraw
         private static List<Tuple<double, double>> ExtractPointsFromPath(string d)
         {
             var points = new List<Tuple<double, double>>();
-            char cmd = '\0'; int index = 0; bool first = true;
-            foreach (Match m in Regex.Matches(d, PathTokenPattern))
+            MapPathCoordinates(d, (val, axis) =>
             {
-                if (char.IsLetter(m.Value[0])) { first = cmd == '\0'; cmd = m.Value[0]; index = 0; continue; }
-                char axis = PathAxis(cmd, index++, first);
-                if (axis == 'x') points.Add(new Tuple<double, double>(ParseDouble(m.Value), double.NaN));
-                if (axis == 'y') points.Add(new Tuple<double, double>(double.NaN, ParseDouble(m.Value)));
-            }
+                points.Add(axis == 'x' ? new Tuple<double, double>(val, double.NaN) : new Tuple<double, double>(double.NaN, val));
+                return val;
+            });
             return points;
+        }
+
+        /// <summary>
+        /// Rewrites each absolute coordinate of the path data with what map gives for its value
+        /// and axis ('x' or 'y'); letters, relative moves and arc parameters are kept as written.
+        /// </summary>
+        private static string MapPathCoordinates(string d, Func<double, char, double> map)
+        {
+            char cmd = '\0'; int index = 0; bool first = true;
+            return Regex.Replace(d, PathTokenPattern, m =>
+            {
+                if (char.IsLetter(m.Value[0])) { first = cmd == '\0'; cmd = m.Value[0]; index = 0; return m.Value; }
+                char axis = PathAxis(cmd, index++, first);
+                if (axis == '\0') return m.Value;
+                // A number joined to the one before by its sign keeps a separator.
+                return (m.Value[0] == '-' || m.Value[0] == '+' ? " " : "") + FormatDouble(map(ParseDouble(m.Value), axis));
+            });
         }
 
         #endregion

@@ -313,7 +313,8 @@ namespace MiniVectorDraw
                 var sheet = pages.Root?.Elements(V + "Page")
                     .FirstOrDefault(pg => pg.Element(V + "Rel")?.Attributes().FirstOrDefault(a => a.Name.LocalName == "id")?.Value == relId)
                     ?.Element(V + "PageSheet");
-                if (sheet != null && GetCellVal(sheet, "PageHeight") > 0) return GetCellVal(sheet, "PageHeight");
+                double sheetHeight = sheet != null ? GetCellVal(sheet, "PageHeight") : 0;
+                if (sheetHeight > 0) return sheetHeight;
             }
             // This is the fallback when no page height can be read; every top-level Y flip then
             // uses 11.
